@@ -1,0 +1,10 @@
+namespace Ralsavex.Core.Onboarding;
+
+public interface IEnvironmentInfo
+{
+    string MachineName { get; }
+    /// <summary>
+    /// Default for implementations that cannot read a device model.
+    /// </summary>
+    string DeviceName => "Windows PC";
+}
