@@ -247,12 +247,12 @@ public static class DataFolderMigration
                     left.Add(name);
             }
 
-            // Any leftover makes the result PartiallyMoved even when most entries moved.
+            // Any leftover makes the result MovedWithLeftovers even when most entries moved.
             var status = moved.Count == 0 && left.Count == 0
                 ? DataMigrationStatus.NothingToMove
                 : left.Count == 0
                     ? DataMigrationStatus.Moved
-                    : DataMigrationStatus.PartiallyMoved;
+                    : DataMigrationStatus.MovedWithLeftovers;
             return new DataMigrationResult(status, moved, left);
         }
         catch (Exception)

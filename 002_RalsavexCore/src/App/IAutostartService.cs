@@ -26,4 +26,9 @@ public enum DataMigrationStatus
 
     /// <summary>Настройки и очередь не перенесены.</summary>
     SettingsAndQueueNotMoved,
+
+    // The names the app's start-up log uses for the same outcomes.
+    Completed = Moved,
+    Partial = MovedWithLeftovers,
+    Failed = SettingsAndQueueNotMoved,
 }

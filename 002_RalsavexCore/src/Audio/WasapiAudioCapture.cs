@@ -21,7 +21,7 @@ public sealed partial class WasapiAudioCapture : IAudioCapture, IDisposable, IAs
 {
     private readonly Func<string> _recordingsDirectoryProvider;
     private readonly IRecordingsOwnershipStore? _ownership;
-    private readonly Func<string, CancellationToken, Task<OwnershipRole>>? _ownerProvider;
+    private readonly Func<string, CancellationToken, Task<OwnershipRole?>>? _ownerProvider;
     private int _outputProbeRunning;
     private readonly StreamRecovery _streamRecovery;
     private readonly MicSourceFactory _micSourceFactory;
@@ -166,7 +166,7 @@ public sealed partial class WasapiAudioCapture : IAudioCapture, IDisposable, IAs
         RenderDeviceResolver? communicationsDeviceResolver = null,
         Func<string>? recordingsDirectoryProvider = null,
         IRecordingsOwnershipStore? ownership = null,
-        Func<string, CancellationToken, Task<OwnershipRole>>? ownerProvider = null)
+        Func<string, CancellationToken, Task<OwnershipRole?>>? ownerProvider = null)
     {
         // The provider is read at each use, so a changed recordings folder takes effect without
         // rebuilding the capture.
@@ -287,7 +287,7 @@ public sealed partial class WasapiAudioCapture : IAudioCapture, IDisposable, IAs
         OnDefaultRenderDeviceChanged(liveDeviceId);
     }
 
-    public async Task<(string? mic, string? speakers)> StopAsync(CancellationToken ct)
+    public async Task<(string MicPath, string SysPath)> StopAsync(CancellationToken ct)
     {
         // Accept Failed too: after a failed recovery the only remaining path is a user-initiated
         // stop.
@@ -384,7 +384,7 @@ public sealed partial class WasapiAudioCapture : IAudioCapture, IDisposable, IAs
         if (stopException != null) ExceptionDispatchInfo.Capture(stopException).Throw();
 
         await TrackCaptureFilesAsync().ConfigureAwait(false);
-        return (_micPath, _systemPath);
+        return (_micPath!, _systemPath!);
     }
 
     private async Task WaitForRecoveryToEndAsync()

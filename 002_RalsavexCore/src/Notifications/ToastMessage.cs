@@ -3,8 +3,26 @@ namespace Ralsavex.Core.Notifications;
 /// <summary>
 /// A rendered toast, backend-neutral. Each platform renderer maps this into its own form.
 /// </summary>
-public sealed record ToastMessage(string Title, string Body, string? Tag = null)
+public sealed record ToastMessage
 {
+    /// <param name="title">The toast title.</param>
+    /// <param name="body">The toast text.</param>
+    /// <param name="topic">The route topic the toast is filed under; it becomes the toast's
+    /// <see cref="Tag"/>.</param>
+    public ToastMessage(string title, string body, string? topic = null)
+    {
+        Title = title;
+        Body = body;
+        Tag = topic;
+    }
+
+    public string Title { get; init; }
+
+    public string Body { get; init; }
+
+    /// <summary>Explicit toast tag; a toast with the same tag replaces this one.</summary>
+    public string? Tag { get; init; }
+
     /// <summary>Route topic; used as the toast tag when no explicit <c>Tag</c> is set.</summary>
     public string? Topic { get; init; }
 

@@ -509,6 +509,21 @@ public static partial class ToastTemplates
         { Topic = RecordingArgument, Cause = "recording:stopped:call-ended", Urgency = NotificationUrgency.Immediate, Silent = true, SuppressPopup = true };
 
     /// <summary>
+    /// The call ended, but the recording was started by hand, so it is deliberately left
+    /// running. Immediate: the user must know the microphone is still recorded.
+    /// </summary>
+    public static ToastMessage CallEndedRecordingContinues() =>
+        new(
+            title: "Ralsavex — запись продолжается",
+            body: "Звонок завершён, но запись начата вручную и не остановлена. Остановите её из меню значка Ralsavex, когда закончите.",
+            topic: NotificationTopics.CallEndedRecordingContinues)
+        {
+            Topic = NotificationTopics.CallEndedRecordingContinues,
+            Cause = NotificationTopics.CallEndedRecordingContinues,
+            Urgency = NotificationUrgency.Immediate,
+        };
+
+    /// <summary>
     /// The recording was stopped because the battery is almost empty. What was
     /// recorded is saved and will be processed.
     /// </summary>
@@ -655,6 +670,25 @@ public static partial class ToastTemplates
             topic: "model")
         { Topic = "model", Cause = "model:missing", Urgency = NotificationUrgency.Immediate };
     }
+
+    /// <summary>
+    /// A recording was refused because the GigaAM model is not on this computer, with the
+    /// action to fix it. Shares the missing-model cause, so it is withdrawn once the model is
+    /// ready.
+    /// </summary>
+    public static InteractiveToastMessage BundledModelUnavailablePrompt()
+    {
+        return new InteractiveToastMessage(
+            title: "Ralsavex — запись не началась",
+            body: "Модель распознавания GigaAM не скачана. Скачайте её в настройках.",
+            actions: new[]
+            {
+                new ToastButton("Открыть настройки", "open-settings-model"),
+            },
+            clickAction: "open-settings-model",
+            topic: "model")
+        { Topic = "model", Cause = NotificationTopics.ModelMissingCause, Urgency = NotificationUrgency.Immediate };
+    }
     /// <summary>
     /// The bundled recognition runtime could not start on this CPU — the user
     /// must learn WHY recognition does not run, not get nothing.
@@ -782,6 +816,20 @@ public static partial class ToastTemplates
             body: "Лицензия сервера неактивна — записи сохранены и уйдут, когда администратор продлит лицензию.",
             topic: "system")
         { Topic = "system", Cause = "system:license-inactive", SummaryLine = "Ждут продления лицензии сервера" };
+    }
+
+    /// <summary>
+    /// Recordings made for another server are held: they stay on this computer and are not sent
+    /// to the server Ralsavex now points at.
+    /// </summary>
+    public static ToastMessage OtherServerHeld()
+    {
+        // One per-condition cause, like the license notice, so many held rows give one notice.
+        return new ToastMessage(
+            title: "Ralsavex",
+            body: "Есть записи, сделанные для другого сервера. Они сохранены на компьютере и не отправляются на текущий сервер.",
+            topic: "system")
+        { Topic = "system", Cause = "system:other-server-held", SummaryLine = "Не отправлено записей другого сервера" };
     }
 
     /// <summary>
@@ -1149,18 +1197,18 @@ public static partial class ToastTemplates
     /// deadline arrives: processing continues at the next launch and the
     /// recording is not lost.
     /// </summary>
-    /// <param name="progress">The processing progress, 0–1.</param>
-    /// <param name="waitSeconds">The exit deadline, shown as the finite upper bound.</param>
-    public static ToastMessage FinishingProcessingOnExit(double progress, int waitSeconds)
+    /// <param name="percent">The processing progress as the job reports it, 0–1.</param>
+    /// <param name="seconds">The exit deadline, shown as the finite upper bound.</param>
+    public static ToastMessage FinishingProcessingOnExit(double percent, int seconds)
     {
         // Progress is clamped to 0–1 before rounding, so 0.456 shows "46 %" and a stray 1.2 shows
         // "100 %".
-        var percent = (int)Math.Round(Math.Clamp(progress, 0, 1) * 100);
+        var shown = (int)Math.Round(Math.Clamp(percent, 0, 1) * 100);
         // The "exit" topic with a fixed cause means each progress update replaces the toast
         // instead of stacking.
         return new ToastMessage(
             title: "Ralsavex",
-            body: $"Завершаю обработку… {percent} %. Если не успею за {waitSeconds} с, "
+            body: $"Завершаю обработку… {shown} %. Если не успею за {seconds} с, "
                 + "продолжу при следующем запуске — запись не потеряется.",
             topic: "exit")
         { Topic = "exit", Cause = "exit:finishing", Urgency = NotificationUrgency.Immediate };

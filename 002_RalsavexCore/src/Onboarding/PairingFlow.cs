@@ -384,26 +384,26 @@ public sealed partial class PairingFlow : IAsyncDisposable
         // and throws instead of sending a duplicate request.
         SetState(s => s with { Step = PairingStep.Pairing });
 
-        // Captured once, so the id that is sent, compared with the response's InstallId, and
-        // retired after a lost request is the same value.
-        string installId = CurrentInstallId();
         // A new code belongs to the server the user approves, so the
         // paired state is measured against the same server — and the
         // same token file — as the code request's response.
+        string? askedServer = _endpoint is null ? _methodSource.CurrentServerUrl : ServerOrigin.Current(_endpoint);
+        // A server text that is not an absolute URI leaves _pairServer null. With an endpoint
+        // provider set, PairServerStillActive then reports a change of server.
+        _pairServer = Uri.TryCreate(askedServer, UriKind.Absolute, out Uri? asked) ? asked : null;
+        // Captured once, so the id that is sent, compared with the response's InstallId, and
+        // retired after a lost request is the same value.
+        string installId = await CurrentInstallIdAsync(ct).ConfigureAwait(false);
         PairResponse response;
         try
         {
-            string? askedServer = _endpoint is null ? _methodSource.CurrentServerUrl : ServerOrigin.Current(_endpoint);
-            // A server text that is not an absolute URI leaves _pairServer null. With an endpoint
-            // provider set, PairServerStillActive then reports a change of server.
-            _pairServer = Uri.TryCreate(askedServer, UriKind.Absolute, out Uri? asked) ? asked : null;
             PairRequest request = new(
-                State.PairingCode,
-                State.UserName,
-                _appVersion.Version,
-                _env.MachineName,
-                _env.WindowsUpdateStatus,
-                installId);
+                Code: State.PairingCode,
+                Platform: _options.Platform,
+                DeviceName: _env.MachineName,
+                UserName: State.UserName,
+                AppVersion: _appVersion.CurrentVersion,
+                InstallId: installId);
             response = _endpoint is null
                 ? await _serverClient.PairAsync(request, ct).ConfigureAwait(false)
                 : await _serverClient.PairAsync(askedServer!, request, ct).ConfigureAwait(false);
@@ -427,9 +427,9 @@ public sealed partial class PairingFlow : IAsyncDisposable
 
             // Fast path: a "paired" status in any letter case, together with a non-blank token,
             // goes straight to saving the token.
-            if (string.Equals(response.Status, PairStatuses.Paired, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(response.SessionToken))
+            if (string.Equals(response.Status, PairStatuses.Paired, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(response.DeviceToken))
             {
-                await HandlePairResultAsync(response.Status, response.SessionToken!, response.Warning, ct);
+                await HandlePairResultAsync(response.Status, response.DeviceToken!, response.Warning, ct);
                 return;
             }
 
@@ -439,11 +439,11 @@ public sealed partial class PairingFlow : IAsyncDisposable
             // empty token and no replacement passes all three, then reaches HandlePairResultAsync,
             // whose default branch reports MalformedResponse.
             string? problem = !string.IsNullOrWhiteSpace(response.InstallId) && !string.Equals(response.InstallId, installId, StringComparison.OrdinalIgnoreCase)
-                ? "Servern visade sitt svar som för en annan enhet. Starta om guiden innan du fortsätter."
+                ? "Сервер прислал ответ для другого устройства. Начните подключение заново."
                 : !string.IsNullOrWhiteSpace(response.Status)
                     && !string.Equals(response.Status, PairStatuses.Paired, StringComparison.OrdinalIgnoreCase)
                     && !string.Equals(response.Status, PairStatuses.Pending, StringComparison.OrdinalIgnoreCase)
-                        ? $"Сервер {UpdateMessages.UnsupportedResponse}"
+                        ? "Сервер прислал ответ, который эта версия приложения не понимает. Установите обновление и попробуйте снова."
                         : !string.Equals(response.Status, PairStatuses.Pending, StringComparison.OrdinalIgnoreCase) && response.ReplacementAccepted
                             ? "Сервер ответил некорректно: новый код принят, но новая сессия ещё не создана. Нажмите «Проверить подключение» или попросите администратора выдать код заново."
                             : null;
@@ -538,7 +538,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
                 ? UntrustedCertificateMessage(_endpoint is null ? _methodSource.CurrentServerUrl ?? "" : ServerOrigin.Current(_endpoint))
                 : ex is HttpRequestException network && IsNoInternet(network)
                     ? NetworkMessage(network)
-                    : $"Servern svarade inte. Kontrollera nätverket och adressen {_methodSource.CurrentServerUrl}, eller försök igen om ett ögonblick.";
+                    : $"Сервер не ответил. Проверьте сеть и адрес {_methodSource.CurrentServerUrl} или попробуйте ещё раз через минуту.";
             _log.LogError(ex, "Pairing request failed: {Kind}", ex.GetType().Name);
             // Every outcome of a lost request shares the NetworkUnavailable code, whichever
             // message text was chosen.
@@ -612,6 +612,15 @@ public sealed partial class PairingFlow : IAsyncDisposable
                 break;
         }
     }
+
+    /// <summary>
+    /// The install id of the server being paired: the one the current request polls under, or
+    /// else the stored id for the pair server (the configured server when none is set).
+    /// </summary>
+    private async Task<string> CurrentInstallIdAsync(CancellationToken ct) =>
+        _activeInstallId ?? (_pairServer is { } server
+            ? await _installIds.GetOrCreateForServerAsync(server, ct).ConfigureAwait(false)
+            : await _installIds.GetOrCreateAsync(ct).ConfigureAwait(false));
 
     /// <summary>
     /// Only the Pairing step moves back to EnterCode; a record on any other step is returned
@@ -748,7 +757,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
 
                 // The install id is read again on every pass, so a replacement recorded in
                 // _activeInstallId is used from the next poll on.
-                string installId = CurrentInstallId();
+                string installId = await CurrentInstallIdAsync(ct).ConfigureAwait(false);
                 // With an endpoint provider, polling targets the server the code was submitted to,
                 // not whatever origin is live now.
                 PairResultResponse result = _endpoint is null
@@ -781,7 +790,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
                     {
                         // Token saving goes through the same server checks as the direct path. A
                         // false result means the state is already Failed.
-                        if (!await TrySaveTokenAsync(result.SessionToken!, ct))
+                        if (!await TrySaveTokenAsync(result.DeviceToken!, ct))
                         {
                             return;
                         }
@@ -800,7 +809,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
                 {
                     FailWith(
                         PairingErrorCode.MalformedResponse,
-                        $"Сервер {UpdateMessages.UnsupportedResponse}",
+                        "Сервер прислал ответ, который эта версия приложения не понимает. Установите обновление и попробуйте снова.",
                         null);
                     return;
                 }

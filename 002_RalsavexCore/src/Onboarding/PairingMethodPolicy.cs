@@ -7,6 +7,14 @@ namespace Ralsavex.Core.Onboarding;
 /// <summary>Выбор способа привязки по флагам сервера и профилю сборки.</summary>
 public static class PairingMethodPolicy
 {
+    /// <summary>
+    /// Turns the server's MAX pairing flag into a pairing method: only an explicit <c>true</c>
+    /// selects MAX. Both null and false give AdminCode, so a server response that omits the flag
+    /// keeps the admin-code path (the wizard has no Telegram screens).
+    /// </summary>
+    public static PairingMethod Resolve(bool? maxFlag) =>
+        maxFlag == true ? PairingMethod.Max : PairingMethod.AdminCode;
+
     /// <summary>Флаг MAX важнее всего; затем флаг Telegram от сервера; без флагов — значение по умолчанию сборки.</summary>
     public static PairingMethod Resolve(bool? serverFlag, bool isCustomServerBuild, bool? maxFlag = null)
     {

@@ -80,7 +80,9 @@ public sealed class PairingMethodSource : IPairingMethodSource
                         maxMap.TryGetValue(key, out var maxFlag)
                 ? maxFlag
                 : null;
-            return PairingMethodPolicy.Resolve(telegram, _profile.IsCustomServerBuild, max);
+            // The wizard and the settings remember only the MAX flag, so only it decides; a
+            // Telegram flag stays cached for builds that pair through the Telegram bot.
+            return telegram is null ? PairingMethodPolicy.Resolve(max) : PairingMethodPolicy.Resolve(telegram, _profile.IsCustomServerBuild, max);
         }
     }
 
@@ -296,4 +298,16 @@ public sealed class PairingOptions
     public string FallbackBotUsername { get; set; } = "ralsavex_bot";
 
     public string Platform { get; set; } = "windows";
+
+    /// <summary>Сколько ждать одобрения заявки, секунд.</summary>
+    public int PairingTimeoutSeconds { get; set; } = 86_400;
+
+    /// <summary>Первый интервал опроса результата и интервал после ответа «ещё ждём», секунд.</summary>
+    public int PollInitialSeconds { get; set; } = 2;
+
+    /// <summary>Предел интервала опроса, который удваивается после каждой ошибки, секунд.</summary>
+    public int PollMaxSeconds { get; set; } = 30;
+
+    /// <summary>Заменять идентификатор установки, если неизвестно, дошёл ли запрос до сервера.</summary>
+    public bool ReplaceInstallIdAfterRequestLoss { get; set; } = true;
 }

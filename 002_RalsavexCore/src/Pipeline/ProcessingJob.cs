@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Ralsavex.Core.Audio;
-using Ralsavex.Core.Localization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -29,6 +28,15 @@ public sealed partial class ProcessingJob : ObservableObject
     public static string NormalizeUserName(string userName)
     {
         return string.IsNullOrWhiteSpace(userName) ? "Пользователь" : userName;
+    }
+
+    /// <summary>
+    /// The local engine a job is made for: the key of the engine the settings prefer.
+    /// </summary>
+    public static string ModelVariantOf(Storage.RalsavexSettings settings)
+    {
+        return Transcription.GigaAmEnginePolicy.KeyOf(
+            Transcription.GigaAmEnginePolicy.PreferredFor(settings.LocalRecognitionEngine));
     }
 
     public required Guid Id { get; init; }

@@ -47,7 +47,7 @@ public sealed class ProcessingQueue : IProcessingQueue
     public bool HasActiveWork =>
         Volatile.Read(ref _activeWorkCount) > 0 || PendingCount > 0 || CurrentJob is not null;
 
-    public event EventHandler<ProcessingJob>? CurrentJobChanged;
+    public event EventHandler<ProcessingJob?>? CurrentJobChanged;
 
     /// <summary>Pending runtime jobs plus the runtime job currently held by the worker.</summary>
     public int PendingCount
@@ -206,6 +206,9 @@ public sealed class ProcessingQueue : IProcessingQueue
     {
         lock (_snapshotLock)
             _snapshot.Remove(job);
+        // The finished job stops being current, so an idle queue reports no active work.
+        if (Interlocked.CompareExchange(ref _currentJob, null, job) == job)
+            Raise(CurrentJobChanged, null, nameof(CurrentJobChanged));
         RaiseCountChanged();
     }
 

@@ -5,6 +5,7 @@
  * instance. Try-registrations leave earlier registrations in place, while plain ones add to them.
  */
 using Ralsavex.Core.AutoRecord;
+using Ralsavex.Core.Calendar;
 using Ralsavex.Core.Server;
 using Ralsavex.Core.Settings;
 using Ralsavex.Core.Storage;
@@ -20,7 +21,7 @@ public static class PollingServiceCollectionExtensions
     /// Registers the poll worker plus its seams
     /// (<see cref="IPollTaskHandlerRegistry"/>,
     /// <see cref="IPendingTranscriptDrain"/>), the My Transcripts sync,
-    /// the dead letters and the call-detection auto recorder.
+    /// the dead letters, the calendar event cache and the call-detection auto recorder.
     /// </summary>
     public static IServiceCollection AddRalsavexPolling(this IServiceCollection services)
     {
@@ -35,6 +36,10 @@ public static class PollingServiceCollectionExtensions
         // A factory that forwards to the concrete singleton, so the interface and the concrete
         // type share one instance.
         services.AddSingleton<Ralsavex.Core.Settings.IServerStatusFeed>(static sp => sp.GetRequiredService<ProductionServerStatusFeed>());
+
+        // Calendar events of each poll reply, kept in one cache the poll worker fills.
+        services.AddSingleton<CalendarEventCache>();
+        services.AddSingleton<ICalendarEventStore>(static sp => sp.GetRequiredService<CalendarEventCache>());
 
         services.AddSingleton<IPollTaskHandlerRegistry, PollTaskHandlerRegistry>();
 

@@ -25,6 +25,7 @@ public static class RecognitionServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ILocalRecognitionAvailability, WhisperLocalRecognitionAvailability>());
         services.TryAddSingleton<IRecognitionRouter, RecognitionRouter>();
         services.TryAddSingleton<IInstanceModeSource, InstanceModeSource>();
+        services.AddHostedService<InstanceModePolicyBootstrapper>();
         services.TryAddSingleton<ILicenseGate, LicenseGate>();
         services.TryAddSingleton<AudioDeadLetterSource>();
         // Forwards to the concrete singleton so the dead-letter list and direct consumers share

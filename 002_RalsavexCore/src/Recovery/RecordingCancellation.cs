@@ -32,6 +32,26 @@ public static class RecordingCancellation
         OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 
     /// <summary>
+    /// Writes the durable cancel marker beside the recording: <c>{"job_id": "…"}</c>, so the
+    /// marker names its job even where a copy of the same timestamp exists. Written to a temp file
+    /// and moved over the marker, one writer per folder at a time.
+    /// </summary>
+    public static void Write(RecordingSidecars sidecars, Guid jobId)
+    {
+        var gate = WriteGates.GetOrAdd(sidecars.Directory, _ => new object());
+        lock (gate)
+        {
+            RecordingPathSafety.CheckAncestors(sidecars.TerminalCanceledPath);
+            var tempPath = sidecars.TerminalCanceledPath + ".tmp";
+            File.WriteAllText(tempPath, JsonSerializer.Serialize(new Dictionary<string, string>
+            {
+                ["job_id"] = jobId.ToString("D"),
+            }));
+            File.Move(tempPath, sidecars.TerminalCanceledPath, overwrite: true);
+        }
+    }
+
+    /// <summary>
     /// Reads the job id a cancel marker names, or null when the name isn't a marker. When the
     /// marker is oversized or its content is not JSON naming a job id, the id falls back to the
     /// deterministic id of its timestamp. A marker CAN be empty (a pre-change cancel raced ahead

@@ -7,8 +7,9 @@ using System.Text.Json.Serialization;
 namespace Ralsavex.Core.Server;
 
 public sealed record PairResultResponse(
-    [property: JsonPropertyName("device_token")] string DeviceToken,
-    [property: JsonPropertyName("status")] string Status);
+    [property: JsonPropertyName("device_token")] string? DeviceToken,
+    [property: JsonPropertyName("status")] string Status,
+    [property: JsonPropertyName("replacement_install_id")] string? ReplacementInstallId = null);
 
 /// <summary>
 /// When a key is absent, deserialization uses the parameter defaults: null for server ASR, true for

@@ -1,7 +1,7 @@
 /*
  * Defines the transcript upload body: required segments, language and duration, plus optional
  * source, client job id and pause statistics; each segment carries its timing, speaker label and
- * recognition scores.
+ * recognition scores. The reply names the server's transcript id and its status.
  */
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
@@ -50,3 +50,10 @@ public sealed record TranscriptSegmentPayload(
     [property: JsonPropertyName("noSpeechProb")] float? NoSpeechProb,
     [property: JsonPropertyName("avgLogprob")] float? AvgLogProb,
     [property: JsonPropertyName("compressionRatio")] float? CompressionRatio);
+
+/// <summary>
+/// Delivery reply giving the server's integer transcript id and its status string.
+/// </summary>
+public sealed record TranscriptResponse(
+    [property: JsonPropertyName("transcript_id")] int TranscriptId,
+    [property: JsonPropertyName("status")] string Status);

@@ -78,3 +78,22 @@ public sealed record VersionRollout(string Version, int Percent)
     [JsonPropertyName("percent")]
     public int Percent { get; init; } = Percent;
 }
+
+/// <summary>
+/// A rollback target the server names explicitly: its version, package address, SHA-256 and
+/// signature. Every field may be missing; the update policy checks each before use.
+/// </summary>
+public sealed record VersionRollback(string? Version, string? Url, string? Sha256 = null, string? Signature = null)
+{
+    [JsonPropertyName("version")]
+    public string? Version { get; init; } = Version;
+
+    [JsonPropertyName("url")]
+    public string? Url { get; init; } = Url;
+
+    [JsonPropertyName("sha256")]
+    public string? Sha256 { get; init; } = Sha256;
+
+    [JsonPropertyName("signature")]
+    public string? Signature { get; init; } = Signature;
+}

@@ -301,6 +301,24 @@ public sealed class WindowsDeviceInstallIdStore : IDeviceInstallIdStore
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Replaces the current server's id with installId and keeps its legacy-migration flag, so a
+    /// pairing request whose outcome is unknown is never repeated under its old id.
+    /// </summary>
+    public Task ReplaceWithAsync(string installId, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var target = CurrentTarget();
+        lock (_gate)
+        {
+            var existing = Read(target);
+            var replaced = new InstallIdentity(installId, existing?.LegacyMigrationPending ?? false);
+            _api.Write(target, "Ralsavex", JsonSerializer.Serialize(replaced));
+            _migrationPending = replaced.LegacyMigrationPending;
+        }
+        return Task.CompletedTask;
+    }
+
     private InstallIdentity? Read(string target)
     {
         var raw = _api.ReadSecret(target);

@@ -4,7 +4,7 @@ public interface IServerOriginScope
 {
     string? LegacyServerUrl { get; }
     DateTimeOffset? LegacyFilesBeforeUtc { get; }
-    Task InitializeServerScopeAsync(string serverUrl, CancellationToken cancellationToken);
+    Task InitializeServerScopeAsync(string? serverUrl, CancellationToken cancellationToken);
     Task<int> CountHeldForOtherServersAsync(CancellationToken cancellationToken);
     Task<int> CountUnknownServerOriginAsync(CancellationToken cancellationToken);
     Task<int> AdoptUnknownServerOriginAsync(CancellationToken cancellationToken);

@@ -109,6 +109,26 @@ public sealed record RalsavexSettings
     [JsonPropertyName("maxBotLinkByServer")]
     public IReadOnlyDictionary<string, string>? MaxBotLinkByServer { get; init; }
 
+    /// <summary>Per-server Telegram pairing capability cache.</summary>
+    [JsonPropertyName("telegramPairingByServer")]
+    public IReadOnlyDictionary<string, bool>? TelegramPairingByServer { get; init; }
+
+    /// <summary>Per-server Telegram bot name cache.</summary>
+    [JsonPropertyName("telegramBotByServer")]
+    public IReadOnlyDictionary<string, string>? TelegramBotByServer { get; init; }
+
+    /// <summary>Chosen Whisper model variant; null — the recommended one.</summary>
+    [JsonPropertyName("whisperModelVariant")]
+    public string? WhisperModelVariant { get; init; }
+
+    /// <summary>Local recognition engine for meetings; null — the build's default.</summary>
+    [JsonPropertyName("localRecognitionEngine")]
+    public string? LocalRecognitionEngine { get; init; }
+
+    /// <summary>Local recognition engine for dictation; null — the build's default.</summary>
+    [JsonPropertyName("dictationRecognitionEngine")]
+    public string? DictationRecognitionEngine { get; init; }
+
     /// <summary>Server ASR capability cache keyed by normalized server origin; absence is unknown.</summary>
     [JsonPropertyName("serverAsrByServer")]
     public IReadOnlyDictionary<string, bool>? ServerAsrByServer { get; init; }
@@ -154,5 +174,5 @@ public sealed record RalsavexSettings
     /// instance.
     /// </summary>
     [JsonExtensionData]
-    public Dictionary<string, System.Text.Json.JsonElement>? UnknownFields { get; init; }
+    public Dictionary<string, System.Text.Json.JsonElement>? UnknownFields { get; set; }
 }

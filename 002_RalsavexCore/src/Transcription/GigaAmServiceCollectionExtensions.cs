@@ -1,6 +1,7 @@
 using Ralsavex.Core.App;
 using Ralsavex.Core.Audio;
 using Ralsavex.Core.Diagnostics;
+using Ralsavex.Core.Gpu;
 using Ralsavex.Core.Recognition;
 using Ralsavex.Core.Storage;
 using Microsoft.Extensions.DependencyInjection;
@@ -27,7 +28,7 @@ public static class GigaAmServiceCollectionExtensions
         services.TryAddSingleton<IWhisperInferenceGate, WhisperInferenceGate>();
         services.TryAddSingleton(sp => new GigaAmTranscriber(
             sp.GetRequiredService<IPcmAudioPreparer>(),
-            logger: sp.GetService<ILogger<GigaAmTranscriber>>()));
+            log: sp.GetService<ILogger<GigaAmTranscriber>>()));
         // TryAddEnumerable adds this availability source only once even if the method runs twice.
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ILocalRecognitionAvailability, GigaAmLocalRecognitionAvailability>(
             sp => new GigaAmLocalRecognitionAvailability(
@@ -45,7 +46,7 @@ public static class GigaAmServiceCollectionExtensions
             services.TryAddKeyedSingleton(variant, (sp, _) => new ParakeetTranscriber(
                 sp.GetRequiredService<IPcmAudioPreparer>(),
                 variant,
-                logger: sp.GetService<ILogger<ParakeetTranscriber>>()));
+                log: sp.GetService<ILogger<ParakeetTranscriber>>()));
         }
 
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ILocalRecognitionAvailability, ParakeetLocalRecognitionAvailability>(
@@ -73,6 +74,25 @@ public static class GigaAmServiceCollectionExtensions
             sp.GetRequiredKeyedService<ParakeetTranscriber>(ParakeetVariant.Ultra),
             () => GigaAmEnginePolicy.DictationPreferredFor(sp.GetRequiredService<ISettingsStore>().Current.DictationRecognitionEngine),
             variant => sp.GetRequiredService<LocalModelInstaller>().IsInstalled(GigaAmEnginePolicy.EngineOf(variant))));
+
+        // The Whisper slot: models on disk, the GPU-aware factory and the transcriber over them.
+        if (withoutWhisper is null)
+        {
+            services.TryAddSingleton<IWhisperModelDownloader, WhisperModelDownloader>();
+            services.TryAddSingleton<IWhisperModelManager>(sp => new WhisperModelManager(
+                WhisperModelManager.DefaultModelsDir, sp.GetRequiredService<IWhisperModelDownloader>()));
+            services.TryAddSingleton<IGpuDetector, GpuDetector>();
+            services.TryAddSingleton<IWhisperFactoryHandle, WhisperFactoryHandle>();
+            services.TryAddSingleton<WhisperModelRecommender>();
+            services.TryAddSingleton(sp => new WhisperNetTranscriber(
+                sp.GetRequiredService<IWhisperFactoryHandle>(),
+                sp.GetRequiredService<IPcmAudioPreparer>(),
+                () => sp.GetRequiredService<WhisperModelRecommender>().GetRecommendedVariant(),
+                sp.GetRequiredService<IWhisperInferenceGate>(),
+                sp.GetRequiredService<WhisperModelRecommender>(),
+                sp.GetService<ILogger<WhisperNetTranscriber>>()));
+            services.AddHostedService<WhisperManagerInitializer>();
+        }
 
         return services;
     }

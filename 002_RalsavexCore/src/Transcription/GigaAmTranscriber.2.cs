@@ -11,7 +11,7 @@ namespace Ralsavex.Core.Transcription;
 /// <summary>
 /// Local Russian transcriber on GigaAM transducer (official sherpa-onnx int8).
 /// </summary>
-public sealed class GigaAmTranscriber : IWhisperTranscriber
+public sealed class GigaAmTranscriber : IWhisperTranscriber, IDisposable
 {
     public const int SampleRate = 16000;
 
@@ -253,8 +253,8 @@ public sealed class GigaAmTranscriber : IWhisperTranscriber
         if (!GigaAmModel.IsComplete(dir))
             throw new GigaAmModelMissingException();
 
-        GigaAmModelVerification state = GigaAmModel.Verify(dir);
-        if (state != GigaAmModelVerification.Valid)
+        GigaAmModel.Integrity state = GigaAmModel.Verify(dir);
+        if (state != GigaAmModel.Integrity.Valid)
             throw new GigaAmLoadException(GigaAmModel.DamagedText(
                 Core.App.AppConstants.Profile.IsCustomServerBuild));
         return dir;

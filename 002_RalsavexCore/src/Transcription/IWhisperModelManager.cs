@@ -34,7 +34,7 @@ public interface IWhisperModelManager
 
     Task<string> EnsureDownloadedAsync(
         string variant,
-        IProgress<double> progress,
+        IProgress<double>? progress,
         CancellationToken cancellationToken);
 
     Task<string> GetLocalPathAsync(string variant, CancellationToken cancellationToken);

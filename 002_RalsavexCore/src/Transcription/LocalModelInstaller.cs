@@ -82,7 +82,7 @@ public sealed class LocalModelInstaller
     /// refuses a populated target, so two installs writing the same package could never both
     /// finish.
     /// </summary>
-    public Task InstallAsync(LocalEngine engine, IProgress<double>? progress, CancellationToken cancellationToken)
+    public Task InstallAsync(LocalEngine engine, IProgress<double>? progress = null, CancellationToken cancellationToken = default)
     {
         // An installed model reports full progress and starts no work, even if downloads are
         // disabled.

@@ -155,8 +155,8 @@ public sealed class ParakeetTranscriber : IWhisperTranscriber, IDisposable
                 // completion is reported only after the last window is decoded.
                 var pieces = GigaAmPipeline.Pieces(
                     ReadBlocks(reader.ToSampleProvider()), reader.SampleCount, vad,
-                    progress == null ? null : new BelowDone(progress), ct, SampleRate, sherpaWindow: 512,
-                    beforeSerializedInference: beforeInference);
+                    progress == null ? null : new BelowDone(progress), ct, SampleRate, window: 512,
+                    beforeNativeInference: beforeInference);
                 var segments = new List<TranscriptSegment>();
                 foreach (var window in ParakeetWindows.Merge(pieces))
                 {

@@ -25,6 +25,9 @@ public static class UpdateSignature
         typeof(UpdateSignature).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == "RalsavexUpdatePublicKey")?.Value;
 
+    /// <summary>Whether <paramref name="value"/> has the form of an Ed25519 signature (64 bytes, Base64).</summary>
+    public static bool IsWellFormed(string? value) => IsWellFormed(value, 64);
+
     public static bool IsWellFormed(string? value, int length)
     {
         try

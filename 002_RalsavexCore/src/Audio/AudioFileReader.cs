@@ -1,0 +1,29 @@
+/*
+ * The part of NAudio's AudioFileReader the merger uses, for WAV files: samples as floats, the
+ * file's format and length. NAudio's own reader sits in the umbrella NAudio package, which
+ * brings WinForms with it; the recordings the merger reads are WAV files.
+ */
+using NAudio.Wave;
+
+namespace Ralsavex.Core.Audio;
+
+internal sealed class AudioFileReader : ISampleProvider, IDisposable
+{
+    private readonly WaveFileReader _reader;
+    private readonly ISampleProvider _samples;
+
+    public AudioFileReader(string fileName)
+    {
+        _reader = new WaveFileReader(fileName);
+        _samples = _reader.ToSampleProvider();
+    }
+
+    /// <summary>The samples' format: IEEE float at the file's rate and channel count.</summary>
+    public WaveFormat WaveFormat => _samples.WaveFormat;
+
+    public TimeSpan TotalTime => _reader.TotalTime;
+
+    public int Read(float[] buffer, int offset, int count) => _samples.Read(buffer, offset, count);
+
+    public void Dispose() => _reader.Dispose();
+}
