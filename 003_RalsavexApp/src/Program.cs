@@ -12,6 +12,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Windows;
 using Ralsavex.App.Detection;
+using Ralsavex.App.Diagnostics;
 using Ralsavex.App.Dictation;
 using Ralsavex.App.HotKey;
 using Ralsavex.App.Lifecycle;
@@ -314,12 +315,12 @@ public static class Program
                         return new WasapiAudioCapture(
                             AudioConstants.RecordingsDirectory,
                             streamRecovery: new StreamRecovery(),
-                            resolver: sp.GetRequiredService<IMicDeviceResolver>(),
-                            recordingsDirectoryResolver: () =>
+                            micDeviceResolver: sp.GetRequiredService<IMicDeviceResolver>(),
+                            recordingsDirectoryProvider: () =>
                                 RecordingsFolderPolicy.Resolve(sp.GetRequiredService<ISettingsStore>().Current),
-                            ownershipStore: sp.GetRequiredService<IRecordingsOwnershipStore>(),
-                            ownerDescriptorFactory: sp.GetRequiredService<Func<
-                                string, CancellationToken, Task<RecordingFileOwner>>>());
+                            ownership: sp.GetRequiredService<IRecordingsOwnershipStore>(),
+                            ownerProvider: sp.GetRequiredService<Func<
+                                string, CancellationToken, Task<RecordingFileOwner?>>>());
                     });
                     services.AddSingleton<ProcessingQueue>();
                     // The interface is forwarded to the concrete singleton, so both resolve to one
@@ -364,7 +365,7 @@ public static class Program
                     // registered, so the controller must accept a null toast service. The
                     // dictation cues object is created directly, not taken from DI.
                     services.AddSingleton<DictationController>(sp => new DictationController(
-                        sp.GetRequiredService<ILocalTranscriber>(),
+                        sp.GetRequiredService<IWhisperTranscriber>(),
                         sp.GetRequiredService<ISettingsStore>(),
                         sp.GetRequiredService<IMicDeviceResolver>(),
                         sp.GetService<IToastNotificationService>(),
@@ -432,7 +433,7 @@ public static class Program
 
                     // Exactly one update path is wired: the Velopack feed when a URL is baked in,
                     // the build's own server for custom-server builds, or none.
-                    var velopackFeed = UpdateFeed.WindowsUrl;
+                    var velopackFeed = UpdateFeedPolicy.CurrentWindowsFeed;
                     if (velopackFeed is not null)
                     {
                         services.AddHostedService<VelopackUpdateService>();

@@ -43,7 +43,7 @@ public partial class MiniModelWindow : Window
 
         if (ModelDownloadPolicy.Blocked)
         {
-            BlockedText.Text = ModelDownloadPolicy.BlockedMessageFor(proxyOnly: false);
+            BlockedText.Text = ModelDownloadPolicy.BlockedMessageFor(isCustomServerBuild: ModelDownloadPolicy.DisabledByBuild);
             BlockedText.Visibility = Visibility.Visible;
         }
 

@@ -55,9 +55,14 @@ public static class CallKeywordCatalog
     private static readonly Regex MeetCode = new(@"\b[a-z]{3}-[a-z]{4}-[a-z]{3}\b",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-    // "Meet - Standup - Google Chrome": a named Meet meeting.
-    private static readonly Regex MeetNamed = new(@"^\s*Meet\s*[-–—]\s*\S",
+    // "Meet - Standup - Google Chrome" or "Standup - Google Meet - Google Chrome": a named Meet
+    // meeting.
+    private static readonly Regex MeetNamed = new(@"^\s*Meet\s*[-–—]\s*\S|[-–—|]\s*Google Meet\s*(?:[-–—|]|$)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+    // The key MeetingTitleIdentity gives a meeting number or link; any other Telemost title is
+    // only hashed.
+    private const string TelemostMeetingKey = "telemost:";
 
     /// <summary>Native clients, in the order the detector tries them.</summary>
     public static IReadOnlyList<NativeApp> Native { get; } =
@@ -85,7 +90,8 @@ public static class CallKeywordCatalog
         new(CallAppKind.Telemost, "Яндекс Телемост", title =>
             (title.Contains("Телемост", StringComparison.OrdinalIgnoreCase)
              || title.Contains("telemost", StringComparison.OrdinalIgnoreCase))
-            && MeetingTitleIdentity.Extract(CallAppKind.Telemost, title) is not null),
+            && MeetingTitleIdentity.Extract(CallAppKind.Telemost, title) is { } key
+            && key.StartsWith(TelemostMeetingKey, StringComparison.Ordinal)),
         new(CallAppKind.MicrosoftTeams, "Microsoft Teams", title =>
             title.Contains("Microsoft Teams", StringComparison.OrdinalIgnoreCase)
             && TeamsKeywords.Any(k => title.Contains(k, StringComparison.OrdinalIgnoreCase))),

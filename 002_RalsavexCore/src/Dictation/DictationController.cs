@@ -74,7 +74,22 @@ public sealed class DictationController : IDisposable
         Audio.IMicrophoneConsent? microphoneConsent = null,
         IDictationTargetProbe? targetProbe = null,
         IDictationTextDelivery? delivery = null)
+        : this(transcriber, settings, new DictationKeyboardHook(), new DictationRecorder(micDeviceResolver),
+            toast, cues, microphoneConsent, targetProbe, delivery)
     {
+    }
+
+    // Test seam: the hook and the recorder come from the caller.
+    internal DictationController(
+        IWhisperTranscriber transcriber, ISettingsStore settings,
+        DictationKeyboardHook hook, DictationRecorder recorder,
+        Notifications.IToastNotificationService? toast = null,
+        IDictationCues? cues = null,
+        Audio.IMicrophoneConsent? microphoneConsent = null,
+        IDictationTargetProbe? targetProbe = null,
+        IDictationTextDelivery? delivery = null)
+    {
+        _hook = hook;
         _toast = toast;
         _cues = cues ?? NoDictationCues.Instance;
         _transcriber = transcriber;
@@ -86,7 +101,7 @@ public sealed class DictationController : IDisposable
         // dictated - a flag read late would make every clip of the session auto-save or
         // auto-discard according to what the start of the app happened to compute.
         History.SetEnabled(settings.Current.DictationHistoryEnabled);
-        _recorder = new DictationRecorder(micDeviceResolver);
+        _recorder = recorder;
         _recorder.CaptureFailed += OnCaptureFailed;
         _recorder.MicrophoneReady += OnMicrophoneReady;
 
@@ -716,7 +731,7 @@ public sealed class DictationController : IDisposable
             if (!moreChunks) ReleaseClipActivity();
         }
     }
-    private readonly DictationKeyboardHook _hook = new();
+    private readonly DictationKeyboardHook _hook;
     private readonly object _warmUpLock = new();
     public DictationHistory History { get; } = new();
     private readonly ConcurrentQueue<PendingClip> _pending = new();

@@ -41,7 +41,7 @@ public static class RecordingStartFailure
             ? meeting.State.ErrorMessage ?? "Не удалось начать запись."
             : "Не удалось начать запись: " + UserFacing.Describe(error) + ".";
         // The failure is stored before any toast is shown, including in the guidance cases below.
-        failures?.Set(new LastFailureInfo(LastFailureKind.Recording, message, DateTimeOffset.UtcNow));
+        failures?.Set(new LastFailureInfo(LastFailureKind.RecordingStart, message, DateTimeOffset.UtcNow));
 
         if (error is MicrophonePermissionDeniedException)
             return toast.ShowInteractiveAsync(ToastTemplates.MicrophonePermissionDenied(), cancellationToken);

@@ -6,7 +6,6 @@
  * to the defaults. FlushAsync writes a queued change at once (shutdown, closing the wizard).
  */
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -14,21 +13,10 @@ using Microsoft.Extensions.Options;
 namespace Ralsavex.Core.Storage;
 
 /// <summary>
-/// Source-generated serializer metadata for settings.json (camelCase, enums as strings).
-/// </summary>
-[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, UseStringEnumConverter = true)]
-[JsonSerializable(typeof(RalsavexSettings))]
-internal sealed partial class SettingsJsonContext : JsonSerializerContext
-{
-}
-
-/// <summary>
 /// Хранилище настроек в settings.json с отложенной записью.
 /// </summary>
 public sealed class JsonSettingsStore : ISettingsStore
 {
-    private static readonly SettingsJsonContext Context = new(SettingsJson.Options);
-
     private readonly SettingsStoreOptions _options;
     private readonly ILogger<JsonSettingsStore> _log;
     private readonly object _gate = new();
@@ -85,7 +73,7 @@ public sealed class JsonSettingsStore : ISettingsStore
         try
         {
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return await JsonSerializer.DeserializeAsync(stream, Context.RalsavexSettings, cancellationToken).ConfigureAwait(false);
+            return await JsonSerializer.DeserializeAsync<RalsavexSettings>(stream, SettingsJson.Options, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
@@ -211,7 +199,7 @@ public sealed class JsonSettingsStore : ISettingsStore
             var temp = path + ".tmp";
             await using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                await JsonSerializer.SerializeAsync(stream, settings, Context.RalsavexSettings, cancellationToken).ConfigureAwait(false);
+                await JsonSerializer.SerializeAsync(stream, settings, SettingsJson.Options, cancellationToken).ConfigureAwait(false);
             }
             // The file being replaced becomes the backup that LoadAsync falls back to.
             if (File.Exists(path))

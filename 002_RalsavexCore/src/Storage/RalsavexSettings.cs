@@ -174,5 +174,5 @@ public sealed record RalsavexSettings
     /// instance.
     /// </summary>
     [JsonExtensionData]
-    public Dictionary<string, System.Text.Json.JsonElement>? UnknownFields { get; set; }
+    public Dictionary<string, System.Text.Json.JsonElement>? UnknownFields { get; init; }
 }

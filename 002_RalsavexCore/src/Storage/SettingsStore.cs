@@ -4,9 +4,11 @@ namespace Ralsavex.Core.Storage;
 
 /// <summary>
 /// Shared JSON options for settings.json: indented and lenient with comments
-/// and trailing commas in what it reads. The camelCase + enum-string policy
-/// comes from <see cref="SettingsJsonContext"/>, so these options carry no
-/// naming policy of their own (it cannot be combined with a context).
+/// and trailing commas in what it reads. The camelCase names come from the
+/// JsonPropertyName of every settings property, so these options carry no
+/// naming policy of their own. The serializer works by reflection: the source
+/// generator would reset every key missing from the file to default instead of
+/// the record's initial value.
 /// </summary>
 internal static class SettingsJson
 {

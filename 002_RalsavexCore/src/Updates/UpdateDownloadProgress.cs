@@ -39,7 +39,8 @@ public sealed class UpdateDownloadProgress
         }
     }
 
-    public void Report(OwnDownloadProgress progress)
+    /// <summary>Stores what the download does now; null when it has ended.</summary>
+    public void Report(OwnDownloadProgress? progress)
     {
         lock (_gate)
         {

@@ -258,7 +258,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // for which RecognitionProblem returns null yields null, the same as a healthy model.
         var fault = GigaAmModel.PeekFault();
         return fault is { } value
-            && BundledModelTexts.RecognitionProblem(value, runtimeAvailable: true) is { } caption
+            && BundledModelTexts.RecognitionProblem(value,
+                modelDownloadsDisabled: _sp.GetService<IRecognitionRouter>()?.ModelDownloadsDisabled ?? false) is { } caption
             ? (value, caption)
             : null;
     }
@@ -1238,7 +1239,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// </summary>
     private string ActiveEngineLabel() =>
         ActiveEngineText.For(_sp.GetService<IRecognitionRouter>()?.Resolve()
-            ?? (ModelDownloaded ? RecognitionRoute.LocalGigaAm : RecognitionRoute.Unavailable));
+            ?? (ModelDownloaded ? RecognitionRoute.LocalGigaAm : RecognitionRoute.Unavailable),
+            GigaAmEnginePolicy.PreferredFor(_settings.Current.LocalRecognitionEngine),
+            _settings.Current.WhisperModelVariant ?? "");
 
     private static string SafeUri(string raw)
     {
@@ -1309,7 +1312,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             await RecordingStartFailure.ReportAsync(
                 _coordinator,
                 _sp.GetRequiredService<IToastNotificationService>(),
-                failure: null,
+                error: null,
                 _sp.GetService<ILastFailureStore>(),
                 CancellationToken.None);
         }
@@ -1349,6 +1352,37 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             _log.LogError(ex, "Toggle pause from main window failed");
         }
+    }
+
+    /// <summary>
+    /// Does what RetryButtonText names, in the same order: retry a failed stop, open the
+    /// recordings folder after a stop with a reason, or start a new recording.
+    /// </summary>
+    private async Task RetryAsync()
+    {
+        if (_coordinator.CanRetryStop)
+        {
+            await StopRecordingAsync();
+            return;
+        }
+
+        if (_coordinator.State.StopReason.HasValue)
+        {
+            try
+            {
+                var folder = RecordingsFolderPolicy.Resolve(_settings.Current);
+                System.IO.Directory.CreateDirectory(folder);
+                System.Diagnostics.Process.Start(
+                    new System.Diagnostics.ProcessStartInfo(folder) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                _log.LogWarning(ex, "Recordings folder could not be opened from the main window");
+            }
+            return;
+        }
+
+        await StartRecordingAsync();
     }
 
     private async Task CancelProcessingAsync()

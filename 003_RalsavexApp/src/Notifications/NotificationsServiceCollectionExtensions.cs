@@ -43,6 +43,9 @@ public static class NotificationsServiceCollectionExtensions
         services.AddSingleton(sp => new Lazy<Ralsavex.App.Lifecycle.IUpdateActions>(
             () => sp.GetService<Ralsavex.App.Lifecycle.IUpdateActions>()));
         services.AddSingleton<IToastActionDispatcher, ToastActionDispatcher>();
+        // The balloon platform reaches the dispatcher lazily: the dispatcher's collaborators post
+        // toasts through the center that owns the platform.
+        services.AddSingleton(sp => new Lazy<IToastActionDispatcher>(sp.GetRequiredService<IToastActionDispatcher>));
         // Registered as a hosted service so the host calls its start and stop around the app
         // lifetime.
         services.AddHostedService<ReauthToastListener>();

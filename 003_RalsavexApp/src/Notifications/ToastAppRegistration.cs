@@ -106,7 +106,7 @@ internal static class ToastAppRegistration
     /// <summary>
     /// The explicit AUMID of the running process, or null when none is set.
     /// </summary>
-    private static string? ExplicitAumid()
+    internal static string? ExplicitAumid()
     {
         try
         {

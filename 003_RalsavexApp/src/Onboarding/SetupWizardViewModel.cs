@@ -128,10 +128,7 @@ public sealed partial class SetupWizardViewModel : ObservableObject, IDisposable
         _flow = flow;
         _launcher = launcher;
         _dispatcher = dispatcher;
-        // ApplyState runs here to show the flow's current state, before any command has been
-        // assigned.
         _flow.StateChanged += OnFlowStateChanged;
-        ApplyState(_flow.State);
         ContinueNameCommand = new AsyncRelayCommand(
             () => GuardedAsync(ContinueNameAsync),
             () => !string.IsNullOrWhiteSpace(UserName));
@@ -149,6 +146,9 @@ public sealed partial class SetupWizardViewModel : ObservableObject, IDisposable
             () => Guarded(CancelWaiting));
         CompleteCommand = new RelayCommand(
             () => Guarded(() => CompletedRequested?.Invoke(this, EventArgs.Empty)));
+        // ApplyState runs once the commands exist: a saved user name sets UserName here, and its
+        // generated setter notifies ContinueNameCommand.
+        ApplyState(_flow.State);
     }
 
     private async Task GuardedAsync(Func<Task> command)
@@ -238,8 +238,6 @@ public sealed partial class SetupWizardViewModel : ObservableObject, IDisposable
         {
             IsBusy = false;
         }
-        // These calls also run during the constructor's ApplyState, before the commands are
-        // assigned, hence the null-conditional form.
         ContinueNameCommand?.NotifyCanExecuteChanged();
         SubmitCodeCommand?.NotifyCanExecuteChanged();
         BackCommand?.NotifyCanExecuteChanged();

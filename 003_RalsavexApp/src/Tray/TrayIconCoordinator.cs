@@ -1081,7 +1081,7 @@ public sealed class TrayIconCoordinator : IHostedService
             else
             {
                 await _meeting.StartRecordingAsync(source, CancellationToken.None).ConfigureAwait(false);
-                await RecordingStartFailure.ReportAsync(_meeting, _toast, failure: null, _failures).ConfigureAwait(false);
+                await RecordingStartFailure.ReportAsync(_meeting, _toast, error: null, _failures).ConfigureAwait(false);
             }
         }
         catch (Exception ex)

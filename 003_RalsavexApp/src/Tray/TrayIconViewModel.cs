@@ -135,17 +135,17 @@ public sealed class TrayIconViewModel : IDisposable
         // Initial state is unpaired, idle, with nothing pending. It stays until HydrateAsync or
         // some event leads to a Refresh.
         _current = TrayIconStatusFormatter.Format(
-            coordinatorIsPaired: false,
+            isPaired: false,
             coordinatorState: CoordinatorState.Idle(),
-            pendingCount: 0,
-            recordedElapsed: TimeSpan.Zero,
-            isPendingPause: false,
+            pendingTasks: 0,
+            recordingDuration: TimeSpan.Zero,
+            isPaused: false,
             pairingMethod: PairingMethod.None,
-            sttOffline: false,
-            superseded: false,
+            serverUnreachable: false,
+            serverRequiresPairing: false,
             nothingToRecognise: false,
             canRetryStop: false,
-            menuHeader: AppConstants.Profile.MenuHeader);
+            idleHeader: AppConstants.Profile.MenuHeader);
 
         _coordinator.PropertyChanged += OnCoordinatorPropertyChanged;
         _queue.PendingCountChanged += OnQueuePendingCountChanged;

@@ -39,6 +39,9 @@ public static class TrayServiceCollectionExtensions
             // thread.
             return dispatcher.Invoke(() => new HNotifyIconTrayIconView());
         });
+        // Lets DictationHistoryMenuBinder and the balloon toast platform hold the view before the
+        // WPF application exists; the first Value builds it.
+        services.AddSingleton(sp => new Lazy<ITrayIconView>(sp.GetRequiredService<ITrayIconView>));
         services.AddSingleton<ILastFailureDialog, WpfLastFailureDialog>();
         services.AddSingleton<INotificationPermissionProbe, ToastNotifierPermissionProbe>();
         services.AddSingleton<TrayIconViewModel>();

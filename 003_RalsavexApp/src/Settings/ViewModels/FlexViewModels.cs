@@ -19,7 +19,7 @@ public sealed record LanguageOption(string Code, string Display)
 	public override string ToString() => Display;
 }
 
-public class ModelTabViewModel : ObservableObject, IDisposable
+public partial class ModelTabViewModel : ObservableObject, IDisposable
 {
 	private readonly IUiDispatcher _dispatcher;
 	private readonly ILogger<ModelTabViewModel> _log;

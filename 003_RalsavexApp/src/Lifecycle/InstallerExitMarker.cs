@@ -1,0 +1,21 @@
+/*
+ * Tells the crash reporter's session marker that the app is about to be closed by its own update
+ * installer, so the next start does not report the missing clean end as a crash. The marker file
+ * is the one CrashReportingService keeps in the app-data folder.
+ */
+using Ralsavex.Core.Diagnostics;
+
+namespace Ralsavex.App.Lifecycle;
+
+/// <summary>Отметка «приложение закрывает установщик обновления».</summary>
+public interface IInstallerExitMarker
+{
+    /// <summary>Sets (before the installer starts) or clears (when it did not start) the mark.</summary>
+    void Set(bool on);
+}
+
+/// <summary>Writes the mark into the session marker of this run.</summary>
+public sealed class InstallerExitMarker : IInstallerExitMarker
+{
+    public void Set(bool on) => new SessionMarker(CrashReportingService.StandardDirectory).SetInstallerExit(on);
+}
