@@ -30,9 +30,10 @@ public partial class App : Application
     private readonly ILogger<App> _log;
 
     /// <summary>
-    /// Completes once the host has stopped; null until the host has started.
+    /// Completes once the host has been asked to stop and has stopped; null until the host has
+    /// started.
     /// </summary>
-    private Task? _hostRun;
+    private Task? _hostStopped;
 
     public App(
         IHost host,
@@ -77,7 +78,8 @@ public partial class App : Application
             return;
         }
 
-        _hostRun = RunUntilHostStopsAsync();
+        _hostStopped = _host.WaitForShutdownAsync();
+        _ = CloseWhenHostStopsAsync(_hostStopped);
 
         var services = _host.Services;
         var window = services.GetRequiredService<MainWindow>();
@@ -110,14 +112,14 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Waits for the host to be asked to stop (tray Quit, data wipe, update), stops it, then shuts
-    /// WPF down with the exit code for the recorded reason.
+    /// Once the host was asked to stop (tray Quit, data wipe, update) and has stopped, shuts WPF
+    /// down with the exit code for the recorded reason.
     /// </summary>
-    private async Task RunUntilHostStopsAsync()
+    private async Task CloseWhenHostStopsAsync(Task hostStopped)
     {
         try
         {
-            await _host.WaitForShutdownAsync();
+            await hostStopped;
         }
         catch (Exception ex)
         {
@@ -152,7 +154,7 @@ public partial class App : Application
     /// </summary>
     protected override void OnExit(ExitEventArgs e)
     {
-        if (_hostRun is { IsCompleted: false } run)
+        if (_hostStopped is { IsCompleted: false } run)
         {
             _lifetime.StopApplication();
             var frame = new DispatcherFrame();

@@ -1,7 +1,6 @@
 using System.Runtime.Intrinsics.X86;
 using Ralsavex.App.Lifecycle;
 using System.Windows;
-using Ralsavex.App.Notifications;
 using Ralsavex.App.Onboarding;
 using Ralsavex.App.Power;
 using Ralsavex.Core.App;

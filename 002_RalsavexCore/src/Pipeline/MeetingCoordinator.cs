@@ -29,6 +29,7 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
     private readonly IToastNotificationService _toast;
     private readonly ILogger<MeetingCoordinator> _log;
     private readonly ICallDetector? _callDetector;
+    private readonly IRecordingsOwnershipStore? _ownership;
     private readonly SemaphoreSlim _lifecycle = new(1, 1);
     private readonly object _pauseLock = new();
 
@@ -53,7 +54,8 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
         IFreeSpaceProbe freeSpace,
         IToastNotificationService toast,
         ILogger<MeetingCoordinator> log,
-        ICallDetector? callDetector = null)
+        ICallDetector? callDetector = null,
+        IRecordingsOwnershipStore? ownership = null)
     {
         _capture = capture;
         _queue = queue;
@@ -62,6 +64,7 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
         _toast = toast;
         _log = log;
         _callDetector = callDetector;
+        _ownership = ownership;
 
         _capture.Failed += OnCaptureFailed;
         _capture.MicrophoneSwitched += (_, e) => Notify(ToastTemplates.MicrophoneSwitched(e.DeviceName));
@@ -281,7 +284,7 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
         {
             if (duration < MinimumDuration)
             {
-                MoveToTooShort(paths, sidecars);
+                await MoveToTooShortAsync(paths, sidecars, ownership).ConfigureAwait(false);
                 Notify(ToastTemplates.RecordingTooShort(MinimumDuration.TotalSeconds, key));
                 _log.LogInformation("Recording too short ({Seconds:0.0} s) — moved aside", duration.TotalSeconds);
             }
@@ -316,7 +319,8 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
         }
     }
 
-    private static void MoveToTooShort((string MicPath, string SysPath) paths, RecordingSidecars? sidecars)
+    private async Task MoveToTooShortAsync((string MicPath, string SysPath) paths, RecordingSidecars? sidecars,
+        CaptureOwnershipContext? ownership)
     {
         var root = Path.GetDirectoryName(paths.MicPath)!;
         var target = Path.Combine(root, TooShortFolder);
@@ -324,7 +328,21 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
         foreach (var file in new[] { paths.MicPath, paths.SysPath, sidecars?.ServerPath })
         {
             if (file is null || !File.Exists(file)) continue;
-            File.Move(file, Path.Combine(target, Path.GetFileName(file)), overwrite: true);
+            var moved = Path.Combine(target, Path.GetFileName(file));
+            File.Move(file, moved, overwrite: true);
+            // Retention deletes only what the ownership store holds under its current path, so the
+            // moved file is tracked again where it now lies, as the capture tracked it.
+            if (_ownership is null || ownership is null) continue;
+            try
+            {
+                await _ownership.TrackAsync(ownership.RecordingsRoot,
+                    Path.GetRelativePath(ownership.RecordingsRoot, moved), "capture", ownership.Owner,
+                    CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _log.LogWarning(ex, "Could not track the ownership of {File} in the tooshort folder", Path.GetFileName(moved));
+            }
         }
     }
 

@@ -17,4 +17,9 @@ public enum RecordingStopReason
     ExitCommitted,
     /// <summary>The auto-recorder's name for the stop on exit.</summary>
     AppExit = ExitCommitted,
+    /// <summary>
+    /// The computer went to sleep (or its battery ran out); not the user's stop, so the call's
+    /// recording may resume after the wake.
+    /// </summary>
+    Sleep,
 }

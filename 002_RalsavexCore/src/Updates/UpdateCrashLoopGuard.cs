@@ -46,7 +46,7 @@ public static class UpdateCrashLoopGuard
             ? CrashLoopDecision.Rollback
             : CrashLoopDecision.Proceed;
 
-    public static UpdateGuardState BeginTracking(UpdateGuardState s, string newVersion, string rollbackVersion, string rollbackInstaller) =>
+    public static UpdateGuardState BeginTracking(UpdateGuardState s, string newVersion, string? rollbackVersion, string? rollbackInstaller) =>
         s with
         {
             TrackedVersion = newVersion,

@@ -110,7 +110,7 @@ public sealed class CrashReportingService : IHostedService, IDisposable
             log)
         {
             IsEnabled = () => _settings.Current.SendCrashReports && (_policy?.Enabled ?? true),
-            CurrentServerUrl = () => ServerOrigin.Current(_endpoint),
+            CurrentServerUrl = () => _endpoint is null ? null : ServerOrigin.Current(_endpoint),
             IsOriginEnabled = origin => _settings.Current.SendCrashReports && (_policy?.EnabledFor(origin) ?? false),
             LogTail = () => DiagnosticsLogTail.Create(StandardDirectory, 500),
             ExtraContext = () => new Dictionary<string, string>

@@ -71,7 +71,7 @@ public static class UpdateCheckTexts
             ? "Установлена последняя версия"
             : "Установлена последняя версия — " + result.Version,
         UpdateCheckOutcome.Offered => Available(result),
-        UpdateCheckOutcome.ReadyToInstall => "Версия " + result.Version + " скачана и проверена — установите её, когда будет удобно",
+        UpdateCheckOutcome.ReadyToInstall => "Версия " + result.Version + " скачана и готова к установке",
         UpdateCheckOutcome.Installing => "Устанавливаем версию " + result.Version + " — Ralsavex перезапустится",
         UpdateCheckOutcome.WaitingForRecording => OwnUpdateTexts.UpdateBusy,
         UpdateCheckOutcome.PausedForWork => OwnUpdateTexts.UpdateAskAfterWork,

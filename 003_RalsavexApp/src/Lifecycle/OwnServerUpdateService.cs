@@ -347,7 +347,7 @@ public sealed class OwnServerUpdateService : BackgroundService
             else if (state.QuietFirstSeenAt is not { } firstSeen
                 || !QuietWindowPolicy.CanInstall(firstSeen, _clock.GetUtcNow(), _quiet.IdleFor,
                     _quiet.IsLocked, QuietWindowPolicy.IsBusy(_busy),
-                    requireLocked: false, true)) return;
+                    declined: false, true)) return;
         }
 
         // Every transfer is cancelled the moment recording or its processing starts.

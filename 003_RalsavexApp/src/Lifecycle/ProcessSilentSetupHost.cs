@@ -13,7 +13,7 @@ namespace Ralsavex.App.Lifecycle;
 /// and the detached process start (clearing the environment Velopack's setup sets).</summary>
 internal sealed class ProcessSilentSetupHost : ISilentSetupHost
 {
-    public string PrepareManagedWatcher(string processPath, string helperDir) =>
+    public string? PrepareManagedWatcher(string processPath, string helperDir) =>
         StartupBootstrap.PrepareWatcher(processPath, helperDir);
 
     public bool FileExists(string path) => File.Exists(path);

@@ -73,7 +73,7 @@ public sealed class ProcessUpdateInstallerLauncher : IUpdateInstallerLauncher
     /// <summary>The relaunch watcher's folder, outside the install folder Setup replaces.</summary>
     internal static string WatcherDirectory => Path.Combine(RalsavexPaths.AppDataDir, "update-watcher");
 
-    public Task LaunchAndExitAsync(string installerPath, InstallerLaunchKind kind)
+    public async Task LaunchAndExitAsync(string installerPath, InstallerLaunchKind kind)
     {
         // A dictation clip or a model download holds an activity lease: the gate stays shut then.
         using var lease = UpdateMaintenanceGate.TryEnter() ?? throw new RecordingInProgressException();
@@ -88,7 +88,8 @@ public sealed class ProcessUpdateInstallerLauncher : IUpdateInstallerLauncher
         bool started;
         try
         {
-            started = StartSetup(installerPath, prompting, () => !IsWorking, _log);
+            // The watcher's probe and Setup's first seconds are waited for off the calling thread.
+            started = await Task.Run(() => StartSetup(installerPath, prompting, () => !IsWorking, _log)).ConfigureAwait(false);
         }
         catch
         {
@@ -112,7 +113,6 @@ public sealed class ProcessUpdateInstallerLauncher : IUpdateInstallerLauncher
         _log.LogWarning("Update installer started ({Kind}); Ralsavex closes for it", kind);
         AppShutdown.Request(InstallerExitReason);
         _lifetime.StopApplication();
-        return Task.CompletedTask;
     }
 
     private bool IsWorking => _busy.IsRecording || _busy.IsProcessing;

@@ -1,0 +1,85 @@
+/*
+ * Starting Ralsavex when the user signs in: a value under HKCU\...\Run named after the build's
+ * instance id, so each build keeps its own entry, holding the autostart command line of the
+ * running executable. The choice is kept in settings; at start the entry is brought in line with
+ * it, which also points an existing entry at the executable that runs now. Windows' own "off"
+ * (Task Manager's startup list) is read, never overwritten, except when the user turns autostart
+ * on here.
+ */
+using Microsoft.Win32;
+using Ralsavex.Core.App;
+using Ralsavex.Core.Storage;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Ralsavex.App.Lifecycle;
+
+/// <summary>Автозапуск при входе в Windows.</summary>
+public sealed class WindowsAutostartService : IAutostartService, IHostedService
+{
+    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
+
+    private readonly ISettingsStore _settings;
+    private readonly ILogger<WindowsAutostartService> _log;
+
+    public WindowsAutostartService(ISettingsStore settings, ILogger<WindowsAutostartService> log)
+    {
+        _settings = settings;
+        _log = log;
+    }
+
+    private static string ValueName => AppConstants.Profile.InstanceId;
+
+    public AutostartStatus GetStatus()
+    {
+        using var run = Registry.CurrentUser.OpenSubKey(RunKey);
+        var enabled = run?.GetValue(ValueName) is string;
+        using var approved = Registry.CurrentUser.OpenSubKey(ApprovedKey);
+        return new AutostartStatus(enabled, enabled && AutostartPolicy.DisabledByWindows(approved?.GetValue(ValueName) as byte[]));
+    }
+
+    public void SetEnabled(bool enabled)
+    {
+        Write(enabled);
+        if (enabled)
+        {
+            // Turning it on here also lifts an earlier "off" in Windows' startup list, or the
+            // entry would stay dead.
+            using var approved = Registry.CurrentUser.OpenSubKey(ApprovedKey, writable: true);
+            approved?.DeleteValue(ValueName, throwOnMissingValue: false);
+        }
+
+        _settings.QueueUpdate(current => current with { AutostartEnabled = enabled });
+    }
+
+    public Task StartAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            Write(_settings.Current.AutostartEnabled);
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Autostart entry not brought in line with the settings");
+        }
+
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    private static void Write(bool enabled)
+    {
+        using var run = Registry.CurrentUser.CreateSubKey(RunKey);
+        if (enabled)
+        {
+            var executable = Environment.ProcessPath ?? throw new InvalidOperationException("The app's own path is unknown.");
+            run.SetValue(ValueName, AutostartPolicy.Command(executable));
+        }
+        else
+        {
+            run.DeleteValue(ValueName, throwOnMissingValue: false);
+        }
+    }
+}
