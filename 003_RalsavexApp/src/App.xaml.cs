@@ -4,7 +4,8 @@
  * tray view needs Application.Current); when the host stops, WPF is shut down with the exit code
  * AppShutdown gives for the recorded reason. A Windows session end records its reason and stops
  * the host before WPF goes away. A second launch brings the main window up, a launch by autostart
- * stays in the tray, and an unpaired device opens the setup wizard.
+ * stays in the tray, and an unpaired device opens the setup wizard. When another build holds the
+ * hotkeys, a notice says so once.
  */
 using System.Windows;
 using System.Windows.Threading;
@@ -12,6 +13,7 @@ using Ralsavex.App.Lifecycle;
 using Ralsavex.App.Main;
 using Ralsavex.App.Onboarding;
 using Ralsavex.Core.App;
+using Ralsavex.Core.Notifications;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -86,6 +88,13 @@ public partial class App : Application
         MainWindow = window;
         // A second launch raises the signal on a pool thread; the window is shown on this one.
         _secondInstance.Listen(() => Dispatcher.InvokeAsync(window.ShowAndActivate));
+
+        // Once per run: another build holds the hotkeys, dictation and auto-record.
+        if (new OtherBuildNotice().TryClaim(InteractiveInstancePolicy.OtherBuildHoldsInteraction))
+        {
+            _ = services.GetRequiredService<IToastNotificationService>()
+                .ShowAsync(new ToastMessage("Ralsavex", OtherBuildNotice.MainBody));
+        }
 
         // The start at sign-in stays in the tray; any other start shows the window.
         var autostart = AutostartPolicy.IsAutostart(e.Args);

@@ -110,8 +110,10 @@ public static class Program
         args = StartupBootstrap.WaitForLegacyInstaller(args);
         // Velopack's Run must come before any app state is touched, because it may handle an
         // install or uninstall hook and end the process. The uninstall callback runs
-        // UninstallHook.Run during that fast path.
+        // UninstallHook.Run during that fast path. A downloaded update is applied by
+        // GuardedUpdateManager.RunAtStartup once the instance lock is won, not here.
         VelopackApp.Build()
+            .SetAutoApplyOnStartup(false)
             .OnBeforeUninstallFastCallback(v => UninstallHook.Run())
             .Run();
 

@@ -225,7 +225,8 @@ public sealed class ProcessingQueueWorker : BackgroundService
         ct.ThrowIfCancellationRequested();
         var sidecars = RecordingSidecars.ForMicPath(job.MicPath)
             ?? throw new InvalidDataException("The recording's files do not follow the recording_<timestamp>_mic.wav scheme.");
-        var serverUrl = sidecars.TryReadServerUrl() ?? settings.ServerUrl;
+        // An address that is no server origin leaves the row without one, held for adoption.
+        var serverUrl = sidecars.TryReadServerUrl() ?? ServerOrigin.Normalize(settings.ServerUrl);
         sidecars.WriteRequest(request, serverUrl);
         // The queued marker (holding the job id) is on disk before the queue row, so a restart
         // in between still finds the recording as queued.

@@ -1,9 +1,10 @@
 /*
  * Tells the crash reporter's session marker that the app is about to be closed by its own update
- * installer, so the next start does not report the missing clean end as a crash. The marker file
- * is the one CrashReportingService keeps in the app-data folder.
+ * installer, so the next start does not report the missing clean end as a crash. The mark goes
+ * through the running CrashReportingService, whose session marker keeps it in the app-data folder.
  */
-using Ralsavex.Core.Diagnostics;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace Ralsavex.App.Lifecycle;
 
@@ -17,5 +18,10 @@ public interface IInstallerExitMarker
 /// <summary>Writes the mark into the session marker of this run.</summary>
 public sealed class InstallerExitMarker : IInstallerExitMarker
 {
-    public void Set(bool on) => new SessionMarker(CrashReportingService.StandardDirectory).SetInstallerExit(on);
+    private readonly IServiceProvider _services;
+
+    public InstallerExitMarker(IServiceProvider services) => _services = services;
+
+    public void Set(bool on) =>
+        _services.GetServices<IHostedService>().OfType<CrashReportingService>().FirstOrDefault()?.SetInstallerExit(on);
 }

@@ -22,37 +22,6 @@ public interface IRollbackState
 }
 
 /// <summary>Состояние отзыва текущей версии.</summary>
-public sealed class RollbackState : IRollbackState
+public sealed class RollbackState : OwnUpdateDecisionState, IRollbackState
 {
-    private readonly object _gate = new();
-    private OwnUpdateDecision? _current;
-
-    public event EventHandler? Changed;
-
-    public OwnUpdateDecision? Current
-    {
-        get
-        {
-            lock (_gate)
-            {
-                return _current;
-            }
-        }
-    }
-
-    /// <summary>Stores <paramref name="decision"/>; an equal value raises nothing.</summary>
-    public void Set(OwnUpdateDecision? decision)
-    {
-        lock (_gate)
-        {
-            if (Equals(_current, decision))
-            {
-                return;
-            }
-
-            _current = decision;
-        }
-
-        Changed?.Invoke(this, EventArgs.Empty);
-    }
 }

@@ -5,7 +5,6 @@
  * outcome (counts and exception types, never a path or a secret) is appended to uninstall.log in
  * the data folder. Nothing here may throw into the hook.
  */
-using Microsoft.Win32;
 using Ralsavex.App.Notifications;
 using Ralsavex.Core.App;
 using Ralsavex.Core.Storage;
@@ -32,9 +31,7 @@ public static class UninstallHook
 
         try
         {
-            // The Run value WindowsAutostartService writes, named after the build's instance id.
-            using var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", writable: true);
-            run?.DeleteValue(AppConstants.Profile.InstanceId, throwOnMissingValue: false);
+            WindowsAutostartService.Write(enabled: false);
             log.Add("autostart removed");
         }
         catch (Exception ex)

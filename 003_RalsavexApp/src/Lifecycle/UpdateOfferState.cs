@@ -8,7 +8,15 @@ using Ralsavex.Core.Updates;
 namespace Ralsavex.App.Lifecycle;
 
 /// <summary>Текущее предложение обновления со своего сервера.</summary>
-public sealed class UpdateOfferState
+public sealed class UpdateOfferState : OwnUpdateDecisionState
+{
+}
+
+/// <summary>
+/// One own-server decision, or null, shared by the threads that publish it and the views that show
+/// it; <see cref="RollbackState"/> holds its decision the same way.
+/// </summary>
+public abstract class OwnUpdateDecisionState
 {
     private readonly object _gate = new();
     private OwnUpdateDecision? _current;
@@ -16,7 +24,7 @@ public sealed class UpdateOfferState
     /// <summary>Raised after <see cref="Current"/> changed, on the thread that changed it.</summary>
     public event EventHandler? Changed;
 
-    /// <summary>The offered release, or null when nothing is offered.</summary>
+    /// <summary>The decision held now, or null when there is none.</summary>
     public OwnUpdateDecision? Current
     {
         get
@@ -28,17 +36,17 @@ public sealed class UpdateOfferState
         }
     }
 
-    /// <summary>Publishes <paramref name="offer"/> (null withdraws the offer); an equal value raises nothing.</summary>
-    public void Set(OwnUpdateDecision? offer)
+    /// <summary>Publishes <paramref name="decision"/> (null withdraws it); an equal value raises nothing.</summary>
+    public void Set(OwnUpdateDecision? decision)
     {
         lock (_gate)
         {
-            if (Equals(_current, offer))
+            if (Equals(_current, decision))
             {
                 return;
             }
 
-            _current = offer;
+            _current = decision;
         }
 
         Changed?.Invoke(this, EventArgs.Empty);

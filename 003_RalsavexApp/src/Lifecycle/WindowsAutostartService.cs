@@ -69,7 +69,8 @@ public sealed class WindowsAutostartService : IAutostartService, IHostedService
 
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
-    private static void Write(bool enabled)
+    /// <summary>Writes or removes the Run value; the uninstall hook removes it through here too.</summary>
+    internal static void Write(bool enabled)
     {
         using var run = Registry.CurrentUser.CreateSubKey(RunKey);
         if (enabled)

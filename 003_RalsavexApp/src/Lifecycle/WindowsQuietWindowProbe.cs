@@ -1,10 +1,11 @@
 /*
  * What a quiet install asks Windows: how long since the user last touched the keyboard or mouse
- * (GetLastInputInfo against the tick count), and whether the session is locked (the input desktop
- * cannot be opened then: it is the secure Winlogon desktop). Nothing is asked before a property is
- * read.
+ * (GetLastInputInfo against the tick count), and whether the session is locked (the user's own
+ * desktop is not the input desktop, as WindowsSessionPrivacy reads it). Nothing is asked before a
+ * property is read.
  */
 using System.Runtime.InteropServices;
+using Ralsavex.App.Notifications;
 using Ralsavex.Core.Updates;
 
 namespace Ralsavex.App.Lifecycle;
@@ -12,8 +13,6 @@ namespace Ralsavex.App.Lifecycle;
 /// <summary>Простой пользователя и блокировка сеанса.</summary>
 public sealed class WindowsQuietWindowProbe : IQuietWindowProbe
 {
-    private const uint DesktopSwitchDesktop = 0x0100;
-
     public TimeSpan IdleFor
     {
         get
@@ -29,20 +28,8 @@ public sealed class WindowsQuietWindowProbe : IQuietWindowProbe
         }
     }
 
-    public bool IsLocked
-    {
-        get
-        {
-            var desktop = OpenInputDesktop(0, false, DesktopSwitchDesktop);
-            if (desktop == IntPtr.Zero)
-            {
-                return true;
-            }
-
-            CloseDesktop(desktop);
-            return false;
-        }
-    }
+    /// <summary>The user's own desktop does not take input: the lock screen is up.</summary>
+    public bool IsLocked => !WindowsSessionPrivacy.CanShowDetails();
 
     [StructLayout(LayoutKind.Sequential)]
     private struct LastInputInfo
@@ -54,11 +41,4 @@ public sealed class WindowsQuietWindowProbe : IQuietWindowProbe
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetLastInputInfo(ref LastInputInfo info);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern IntPtr OpenInputDesktop(uint flags, [MarshalAs(UnmanagedType.Bool)] bool inherit, uint desiredAccess);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseDesktop(IntPtr desktop);
 }

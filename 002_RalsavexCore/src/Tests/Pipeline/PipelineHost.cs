@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Hosting;
 using NAudio.Wave;
 using Ralsavex.Core.Audio;
 using Ralsavex.Core.Notifications;
@@ -56,8 +55,9 @@ internal sealed class PipelineHost : IAsyncDisposable
 
     /// <param name="withModel">False leaves the GigaAM folder empty: no local engine is installed.</param>
     /// <param name="serverUrl">The server in settings.json; a closed loopback port unless a test runs one.</param>
+    /// <param name="serverRecognition">Whether that server said it recognises speech itself.</param>
     public static async Task<PipelineHost> StartAsync(bool withModel = true, string serverUrl = "http://127.0.0.1:9",
-        Action<IServiceCollection>? configure = null)
+        bool serverRecognition = false)
     {
         var host = new PipelineHost(Path.Combine(Path.GetTempPath(), "ralsavex-pipeline-" + Guid.NewGuid().ToString("N")));
         Directory.CreateDirectory(host.Recordings);
@@ -67,11 +67,12 @@ internal sealed class PipelineHost : IAsyncDisposable
         host._scopes.Add(GigaAmModel.UseTestHashes(WriteModel(host.ModelDirectory, withModel)));
 
         var settingsPath = Path.Combine(host.Data, "settings.json");
-        await File.WriteAllTextAsync(settingsPath, JsonSerializer.Serialize(new Dictionary<string, string>
+        await File.WriteAllTextAsync(settingsPath, JsonSerializer.Serialize(new Dictionary<string, object>
         {
             ["serverUrl"] = serverUrl,
             ["recordingsFolder"] = host.Recordings,
             ["userName"] = "Анна",
+            ["serverAsrByServer"] = new Dictionary<string, bool> { [serverUrl] = serverRecognition },
         }));
 
         var services = new ServiceCollection();
@@ -99,11 +100,10 @@ internal sealed class PipelineHost : IAsyncDisposable
         services.AddRalsavexRecovery();
         services.AddSingleton<ILastFailureStore, InMemoryLastFailureStore>();
         // OS seams and the data folder.
-        services.Replace(ServiceDescriptor.Singleton<IWindowsCredentialApi>(new NoCredentials()));
+        services.Replace(ServiceDescriptor.Singleton<IWindowsCredentialApi>(new MemoryCredentials()));
         services.Configure<SettingsStoreOptions>(o => o.SettingsPath = settingsPath);
         services.Replace(ServiceDescriptor.Singleton<ISqliteConnectionFactory>(
             new SqliteConnectionFactory(Path.Combine(host.Data, "ralsavex.db"))));
-        configure?.Invoke(services);
         host.Services = services.BuildServiceProvider();
 
         // What StorageInitializer does at start, on the temp data folder.
@@ -124,7 +124,8 @@ internal sealed class PipelineHost : IAsyncDisposable
     /// <summary>Starts the hosted processing worker, as the host does at start.</summary>
     public Task StartWorkerAsync()
     {
-        _worker = Services.GetServices<IHostedService>().OfType<ProcessingQueueWorker>().Single();
+        // The registration is AddHostedService<ProcessingQueueWorker>(); built the same way.
+        _worker = ActivatorUtilities.CreateInstance<ProcessingQueueWorker>(Services);
         return _worker.StartAsync(CancellationToken.None);
     }
 
@@ -265,13 +266,24 @@ internal sealed class FixedFreeSpace : IFreeSpaceProbe
     public long? AvailableBytes() => Bytes;
 }
 
-internal sealed class NoCredentials : IWindowsCredentialApi
+internal sealed class MemoryCredentials : IWindowsCredentialApi
 {
-    public void Write(string target, string userName, string secret) { }
+    private readonly Dictionary<string, string> _secrets = new(StringComparer.Ordinal);
 
-    public string? ReadSecret(string target) => null;
+    public void Write(string target, string userName, string secret)
+    {
+        lock (_secrets) _secrets[target] = secret;
+    }
 
-    public void Delete(string target) { }
+    public string? ReadSecret(string target)
+    {
+        lock (_secrets) return _secrets.GetValueOrDefault(target);
+    }
+
+    public void Delete(string target)
+    {
+        lock (_secrets) _secrets.Remove(target);
+    }
 }
 
 /// <summary>The toast platform seam: every toast the notification center lets through.</summary>

@@ -123,6 +123,9 @@ internal sealed class ServerTestHost : IAsyncDisposable
         return flow;
     }
 
+    /// <summary>Stops the stand-in: the next request finds nothing listening on its port.</summary>
+    public Task StopServerAsync() => _server.StopAsync();
+
     public string? StoredToken() => Credentials.ReadSecret(
         CredentialTargetPolicy.Target(AppConstants.Profile, new Uri(Origin), "deviceToken"));
 

@@ -1,13 +1,11 @@
 /*
- * The part of NAudio's AudioFileReader the merger uses, for WAV files: samples as floats, the
- * file's format and length. NAudio's own reader sits in the umbrella NAudio package, which
- * brings WinForms with it; the recordings the merger reads are WAV files.
+ * Stand-in for NAudio's AudioFileReader, which sits in the umbrella NAudio package (that package
+ * needs NAudio.WinForms, not served here). Only what Core's AAC merger calls, for WAV files:
+ * samples as floats, the file's format and length.
  */
-using NAudio.Wave;
+namespace NAudio.Wave;
 
-namespace Ralsavex.Core.Audio;
-
-internal sealed class AudioFileReader : ISampleProvider, IDisposable
+public sealed class AudioFileReader : ISampleProvider, IDisposable
 {
     private readonly WaveFileReader _reader;
     private readonly ISampleProvider _samples;

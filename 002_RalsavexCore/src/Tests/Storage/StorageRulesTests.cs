@@ -1,0 +1,116 @@
+/*
+ * The storage rules: settings.json written once a burst of changes is over (or at once on a
+ * flush), with changes made close together composed rather than lost; the backup taken when the
+ * file cannot be read; keys missing from the file keeping their defaults; a retired install id
+ * keeping the device's legacy-migration mark; and the data-wipe helper recognised only by its
+ * own arguments. Files live in a temp folder; the credential store is the fake of Server/.
+ */
+using Microsoft.Extensions.Options;
+using Ralsavex.Core.App;
+using Ralsavex.Core.Storage;
+using Ralsavex.Core.Tests.Fakes;
+using Ralsavex.Core.Tests.Server;
+
+namespace Ralsavex.Core.Tests.Storage;
+
+public sealed class StorageRulesTests : IDisposable
+{
+    private static readonly CancellationToken Ct = CancellationToken.None;
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "ralsavex-storage-" + Guid.NewGuid().ToString("N"));
+
+    private string SettingsPath => Path.Combine(_folder, "settings.json");
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_folder))
+            Directory.Delete(_folder, recursive: true);
+    }
+
+    private JsonSettingsStore Store(TimeSpan? debounce = null) => new(Options.Create(new SettingsStoreOptions
+    {
+        SettingsPath = SettingsPath,
+        DebounceDelay = debounce ?? TimeSpan.FromMilliseconds(500),
+    }));
+
+    private async Task<RalsavexSettings?> OnDiskAsync() => await Store().LoadAsync(Ct);
+
+    [Fact]
+    public async Task Changes_close_together_compose_and_reach_the_file_once_the_burst_is_over()
+    {
+        var store = Store(TimeSpan.FromSeconds(1));
+        // First start: the defaults are written.
+        await store.LoadAsync(Ct);
+        Assert.True(File.Exists(SettingsPath));
+
+        store.QueueUpdate(s => s with { UserName = "Анна Петрова" });
+        store.QueueUpdate(s => s with { AudioRetentionDays = 7 });
+
+        Assert.Null((await OnDiskAsync())!.UserName);
+        Assert.True(await ServerTestHost.EventuallyAsync(() => File.ReadAllText(SettingsPath).Contains("\"audioRetentionDays\": 7")));
+        var written = (await OnDiskAsync())!;
+        Assert.Equal(("Анна Петрова", 7), (written.UserName, written.AudioRetentionDays));
+
+        // A flush writes a queued change at once.
+        store.QueueUpdate(s => s with { UserName = "Иван" });
+        await store.FlushAsync(Ct);
+        Assert.Equal("Иван", (await OnDiskAsync())!.UserName);
+    }
+
+    [Fact]
+    public async Task A_settings_file_that_cannot_be_read_gives_way_to_its_backup()
+    {
+        var store = Store();
+        await store.SaveAsync(new RalsavexSettings { UserName = "Анна Петрова" }, Ct);
+        await store.SaveAsync(new RalsavexSettings { UserName = "Иван" }, Ct);
+        await File.WriteAllTextAsync(SettingsPath, "{\"userName\": \"Ив");
+
+        var loaded = await Store().LoadAsync(Ct);
+
+        Assert.Equal("Анна Петрова", loaded.UserName);
+        // The good copy is back in place.
+        Assert.Equal(await File.ReadAllTextAsync(SettingsPath + ".bak"), await File.ReadAllTextAsync(SettingsPath));
+    }
+
+    [Fact]
+    public async Task Keys_missing_from_the_file_keep_their_defaults()
+    {
+        Directory.CreateDirectory(_folder);
+        await File.WriteAllTextAsync(SettingsPath, "{ \"userName\": \"Анна Петрова\", }");
+
+        var loaded = await Store().LoadAsync(Ct);
+
+        Assert.Equal(new RalsavexSettings { UserName = "Анна Петрова" }, loaded);
+        Assert.Equal(AppConstants.DefaultServerUrl, loaded.ServerUrl);
+    }
+
+    [Fact]
+    public async Task A_retired_install_id_keeps_the_devices_legacy_migration_mark()
+    {
+        var server = new Uri("https://server.example");
+        var credentials = new FakeCredentials();
+        // A token from before per-server install ids: this device is a legacy one.
+        credentials.Write(CredentialTargetPolicy.Target(BuildProfile.Production, server, "deviceToken"), "Ralsavex", "old-token");
+        var store = new WindowsDeviceInstallIdStore(credentials, new FixedEndpoint(server), BuildProfile.Production);
+        var first = await store.GetOrCreateAsync(Ct);
+        Assert.True(store.NeedsLegacyDeviceMigration);
+        var replacement = Guid.NewGuid().ToString("D");
+
+        await store.ReplaceWithAsync(replacement, Ct);
+
+        Assert.NotEqual(first, replacement);
+        Assert.Equal(replacement, await store.GetOrCreateAsync(Ct));
+        Assert.True(store.NeedsLegacyDeviceMigration);
+        Assert.True(await store.NeedsLegacyDeviceMigrationForServerAsync(server, Ct));
+    }
+
+    [Theory]
+    [InlineData(new string[0], false)]
+    [InlineData(new[] { "--minimized" }, false)]
+    [InlineData(new[] { "--wipe-data" }, true)]
+    [InlineData(new[] { "--wipe-data", "не-pid", "C:\\data", "C:\\rec" }, true)]
+    public void Only_the_wipe_arguments_make_this_launch_the_wipe_helper_and_bad_ones_fail_it(string[] args, bool helper)
+    {
+        Assert.Equal(helper, DataWipeService.TryRunHelper(args, out var exitCode));
+        Assert.Equal(helper ? 1 : 0, exitCode);
+    }
+}

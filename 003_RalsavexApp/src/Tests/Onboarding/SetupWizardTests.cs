@@ -1,0 +1,95 @@
+/*
+ * Pairing from the setup wizard (A2): SetupWizardViewModel over a real PairingFlow, resolved from
+ * the services Program.cs registers, against the stand-in server started in-process
+ * (ServerTestHost, linked from the Core tests), attached to the wizard coordinator as the main
+ * window attaches it. The UI dispatcher runs each action inline and the MAX link launcher opens
+ * nothing; everything else is the real path down to the stand-in.
+ */
+using Microsoft.Extensions.Logging.Abstractions;
+using Ralsavex.App.Main;
+using Ralsavex.App.Onboarding;
+using Ralsavex.Core.Onboarding;
+using Ralsavex.Core.Tests.Server;
+
+namespace Ralsavex.App.Tests.Onboarding;
+
+public class SetupWizardTests
+{
+    [Fact]
+    public async Task The_wizard_pairs_with_the_administrator_code_and_stores_the_token()
+    {
+        await using var host = await ServerTestHost.StartAsync();
+        using var wizard = new SetupWizardViewModel(host.Get<PairingFlow>(), new NoMaxLink(), new InlineUiDispatcher());
+        // The main window attaches its wizard page to the coordinator, which tells the tray and
+        // the toasts once the device is paired.
+        var coordinator = new SetupWizardCoordinator(
+            new Lazy<MainWindowViewModel>(() => throw new InvalidOperationException()),
+            new Lazy<IMainWindowController>(() => throw new InvalidOperationException()),
+            new InlineUiDispatcher(), NullLogger<SetupWizardCoordinator>.Instance);
+        coordinator.AttachActiveWizard(wizard);
+        var paired = 0;
+        coordinator.Completed += (_, _) => paired++;
+        var completed = false;
+        wizard.CompletedRequested += (_, _) => completed = true;
+        await wizard.LoadPairingMethodAsync();
+        Assert.Equal(PairingStep.EnterName, wizard.Step);
+        Assert.False(wizard.ContinueNameCommand.CanExecute(null));
+
+        wizard.UserName = "Анна Петрова";
+        await wizard.ContinueNameCommand.ExecuteAsync(null);
+        // The stand-in offers neither Telegram nor MAX: the code comes from the administrator.
+        Assert.Equal(PairingStep.EnterCode, wizard.Step);
+        Assert.True(wizard.IsAdminCode);
+        Assert.Equal((2, 3), (wizard.StepIndex, wizard.StepTotal));
+
+        wizard.PairingCode = " 424-242 ";
+        Assert.Equal(ServerTestHost.AdminCode, wizard.PairingCode);
+        Assert.True(wizard.SubmitCodeCommand.CanExecute(null));
+        await wizard.SubmitCodeCommand.ExecuteAsync(null);
+
+        Assert.Equal(PairingStep.Done, wizard.Step);
+        Assert.Null(wizard.ErrorMessage);
+        Assert.Equal("Анна Петрова", host.ServerState.DeviceFor(host.StoredToken())?.UserName);
+        Assert.Equal(1, paired);
+        wizard.CompleteCommand.Execute(null);
+        Assert.True(completed);
+    }
+
+    [Fact]
+    public async Task A_wrong_code_shows_the_server_reason_and_retry_returns_to_code_entry()
+    {
+        await using var host = await ServerTestHost.StartAsync();
+        using var wizard = new SetupWizardViewModel(host.Get<PairingFlow>(), new NoMaxLink(), new InlineUiDispatcher());
+        await wizard.LoadPairingMethodAsync();
+        wizard.UserName = "Анна Петрова";
+        await wizard.ContinueNameCommand.ExecuteAsync(null);
+
+        wizard.PairingCode = "000001";
+        await wizard.SubmitCodeCommand.ExecuteAsync(null);
+
+        Assert.Equal(PairingStep.Failed, wizard.Step);
+        Assert.StartsWith("Код привязки не найден", wizard.ErrorMessage);
+        Assert.False(wizard.IsBusy);
+        Assert.Null(host.StoredToken());
+        Assert.True(wizard.RetryCommand.CanExecute(null));
+        wizard.RetryCommand.Execute(null);
+        Assert.Equal(PairingStep.EnterCode, wizard.Step);
+    }
+
+    /// <summary>Runs each action at once, one at a time, as the one UI thread would.</summary>
+    private sealed class InlineUiDispatcher : IUiDispatcher
+    {
+        private readonly object _ui = new();
+
+        public Task InvokeAsync(Action action)
+        {
+            lock (_ui) action();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class NoMaxLink : IMaxLinkLauncher
+    {
+        public bool TryOpenMaxLink(Uri link) => false;
+    }
+}
