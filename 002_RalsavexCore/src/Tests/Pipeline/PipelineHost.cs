@@ -100,7 +100,7 @@ internal sealed class PipelineHost : IAsyncDisposable
         services.AddRalsavexRecovery();
         services.AddSingleton<ILastFailureStore, InMemoryLastFailureStore>();
         // OS seams and the data folder.
-        services.Replace(ServiceDescriptor.Singleton<IWindowsCredentialApi>(new MemoryCredentials()));
+        services.Replace(ServiceDescriptor.Singleton<IWindowsCredentialApi>(new Server.FakeCredentials()));
         services.Configure<SettingsStoreOptions>(o => o.SettingsPath = settingsPath);
         services.Replace(ServiceDescriptor.Singleton<ISqliteConnectionFactory>(
             new SqliteConnectionFactory(Path.Combine(host.Data, "ralsavex.db"))));
@@ -264,26 +264,6 @@ internal sealed class FixedFreeSpace : IFreeSpaceProbe
     public long? Bytes { get; set; } = 100L * 1024 * 1024 * 1024;
 
     public long? AvailableBytes() => Bytes;
-}
-
-internal sealed class MemoryCredentials : IWindowsCredentialApi
-{
-    private readonly Dictionary<string, string> _secrets = new(StringComparer.Ordinal);
-
-    public void Write(string target, string userName, string secret)
-    {
-        lock (_secrets) _secrets[target] = secret;
-    }
-
-    public string? ReadSecret(string target)
-    {
-        lock (_secrets) return _secrets.GetValueOrDefault(target);
-    }
-
-    public void Delete(string target)
-    {
-        lock (_secrets) _secrets.Remove(target);
-    }
 }
 
 /// <summary>The toast platform seam: every toast the notification center lets through.</summary>
