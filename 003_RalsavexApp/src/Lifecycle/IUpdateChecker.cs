@@ -70,7 +70,9 @@ public static class UpdateCheckTexts
         UpdateCheckOutcome.UpToDate => result.Version is null
             ? "Установлена последняя версия"
             : "Установлена последняя версия — " + result.Version,
-        UpdateCheckOutcome.Offered => Available(result),
+        // The same line the settings tab shows for an offer it already holds.
+        UpdateCheckOutcome.Offered => OwnUpdateTexts.StatusLine(
+            new OwnUpdateDecision(OwnUpdateStatus.Available, result.Version, Mandatory: result.Mandatory)),
         UpdateCheckOutcome.ReadyToInstall => "Версия " + result.Version + " скачана и готова к установке",
         UpdateCheckOutcome.Installing => "Устанавливаем версию " + result.Version + " — Ralsavex перезапустится",
         UpdateCheckOutcome.WaitingForRecording => OwnUpdateTexts.UpdateBusy,
@@ -85,8 +87,4 @@ public static class UpdateCheckTexts
             ? OwnUpdateTexts.CheckFailed + (result.Error is null ? "" : ": " + result.Error)
             : OwnUpdateTexts.DownloadFailed(result.Error ?? "неизвестная ошибка"),
     };
-
-    private static string Available(UpdateCheckResult result) => result.Mandatory
-        ? "Важное обновление: доступна версия " + result.Version
-        : "Доступна версия " + result.Version;
 }
