@@ -41,6 +41,9 @@ public sealed partial class PairingFlow : IAsyncDisposable
     /// </summary>
     private const string UntrustedCertificateText = "Windows не доверяет сертификату сервера. Скачайте ralsavex-server.crt со страницы {downloads}, сверьте отпечаток с тем, что дал администратор, и добавьте его в «Доверенные корневые центры сертификации» (руководство по эксплуатации, установка клиента Windows). Затем попробуйте ещё раз.";
 
+    /// <summary>A pairing reply whose status or shape this version does not know.</summary>
+    private const string UnsupportedResponseText = "Сервер прислал ответ, который эта версия приложения не понимает. Установите обновление и попробуйте снова.";
+
     private readonly IServerClient _serverClient;
     private readonly IDeviceTokenStore _tokenStore;
     /// <summary>
@@ -443,7 +446,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
                 : !string.IsNullOrWhiteSpace(response.Status)
                     && !string.Equals(response.Status, PairStatuses.Paired, StringComparison.OrdinalIgnoreCase)
                     && !string.Equals(response.Status, PairStatuses.Pending, StringComparison.OrdinalIgnoreCase)
-                        ? "Сервер прислал ответ, который эта версия приложения не понимает. Установите обновление и попробуйте снова."
+                        ? UnsupportedResponseText
                         : !string.Equals(response.Status, PairStatuses.Pending, StringComparison.OrdinalIgnoreCase) && response.ReplacementAccepted
                             ? "Сервер ответил некорректно: новый код принят, но новая сессия ещё не создана. Нажмите «Проверить подключение» или попросите администратора выдать код заново."
                             : null;
@@ -809,7 +812,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
                 {
                     FailWith(
                         PairingErrorCode.MalformedResponse,
-                        "Сервер прислал ответ, который эта версия приложения не понимает. Установите обновление и попробуйте снова.",
+                        UnsupportedResponseText,
                         null);
                     return;
                 }
