@@ -37,8 +37,8 @@ public sealed class LicenseGate : ILicenseGate
 {
     private readonly IClock _clock;
     private readonly object _gate = new();
+    // Set from a refusal until an accepted delivery: the stretch of an inactive licence.
     private DateTimeOffset? _retryNotBefore;
-    private bool _inactive;
 
     public LicenseGate(IClock? clock = null) => _clock = clock ?? SystemClock.Instance;
 
@@ -60,20 +60,15 @@ public sealed class LicenseGate : ILicenseGate
 
     public void ReportActive()
     {
-        lock (_gate)
-        {
-            _inactive = false;
-            _retryNotBefore = null;
-        }
+        lock (_gate) _retryNotBefore = null;
     }
 
     public bool ReportInactive(TimeSpan? retryAfter)
     {
         lock (_gate)
         {
+            var first = _retryNotBefore is null;
             _retryNotBefore = _clock.UtcNow + (retryAfter ?? LicenseInactive.DefaultWait);
-            var first = !_inactive;
-            _inactive = true;
             return first;
         }
     }
