@@ -145,16 +145,10 @@ public sealed class ServerState(string adminCode, string? transcriptsFolder)
         }
     }
 
-    public void Keep(List<JsonElement> list, JsonElement body)
+    public void Keep<T>(List<T> list, T item)
     {
         lock (_gate)
-            list.Add(body);
-    }
-
-    public void Keep(List<string> list, string line)
-    {
-        lock (_gate)
-            list.Add(line);
+            list.Add(item);
     }
 
     /// <summary>The folder's files with their ids; an id is given once per path, in name order.</summary>
