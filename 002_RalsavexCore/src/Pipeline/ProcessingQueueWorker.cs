@@ -252,8 +252,11 @@ public sealed class ProcessingQueueWorker : BackgroundService
         }
     }
 
-    /// <summary>A system track with no samples (no output during the whole recording) is skipped.</summary>
-    private static bool HasAudio(string wavPath) =>
+    /// <summary>
+    /// A system track with no samples (no output during the whole recording) is skipped, here and
+    /// by the server uploader.
+    /// </summary>
+    internal static bool HasAudio(string wavPath) =>
         File.Exists(wavPath) && WavHeaderRepair.ReadDataBytes(wavPath) is > 0;
 
     private void ReportFailure(ProcessingJob job, Exception ex)

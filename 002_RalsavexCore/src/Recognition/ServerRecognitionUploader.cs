@@ -7,7 +7,6 @@
  * (AudioDeadLetterSource, "Retry send"). A licence refusal holds the whole queue without spending
  * attempts, like the transcript drain.
  */
-using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using Ralsavex.Core.App;
@@ -117,7 +116,7 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
         var sidecars = RecordingSidecars.ForMicPath(job.MicPath)
             ?? throw new InvalidDataException("The recording's files do not follow the recording_<timestamp>_mic.wav scheme.");
         var micUpload = await _preparer.PrepareAsync(job.MicPath, cancellationToken).ConfigureAwait(false);
-        var systemUpload = HasAudio(job.SystemPath)
+        var systemUpload = ProcessingQueueWorker.HasAudio(job.SystemPath)
             ? await _preparer.PrepareAsync(job.SystemPath, cancellationToken).ConfigureAwait(false)
             : "";
         var now = _clock.UtcNow;
@@ -299,13 +298,7 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
     /// </summary>
     private void MarkUploaded(string path, AudioUploadState state, int transcriptId)
     {
-        var sidecars = RecordingSidecars.ForMicPath(state.RawMicPath);
-        if (sidecars is not null)
-        {
-            var temp = sidecars.UploadedMarkerPath + ".tmp";
-            File.WriteAllText(temp, transcriptId.ToString(CultureInfo.InvariantCulture));
-            File.Move(temp, sidecars.UploadedMarkerPath, overwrite: true);
-        }
+        RecordingSidecars.ForMicPath(state.RawMicPath)?.WriteUploadedMarker(transcriptId);
         File.Delete(path);
         DeleteUploadCopies(state);
     }
@@ -364,10 +357,6 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
         }
         return journals;
     }
-
-    /// <summary>A system track with no samples (no output during the whole recording) is not sent.</summary>
-    private static bool HasAudio(string wavPath) =>
-        File.Exists(wavPath) && WavHeaderRepair.ReadDataBytes(wavPath) is > 0;
 
     /// <summary>Reads a journal; null when it is missing, too large or not a journal.</summary>
     public static AudioUploadState? TryRead(string path)

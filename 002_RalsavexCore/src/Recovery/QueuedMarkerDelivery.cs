@@ -27,9 +27,7 @@ public static class QueuedMarkerDelivery
         }
 
         RecordingPathSafety.CheckAncestors(sidecars.UploadedMarkerPath);
-        var tempPath = sidecars.UploadedMarkerPath + ".tmp";
-        File.WriteAllText(tempPath, transcriptId.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        File.Move(tempPath, sidecars.UploadedMarkerPath, overwrite: true);
+        sidecars.WriteUploadedMarker(transcriptId);
 
         // The request goes first and the queued marker last: a crash in between still leaves the
         // set findable by its marker.

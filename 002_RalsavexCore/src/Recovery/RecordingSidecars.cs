@@ -100,6 +100,14 @@ public sealed record RecordingSidecars(string Directory, string Timestamp)
         File.Move(tempPath, RequestPath, overwrite: true);
     }
 
+    /// <summary>Writes the uploaded marker holding the server's transcript id, temp-then-move as above.</summary>
+    public void WriteUploadedMarker(int transcriptId)
+    {
+        var tempPath = UploadedMarkerPath + ".tmp";
+        File.WriteAllText(tempPath, transcriptId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        File.Move(tempPath, UploadedMarkerPath, overwrite: true);
+    }
+
     /// <summary>
     /// Reads the request sidecar, LENIENT shape: null when the file is missing, undecodable or
     /// could not be read right now (an <see cref="IOException"/>). Callers that must tell a
