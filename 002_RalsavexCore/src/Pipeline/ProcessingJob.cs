@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using Ralsavex.Core.Audio;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
@@ -37,6 +38,29 @@ public sealed partial class ProcessingJob : ObservableObject
     {
         return Transcription.GigaAmEnginePolicy.KeyOf(
             Transcription.GigaAmEnginePolicy.PreferredFor(settings.LocalRecognitionEngine));
+    }
+
+    /// <summary>
+    /// A job for a recording already on disk (a repeat, or one recovered at start): its id and
+    /// creation time follow from the timestamp its files are named by (local yyyyMMdd_HHmmss);
+    /// language, name and engine come from the settings as they are now.
+    /// </summary>
+    public static ProcessingJob ForSavedRecording(string timestamp, string micPath, string systemPath,
+        TimeSpan duration, Storage.RalsavexSettings settings, bool isRecovered = false)
+    {
+        return new ProcessingJob
+        {
+            Id = Recovery.RecordingJobId.ForTimestamp(timestamp),
+            CreatedAt = DateTime.TryParseExact(timestamp, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture,
+                DateTimeStyles.AssumeLocal, out var local) ? local.ToUniversalTime() : File.GetCreationTimeUtc(micPath),
+            MicPath = micPath,
+            SystemPath = systemPath,
+            Duration = duration,
+            Language = NormalizeLanguage(settings.TranscriptionLanguage),
+            UserName = NormalizeUserName(settings.UserName ?? string.Empty),
+            ModelVariant = ModelVariantOf(settings),
+            IsRecovered = isRecovered,
+        };
     }
 
     public required Guid Id { get; init; }

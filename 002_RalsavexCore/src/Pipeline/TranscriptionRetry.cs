@@ -77,18 +77,7 @@ public static class TranscriptionRetry
         var systemPath = Path.Combine(sidecars.Directory, $"recording_{key}_system.wav");
         if (!File.Exists(systemPath)) return Verdict.AudioMissing;
 
-        job = new ProcessingJob
-        {
-            Id = id,
-            CreatedAt = DateTime.TryParseExact(key, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture,
-                DateTimeStyles.AssumeLocal, out var local) ? local.ToUniversalTime() : File.GetCreationTimeUtc(micPath),
-            MicPath = micPath,
-            SystemPath = systemPath,
-            Duration = TimeSpan.FromSeconds(seconds),
-            Language = ProcessingJob.NormalizeLanguage(settings.TranscriptionLanguage),
-            UserName = ProcessingJob.NormalizeUserName(settings.UserName ?? string.Empty),
-            ModelVariant = ProcessingJob.ModelVariantOf(settings),
-        };
+        job = ProcessingJob.ForSavedRecording(key, micPath, systemPath, TimeSpan.FromSeconds(seconds), settings);
         return Verdict.Success;
     }
 

@@ -4,7 +4,6 @@
  * headers repaired, its length read, and goes back on the processing queue marked as recovered.
  * One toast sums up the pass.
  */
-using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -149,20 +148,7 @@ public sealed class RecordingsScanner : IRecordingsScanner, IHostedService, IDis
         var duration = _durations.ReadDuration(mic);
         if (duration is not { } length || length < MeetingCoordinator.MinimumDuration) return null;
 
-        var settings = _settings.Current;
-        return new ProcessingJob
-        {
-            Id = RecordingJobId.ForTimestamp(timestamp),
-            CreatedAt = DateTime.TryParseExact(timestamp, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture,
-                DateTimeStyles.AssumeLocal, out var local) ? local.ToUniversalTime() : File.GetCreationTimeUtc(mic),
-            MicPath = mic,
-            SystemPath = system,
-            Duration = length,
-            Language = ProcessingJob.NormalizeLanguage(settings.TranscriptionLanguage),
-            UserName = ProcessingJob.NormalizeUserName(settings.UserName ?? string.Empty),
-            ModelVariant = ProcessingJob.ModelVariantOf(settings),
-            IsRecovered = true,
-        };
+        return ProcessingJob.ForSavedRecording(timestamp, mic, system, length, _settings.Current, isRecovered: true);
     }
 
     public void Dispose() => _stopping.Dispose();
