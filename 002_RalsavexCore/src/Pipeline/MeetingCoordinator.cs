@@ -149,10 +149,7 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
             catch (Exception ex)
             {
                 _log.LogError(ex, "Recording did not start");
-                var message = "Не удалось начать запись: " + UserFacing.Describe(ex) + ".";
-                Volatile.Write(ref _lastFailure, message);
-                Raise(nameof(LastFailure));
-                SetState(CoordinatorState.Error(message));
+                EnterError("Не удалось начать запись: " + UserFacing.Describe(ex) + ".");
                 throw;
             }
 
@@ -254,10 +251,7 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
             _leaseHeld = _capture.IsRecording;
             RecordingWorkload.IsRecording = false;
             _log.LogError(ex, "Recording did not stop cleanly");
-            var message = "Не удалось остановить запись: " + UserFacing.Describe(ex) + ".";
-            Volatile.Write(ref _lastFailure, message);
-            Raise(nameof(LastFailure));
-            SetState(CoordinatorState.Error(message));
+            EnterError("Не удалось остановить запись: " + UserFacing.Describe(ex) + ".");
             throw;
         }
 
@@ -350,24 +344,26 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
     {
         _log.LogError(e.RecoveryException, "Audio capture failed for good (first failure: {Original})",
             e.OriginalException.Message);
-        var message = "Запись остановлена: " + UserFacing.Describe(e.RecoveryException) + ".";
-        Volatile.Write(ref _lastFailure, message);
-        Raise(nameof(LastFailure));
-        SetState(CoordinatorState.Error(message));
+        EnterError("Запись остановлена: " + UserFacing.Describe(e.RecoveryException) + ".");
         Notify(ToastTemplates.RecordingStoppedByCaptureFailure(e.RecoveryException));
         // What was recorded is kept: the stop runs now, and if it fails the recording stays held
         // for the user's "retry stop".
-        _ = StopAfterFailureAsync();
+        _ = StopByItselfAsync(() => _leaseHeld, LogLevel.Warning,
+            "Stopping the failed capture did not succeed; the user can retry the stop");
     }
 
-    private async Task StopAfterFailureAsync()
+    /// <summary>
+    /// A stop the engine makes on its own (capture failure, low disk), in turn with the user's
+    /// steps; it runs only if <paramref name="due"/> still holds once it is this stop's turn.
+    /// </summary>
+    private async Task StopByItselfAsync(Func<bool> due, LogLevel failureLevel, string failureMessage)
     {
         try
         {
             await _lifecycle.WaitAsync().ConfigureAwait(false);
             try
             {
-                if (_leaseHeld)
+                if (due())
                     await StopCoreAsync(null, CancellationToken.None).ConfigureAwait(false);
             }
             finally
@@ -377,7 +373,7 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
         }
         catch (Exception ex)
         {
-            _log.LogWarning(ex, "Stopping the failed capture did not succeed; the user can retry the stop");
+            _log.Log(failureLevel, ex, failureMessage);
         }
     }
 
@@ -398,28 +394,8 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
 
         _log.LogWarning("Free space is down to {Bytes} bytes — stopping the recording", available);
         Notify(ToastTemplates.RecordingStoppedOnLowDiskSpace(available!.Value));
-        _ = StopOnLowDiskAsync();
-    }
-
-    private async Task StopOnLowDiskAsync()
-    {
-        try
-        {
-            await _lifecycle.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                if (_leaseHeld && State.Mode == CoordinatorMode.Recording)
-                    await StopCoreAsync(null, CancellationToken.None).ConfigureAwait(false);
-            }
-            finally
-            {
-                _lifecycle.Release();
-            }
-        }
-        catch (Exception ex)
-        {
-            _log.LogError(ex, "Stopping on low disk space failed");
-        }
+        _ = StopByItselfAsync(() => _leaseHeld && State.Mode == CoordinatorMode.Recording, LogLevel.Error,
+            "Stopping on low disk space failed");
     }
 
     private void Notify(ToastMessage message)
@@ -431,6 +407,14 @@ public sealed class MeetingCoordinator : IMeetingCoordinator, IDisposable
             try { await _toast.ShowAsync(message).ConfigureAwait(false); }
             catch (Exception ex) { _log.LogWarning(ex, "Toast {Topic} could not be shown", message.Topic); }
         }
+    }
+
+    /// <summary>The engine is in Error with <paramref name="message"/> as the failure the user sees.</summary>
+    private void EnterError(string message)
+    {
+        Volatile.Write(ref _lastFailure, message);
+        Raise(nameof(LastFailure));
+        SetState(CoordinatorState.Error(message));
     }
 
     private void SetState(CoordinatorState state)
