@@ -47,8 +47,6 @@ internal sealed class AudioCaptureSession : IDisposable
 
     public string Path { get; }
 
-    public WaveFormat OutputFormat => _writer.WaveFormat;
-
     public void Write(byte[] buffer, int count, TimeSpan? capturedEnd)
     {
         if (count <= 0) return;
