@@ -5,6 +5,7 @@
  */
 using Ralsavex.Core.Audio;
 using Ralsavex.Core.Pipeline;
+using Ralsavex.Core.Tests.Server;
 
 namespace Ralsavex.Core.Tests.Pipeline;
 
@@ -81,11 +82,11 @@ public sealed class MeetingCoordinatorTests
 
         host.Capture.Fail(new IOException("device gone"), new IOException("device gone"));
 
-        Assert.True(await PipelineHost.EventuallyAsync(() => host.Coordinator.CanRetryStop));
+        Assert.True(await ServerTestHost.EventuallyAsync(() => host.Coordinator.CanRetryStop));
         Assert.Equal(CoordinatorMode.Error, host.Coordinator.State.Mode);
         Assert.True(host.Coordinator.IsCaptureActive);
         Assert.Empty(host.Queue.Snapshot());
-        Assert.True(await PipelineHost.EventuallyAsync(() =>
+        Assert.True(await ServerTestHost.EventuallyAsync(() =>
             host.Toasts.Shown.Any(t => t.Cause == "recording:stopped:capture")));
 
         // "Retry stop" keeps what was recorded; the failure notice stays.

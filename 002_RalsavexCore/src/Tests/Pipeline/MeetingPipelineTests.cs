@@ -11,6 +11,7 @@ using Ralsavex.Core.Pipeline;
 using Ralsavex.Core.Recovery;
 using Ralsavex.Core.Server;
 using Ralsavex.Core.Storage;
+using Ralsavex.Core.Tests.Server;
 
 namespace Ralsavex.Core.Tests.Pipeline;
 
@@ -28,7 +29,7 @@ public sealed class MeetingPipelineTests
 
         var job = Assert.Single(host.Queue.Snapshot());
         Assert.Equal(RecordingJobId.ForTimestamp(host.Capture.Timestamp), job.Id);
-        Assert.True(await PipelineHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
+        Assert.True(await ServerTestHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
         Assert.Equal(CoordinatorMode.Idle, host.Coordinator.State.Mode);
 
         var sidecars = RecordingSidecars.ForMicPath(job.MicPath)!;
@@ -54,7 +55,7 @@ public sealed class MeetingPipelineTests
         Assert.Equal(job.Id, row.JobId);
 
         // Audio kept: the merged copy was asked for; the 16 kHz working copies are gone.
-        Assert.Equal([AacAudioMergerPath(job.MicPath)], host.Merger.Outputs);
+        Assert.Equal([AacAudioMerger.MergedOutputPath(job.MicPath)], host.Merger.Outputs);
         Assert.DoesNotContain(Directory.GetFiles(host.Recordings), f => f.Contains("_16k_"));
         // A recording handed over is not recovered again at the next start.
         Assert.Equal(0, await host.Get<IRecordingsScanner>().ScanAsync(CancellationToken.None));
@@ -76,14 +77,14 @@ public sealed class MeetingPipelineTests
 
         await host.StartWorkerAsync();
 
-        Assert.True(await PipelineHost.EventuallyAsync(() => job.Stage == PipelineStage.Cancelled), $"stage {job.Stage}");
+        Assert.True(await ServerTestHost.EventuallyAsync(() => job.Stage == PipelineStage.Cancelled), $"stage {job.Stage}");
         var sidecars = RecordingSidecars.ForMicPath(job.MicPath)!;
         Assert.Equal(job.Id, RecordingCancellation.TryReadJobId(sidecars.TerminalCanceledPath));
         Assert.False(File.Exists(sidecars.RequestPath));
         Assert.False(File.Exists(sidecars.QueuedMarkerPath));
         Assert.True(File.Exists(job.MicPath) && File.Exists(job.SystemPath));
         Assert.Equal(0, await host.PendingTranscriptsAsync());
-        Assert.True(await PipelineHost.EventuallyAsync(() => host.Queue.Snapshot().Count == 0));
+        Assert.True(await ServerTestHost.EventuallyAsync(() => host.Queue.Snapshot().Count == 0));
         Assert.Equal(0, await host.Get<IRecordingsScanner>().ScanAsync(CancellationToken.None));
     }
 
@@ -112,7 +113,7 @@ public sealed class MeetingPipelineTests
         // Retention deletes only owned files: the moved tracks are owned where they now lie.
         var owned = await host.Ownership.EnumerateOwnedAsync(host.Recordings, "ralsavex", CancellationToken.None);
         Assert.Equal(2, owned.Count(e => e.RelativePath.StartsWith("tooshort", StringComparison.Ordinal)));
-        Assert.True(await PipelineHost.EventuallyAsync(() =>
+        Assert.True(await ServerTestHost.EventuallyAsync(() =>
             host.Toasts.Shown.Any(t => t.Cause == NotificationTopics.Result(host.Capture.Timestamp) + ":too-short")));
         Assert.Equal(0, await host.Get<IRecordingsScanner>().ScanAsync(CancellationToken.None));
     }
@@ -141,13 +142,13 @@ public sealed class MeetingPipelineTests
         Assert.Equal(RecordingJobId.ForTimestamp("20250310_100000"), job.Id);
         Assert.Equal(4.5, job.Duration.TotalSeconds, 2);
         Assert.Equal("Анна", job.UserName);
-        Assert.True(await PipelineHost.EventuallyAsync(() => host.Toasts.Shown.Any(t => t.Topic == "orphan")));
+        Assert.True(await ServerTestHost.EventuallyAsync(() => host.Toasts.Shown.Any(t => t.Topic == "orphan")));
         // Queued once: a second pass finds the job on the queue.
         Assert.Equal(0, await host.Get<IRecordingsScanner>().ScanAsync(CancellationToken.None));
 
         // The repaired recording goes through to a queued transcript.
         await host.StartWorkerAsync();
-        Assert.True(await PipelineHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
+        Assert.True(await ServerTestHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
         Assert.Equal(1, await host.PendingTranscriptsAsync());
     }
 
@@ -160,13 +161,13 @@ public sealed class MeetingPipelineTests
         await host.RecordAsync(TimeSpan.FromSeconds(5));
         var failed = Assert.Single(host.Queue.Snapshot());
 
-        Assert.True(await PipelineHost.EventuallyAsync(() => failed.Stage == PipelineStage.Failed), $"stage {failed.Stage}");
-        Assert.True(await PipelineHost.EventuallyAsync(() => host.Toasts.Interactive.Count > 0));
+        Assert.True(await ServerTestHost.EventuallyAsync(() => failed.Stage == PipelineStage.Failed), $"stage {failed.Stage}");
+        Assert.True(await ServerTestHost.EventuallyAsync(() => host.Toasts.Interactive.Count > 0));
         var notice = Assert.Single(host.Toasts.Interactive);
         var repeat = Assert.Single(notice.Buttons, b => b.Action == "retry-transcription");
         Assert.Equal(LastFailureKind.Processing, host.Get<ILastFailureStore>().Get()!.Kind);
         Assert.Equal(0, await host.PendingTranscriptsAsync());
-        Assert.True(await PipelineHost.EventuallyAsync(() => host.Queue.Snapshot().Count == 0));
+        Assert.True(await ServerTestHost.EventuallyAsync(() => host.Queue.Snapshot().Count == 0));
 
         // The model is installed; the notice's "Повторить" builds the job again (as the toast
         // dispatcher does) and it goes through.
@@ -178,12 +179,10 @@ public sealed class MeetingPipelineTests
         Assert.Equal(TranscriptionRetry.Verdict.AlreadyQueued, TranscriptionRetry.TryBuildJob(
             repeat.Arguments, host.Recordings, settings, host.Queue.Snapshot(), out _));
 
-        Assert.True(await PipelineHost.EventuallyAsync(() => again!.Stage == PipelineStage.Completed), $"stage {again!.Stage}");
+        Assert.True(await ServerTestHost.EventuallyAsync(() => again!.Stage == PipelineStage.Completed), $"stage {again!.Stage}");
         Assert.Equal(failed.Id, again.Id);
         Assert.Equal(1, await host.PendingTranscriptsAsync());
     }
-
-    private static string AacAudioMergerPath(string micPath) => AacAudioMerger.MergedOutputPath(micPath);
 
     /// <summary>What a crash leaves: a WAV header whose RIFF and data sizes are still zero.</summary>
     private static void ZeroSizes(string wavPath)

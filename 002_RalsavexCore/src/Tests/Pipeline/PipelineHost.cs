@@ -140,14 +140,6 @@ internal sealed class PipelineHost : IAsyncDisposable
     public async Task<int> PendingTranscriptsAsync() =>
         await Get<IPendingTranscriptQueue>().CountAsync(CancellationToken.None);
 
-    /// <summary>Waits (a few seconds at most) for a background step to show its result.</summary>
-    public static async Task<bool> EventuallyAsync(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++)
-            await Task.Delay(25);
-        return done();
-    }
-
     public async ValueTask DisposeAsync()
     {
         if (_worker is not null) await _worker.StopAsync(CancellationToken.None);

@@ -10,6 +10,7 @@ using Ralsavex.Core.Recognition;
 using Ralsavex.Core.Recovery;
 using Ralsavex.Core.Storage;
 using Ralsavex.Core.Transcription;
+using Ralsavex.Core.Tests.Server;
 
 namespace Ralsavex.Core.Tests.Pipeline;
 
@@ -35,7 +36,7 @@ public sealed class ProcessingWatchdogTests
         using var worker = WorkerOver(host, engine, () => DateTimeOffset.UtcNow);
         await worker.StartAsync(CancellationToken.None);
 
-        Assert.True(await PipelineHost.EventuallyAsync(() => next.Stage == PipelineStage.Completed), $"stage {next.Stage}");
+        Assert.True(await ServerTestHost.EventuallyAsync(() => next.Stage == PipelineStage.Completed), $"stage {next.Stage}");
         await worker.StopAsync(CancellationToken.None);
         Assert.Equal(PipelineStage.Failed, stalled.Stage);
         Assert.Contains(host.Toasts.Shown, t => t.Cause == "processing-stuck:20250314_090000");
@@ -69,7 +70,7 @@ public sealed class ProcessingWatchdogTests
         using var worker = WorkerOver(host, engine, () => DateTimeOffset.UtcNow + slept);
         await worker.StartAsync(CancellationToken.None);
 
-        Assert.True(await PipelineHost.EventuallyAsync(() => job.Stage is PipelineStage.Completed or PipelineStage.Failed));
+        Assert.True(await ServerTestHost.EventuallyAsync(() => job.Stage is PipelineStage.Completed or PipelineStage.Failed));
         await worker.StopAsync(CancellationToken.None);
         Assert.Equal(PipelineStage.Completed, job.Stage);
         Assert.DoesNotContain(host.Toasts.Shown, t => t.Topic == "processing-stuck");

@@ -11,6 +11,7 @@ using Ralsavex.Core.Polling;
 using Ralsavex.Core.Recognition;
 using Ralsavex.Core.Recovery;
 using Ralsavex.Core.Server;
+using Ralsavex.Core.Tests.Server;
 using RalsavexServer;
 
 namespace Ralsavex.Core.Tests.Pipeline;
@@ -38,13 +39,13 @@ public sealed class ServerRouteTests
             await host.RecordAsync(TimeSpan.FromSeconds(5));
             var job = Assert.Single(host.Queue.Snapshot());
 
-            Assert.True(await PipelineHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
+            Assert.True(await ServerTestHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
             // The server got both tracks of this job and refused them for its licence.
             var refused = Assert.Single(server.Services.GetRequiredService<ServerState>().RefusedUploads);
             Assert.StartsWith(job.Id.ToString("D") + ":", refused);
             var gate = host.Get<ILicenseGate>();
             Assert.True(gate.IsHolding);
-            Assert.True(await PipelineHost.EventuallyAsync(() =>
+            Assert.True(await ServerTestHost.EventuallyAsync(() =>
                 host.Toasts.Shown.Any(t => t.Cause == ToastTemplates.LicenseInactive().Cause)));
 
             // The journal waits for the licence with its upload copies, no attempt spent.
