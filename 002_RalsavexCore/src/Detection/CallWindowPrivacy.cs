@@ -22,9 +22,9 @@ public static class CallWindowPrivacy
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var app in CallKeywordCatalog.Native)
         {
-            if (Watches(settings, app.Kind)) names.UnionWith(app.ProcessNames);
+            if (ProcessCallDetector.IsWatched(app.Kind, settings)) names.UnionWith(app.ProcessNames);
         }
-        if (CallKeywordCatalog.BrowserApps.Any(app => Watches(settings, app.Kind)))
+        if (CallKeywordCatalog.BrowserApps.Any(app => ProcessCallDetector.IsWatched(app.Kind, settings)))
         {
             names.UnionWith(CallKeywordCatalog.BrowserProcessNames);
         }
@@ -36,14 +36,4 @@ public static class CallWindowPrivacy
         }
         return pids;
     }
-
-    private static bool Watches(RalsavexSettings settings, CallAppKind kind) => kind switch
-    {
-        CallAppKind.Zoom => settings.WatchZoom,
-        CallAppKind.MicrosoftTeams => settings.WatchTeams,
-        CallAppKind.Telemost => settings.WatchTelemost,
-        CallAppKind.GoogleMeet => settings.WatchMeet,
-        CallAppKind.Discord => settings.WatchDiscord,
-        _ => false,
-    };
 }

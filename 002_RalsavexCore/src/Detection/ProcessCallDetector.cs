@@ -470,7 +470,7 @@ namespace Ralsavex.Core.Detection {
         /// <summary>
         /// Unknown kinds count as not watched, so they are never reported.
         /// </summary>
-        private static bool IsWatched(CallAppKind kind, RalsavexSettings s) => kind switch {
+        internal static bool IsWatched(CallAppKind kind, RalsavexSettings s) => kind switch {
             CallAppKind.Zoom => s.WatchZoom,
             CallAppKind.MicrosoftTeams => s.WatchTeams,
             CallAppKind.Telemost => s.WatchTelemost,
