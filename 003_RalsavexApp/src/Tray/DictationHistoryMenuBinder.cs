@@ -97,31 +97,10 @@ public sealed class DictationHistoryMenuBinder : IHostedService
         }
     }
 
+    // UI thread: the copy and its log line (the length only, never the text) run on the pool,
+    // as Mini's tray does it.
     private void OnItemInvoked(object? sender, string text)
-    {
-        // UI thread: keep the handler trivial and off the message loop.
-        _ = Task.Run(() =>
-        {
-            try
-            {
-                // Only the length of the text is logged, never its content.
-                if (_copy(text))
-                {
-                    _log.LogInformation(
-                        "Dictation history: entry copied to the clipboard ({Chars} chars)",
-                        text.Length);
-                }
-                else
-                {
-                    _log.LogWarning("Dictation history: the clipboard could not be written");
-                }
-            }
-            catch (Exception ex)
-            {
-                _log.LogWarning(ex, "Dictation history: copy failed");
-            }
-        });
-    }
+        => DictationHistoryCopy.CopyInBackground(text, _log, _copy);
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
