@@ -17,6 +17,8 @@ using Ralsavex.Core.Pipeline;
 using Ralsavex.Core.Server;
 using Ralsavex.Core.Storage;
 using Ralsavex.Core.Tests.Dictation;
+using Ralsavex.Core.Tests.Pipeline;
+using Ralsavex.Core.Tests.Server;
 
 namespace Ralsavex.Core.Tests.Detection;
 
@@ -44,7 +46,8 @@ public sealed class CallDetectionTests : IAsyncLifetime
 
         services.AddSingleton<IAudioCapture>(new FakeCapture(_dir));
         services.AddSingleton<IProcessingQueue, FakeQueue>();
-        services.AddSingleton<IFreeSpaceProbe, FakeFreeSpace>();
+        // Free space unknown: no low-disk warning or stop comes into these tests.
+        services.AddSingleton<IFreeSpaceProbe>(new FixedFreeSpace { Bytes = null });
         services.AddSingleton<IToastNotificationService>(_toasts);
         services.AddSingleton<MeetingCoordinator>();
         services.AddSingleton<IMeetingCoordinator>(sp => sp.GetRequiredService<MeetingCoordinator>());
@@ -80,9 +83,9 @@ public sealed class CallDetectionTests : IAsyncLifetime
         Assert.Equal((CallAppKind.GoogleMeet, true, "meet:abc-defg-hij"), (call.Kind, call.ViaBrowser, call.MeetingKey));
         // Only the browser's windows were listed: the other program's titles stay unread.
         Assert.Equal(new[] { 100 }, _system.ListedPids.Single().Order());
-        await Until(() => meeting.State.Mode == CoordinatorMode.Recording);
+        Assert.True(await ServerTestHost.EventuallyAsync(() => meeting.State.Mode == CoordinatorMode.Recording));
         Assert.Equal(RecordingStartSource.Automatic, meeting.State.StartSource);
-        await Until(() => _toasts.Causes.Contains("recording:started"));
+        Assert.True(await ServerTestHost.EventuallyAsync(() => _toasts.Causes.Contains("recording:started")));
 
         // The tab reloads: no window, but the browser still holds the microphone — the call goes on.
         _system.Windows = [];
@@ -95,9 +98,9 @@ public sealed class CallDetectionTests : IAsyncLifetime
         detector.Tick();
         Assert.Equal(CoordinatorMode.Recording, meeting.State.Mode);
         _graceOver.SetResult();
-        await Until(() => detector.CurrentCall is null && meeting.State.Mode == CoordinatorMode.Idle);
+        Assert.True(await ServerTestHost.EventuallyAsync(() => detector.CurrentCall is null && meeting.State.Mode == CoordinatorMode.Idle));
         Assert.Equal(RecordingStopReason.CallEnded, meeting.State.StopReason);
-        await Until(() => _toasts.Causes.Contains("recording:stopped:call-ended"));
+        Assert.True(await ServerTestHost.EventuallyAsync(() => _toasts.Causes.Contains("recording:stopped:call-ended")));
 
         await recorder.StopAsync(CancellationToken.None);
     }
@@ -154,16 +157,6 @@ public sealed class CallDetectionTests : IAsyncLifetime
         Assert.Equal(new[] { 400 }, _system.ListedPids.Single());
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "the awaited state never came");
-            await Task.Delay(20);
-        }
-    }
-
     private sealed class FakeSystem : IProcessSnapshotProvider, IWindowEnumerator, IMicSessionProbe
     {
         public ProcessSnapshot[] Processes { get; set; } = [];
@@ -211,11 +204,6 @@ public sealed class CallDetectionTests : IAsyncLifetime
         public event EventHandler? QueueChanged { add { } remove { } }
         public event EventHandler<int>? PendingCountChanged { add { } remove { } }
         public event EventHandler<ProcessingJob?>? CurrentJobChanged { add { } remove { } }
-    }
-
-    private sealed class FakeFreeSpace : IFreeSpaceProbe
-    {
-        public long? AvailableBytes() => null;
     }
 
     private sealed class PairedTokens : IDeviceTokenStore
