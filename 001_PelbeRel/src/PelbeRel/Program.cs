@@ -215,7 +215,7 @@ public static class Program
             {
                 BoundedHostShutdown.StopAndDisposeAsync(
                     host,
-                    TimeSpan.FromSeconds(10),
+                    App.ShutdownBound,
                     error => Log.Warning(error, "Mini failed-start cleanup")).GetAwaiter().GetResult();
             }
 
