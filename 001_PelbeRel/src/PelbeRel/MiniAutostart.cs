@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using Ralsavex.Core.App;
 using Serilog;
 
@@ -11,9 +10,6 @@ namespace PelbeRel;
 /// </summary>
 internal static class MiniAutostart
 {
-    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
-
     private static string ValueName => MiniPaths.ProfileId;
 
     /// <summary>True when the Run entry exists and Windows has not turned it off.</summary>
@@ -23,11 +19,8 @@ internal static class MiniAutostart
         {
             try
             {
-                using var run = Registry.CurrentUser.OpenSubKey(RunKey);
-                if (run?.GetValue(ValueName) is not string)
-                    return false;
-                using var approved = Registry.CurrentUser.OpenSubKey(ApprovedKey);
-                return !AutostartPolicy.DisabledByWindows(approved?.GetValue(ValueName) as byte[]);
+                var status = AutostartEntry.Read(ValueName);
+                return status.Enabled && !status.DisabledByWindows;
             }
             catch (Exception ex)
             {
@@ -41,18 +34,11 @@ internal static class MiniAutostart
     {
         try
         {
-            using var run = Registry.CurrentUser.CreateSubKey(RunKey);
-            if (!enabled)
-            {
-                run.DeleteValue(ValueName, throwOnMissingValue: false);
-                return;
-            }
-
-            run.SetValue(ValueName, AutostartPolicy.Command(Environment.ProcessPath!));
+            AutostartEntry.Write(ValueName, enabled);
             // Turning it on here also lifts an earlier "off" set in Windows' startup list, or the
             // entry would stay dead and the menu would show it unchecked.
-            using var approved = Registry.CurrentUser.OpenSubKey(ApprovedKey, writable: true);
-            approved?.DeleteValue(ValueName, throwOnMissingValue: false);
+            if (enabled)
+                AutostartEntry.ClearWindowsOff(ValueName);
         }
         catch (Exception ex)
         {
@@ -67,10 +53,8 @@ internal static class MiniAutostart
     {
         try
         {
-            using (var run = Registry.CurrentUser.OpenSubKey(RunKey, writable: true))
-                run?.DeleteValue(ValueName, throwOnMissingValue: false);
-            using (var approved = Registry.CurrentUser.OpenSubKey(ApprovedKey, writable: true))
-                approved?.DeleteValue(ValueName, throwOnMissingValue: false);
+            AutostartEntry.Write(ValueName, enabled: false);
+            AutostartEntry.ClearWindowsOff(ValueName);
         }
         catch
         {

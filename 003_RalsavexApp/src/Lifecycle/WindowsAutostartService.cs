@@ -6,7 +6,6 @@
  * (Task Manager's startup list) is read, never overwritten, except when the user turns autostart
  * on here.
  */
-using Microsoft.Win32;
 using Ralsavex.Core.App;
 using Ralsavex.Core.Storage;
 using Microsoft.Extensions.Hosting;
@@ -17,9 +16,6 @@ namespace Ralsavex.App.Lifecycle;
 /// <summary>Автозапуск при входе в Windows.</summary>
 public sealed class WindowsAutostartService : IAutostartService, IHostedService
 {
-    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
-
     private readonly ISettingsStore _settings;
     private readonly ILogger<WindowsAutostartService> _log;
 
@@ -31,23 +27,14 @@ public sealed class WindowsAutostartService : IAutostartService, IHostedService
 
     private static string ValueName => AppConstants.Profile.InstanceId;
 
-    public AutostartStatus GetStatus()
-    {
-        using var run = Registry.CurrentUser.OpenSubKey(RunKey);
-        var enabled = run?.GetValue(ValueName) is string;
-        using var approved = Registry.CurrentUser.OpenSubKey(ApprovedKey);
-        return new AutostartStatus(enabled, enabled && AutostartPolicy.DisabledByWindows(approved?.GetValue(ValueName) as byte[]));
-    }
+    public AutostartStatus GetStatus() => AutostartEntry.Read(ValueName);
 
     public void SetEnabled(bool enabled)
     {
         Write(enabled);
         if (enabled)
         {
-            // Turning it on here also lifts an earlier "off" in Windows' startup list, or the
-            // entry would stay dead.
-            using var approved = Registry.CurrentUser.OpenSubKey(ApprovedKey, writable: true);
-            approved?.DeleteValue(ValueName, throwOnMissingValue: false);
+            AutostartEntry.ClearWindowsOff(ValueName);
         }
 
         _settings.QueueUpdate(current => current with { AutostartEnabled = enabled });
@@ -70,17 +57,5 @@ public sealed class WindowsAutostartService : IAutostartService, IHostedService
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
     /// <summary>Writes or removes the Run value; the uninstall hook removes it through here too.</summary>
-    internal static void Write(bool enabled)
-    {
-        using var run = Registry.CurrentUser.CreateSubKey(RunKey);
-        if (enabled)
-        {
-            var executable = Environment.ProcessPath ?? throw new InvalidOperationException("The app's own path is unknown.");
-            run.SetValue(ValueName, AutostartPolicy.Command(executable));
-        }
-        else
-        {
-            run.DeleteValue(ValueName, throwOnMissingValue: false);
-        }
-    }
+    internal static void Write(bool enabled) => AutostartEntry.Write(ValueName, enabled);
 }
