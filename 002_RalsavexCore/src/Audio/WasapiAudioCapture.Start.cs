@@ -175,8 +175,17 @@ public sealed partial class WasapiAudioCapture
     private async Task<CaptureOwnershipContext?> ResolveOwnershipAsync(string root, CancellationToken ct)
     {
         if (_ownerProvider is null || ServerOrigin.Normalize(_serverOrigin) is not { } origin) return null;
-        var owner = await _ownerProvider(origin, ct).ConfigureAwait(false);
-        return owner is null ? null : new CaptureOwnershipContext(root, owner);
+        try
+        {
+            var owner = await _ownerProvider(origin, ct).ConfigureAwait(false);
+            return owner is null ? null : new CaptureOwnershipContext(root, owner);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // Ownership is best effort (its tracking only logs too): the recording goes on without it.
+            Log.Warning(ex, "Could not resolve the owner of the recording's files — recording without ownership");
+            return null;
+        }
     }
 
     /// <summary>Undoes a start that failed: streams, sessions, watchers and the empty tracks.</summary>
