@@ -1755,7 +1755,26 @@ public sealed partial class WasapiAudioCapture : IAudioCapture, IDisposable, IAs
             }
         }
 
-        _micSession?.Write(e.Buffer, e.BytesRecorded, (e as TimestampedCapturePacket)?.CapturedEnd);
+        WriteTrack(_micSession, e);
+    }
+
+    /// <summary>
+    /// Hands a packet to its WAV track. A track that reaches the 4 GB WAV limit stops the
+    /// recording as a capture failure, raised off the capture thread; what was written is kept and
+    /// processed as usual. The exception must not reach NAudio, which would turn it into a stream
+    /// stop that recovery restarts.
+    /// </summary>
+    private void WriteTrack(AudioCaptureSession? session, WaveInEventArgs e)
+    {
+        try
+        {
+            session?.Write(e.Buffer, e.BytesRecorded, (e as TimestampedCapturePacket)?.CapturedEnd);
+        }
+        catch (RecordingFileLimitException ex)
+        {
+            Log.Error(ex, "A recording track reached the WAV size limit — stopping the recording");
+            ThreadPool.QueueUserWorkItem(_ => RaiseFailedOnce(ex));
+        }
     }
 
     private void StartStreamWatchdog()
@@ -1906,7 +1925,7 @@ public sealed partial class WasapiAudioCapture : IAudioCapture, IDisposable, IAs
             }
         }
 
-        _systemSession?.Write(e.Buffer, e.BytesRecorded, (e as TimestampedCapturePacket)?.CapturedEnd);
+        WriteTrack(_systemSession, e);
     }
 
     public event EventHandler? SystemAudioSilentWhileTalking;
@@ -2062,11 +2081,13 @@ public sealed partial class WasapiAudioCapture : IAudioCapture, IDisposable, IAs
 
     private void RaiseFailedOnce(Exception ex)
     {
-        if (Interlocked.CompareExchange(ref _failedRaised, 1, 0) == 0)
+        // Only a live recording fails: one that is stopping or stopped already keeps its state.
+        lock (_generationLock)
         {
+            if (_state != State.Recording || Interlocked.CompareExchange(ref _failedRaised, 1, 0) != 0) return;
             _state = State.Failed;
-            Failed?.Invoke(this, new AudioCaptureFailedEventArgs(ex, ex));
         }
+        Failed?.Invoke(this, new AudioCaptureFailedEventArgs(ex, ex));
     }
 
     private void ReportFailureOnce(Exception ex)
