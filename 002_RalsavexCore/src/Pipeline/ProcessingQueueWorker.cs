@@ -265,7 +265,7 @@ public sealed class ProcessingQueueWorker : BackgroundService
         SetStage(job, PipelineStage.Failed);
         var why = UserFacing.Describe(ex);
         _failures?.Set(new LastFailureInfo(LastFailureKind.Processing,
-            "Запись не расшифрована: " + why + ".", DateTimeOffset.UtcNow, job.MicPath));
+            "Запись не расшифрована: " + why.TrimEnd('.') + ".", DateTimeOffset.UtcNow, job.MicPath));
         var key = RecordingSidecars.ForMicPath(job.MicPath)?.Timestamp;
         Notify(ToastTemplates.TranscriptionFailed(UploadFailureReason.Local, key, job.CreatedAt, job.Duration, job.Id, why));
     }

@@ -166,6 +166,7 @@ public sealed class MeetingPipelineTests
         var notice = Assert.Single(host.Toasts.Interactive);
         var repeat = Assert.Single(notice.Buttons, b => b.Action == "retry-transcription");
         Assert.Equal(LastFailureKind.Processing, host.Get<ILastFailureStore>().Get()!.Kind);
+        Assert.EndsWith("администратору.", host.Get<ILastFailureStore>().Get()!.Message);
         Assert.Equal(0, await host.PendingTranscriptsAsync());
         Assert.True(await ServerTestHost.EventuallyAsync(() => host.Queue.Snapshot().Count == 0));
 
