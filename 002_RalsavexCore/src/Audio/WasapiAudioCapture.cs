@@ -1164,29 +1164,9 @@ public sealed partial class WasapiAudioCapture : IAudioCapture, IDisposable, IAs
 
     private async Task TrackCaptureFilesAsync()
     {
-        if (_ownership == null || OwnershipContext is not { } captured) return;
-
-        var paths = new List<string?> { _micPath, _systemPath };
         // The server sidecar belongs to the same recording and is tracked along with both tracks.
-        if (_micPath != null && RecordingSidecars.ForMicPath(_micPath) is { } sidecars)
-            paths.Add(sidecars.ServerPath);
-
-        foreach (var path in paths)
-        {
-            // A track that was never written, or has been removed since, is skipped. Ownership is
-            // recorded per file, and one failure does not stop the others.
-            if (path == null || !File.Exists(path)) continue;
-            try
-            {
-                await _ownership.TrackAsync(captured.RecordingsRoot,
-                    Path.GetRelativePath(captured.RecordingsRoot, path), "capture", captured.Owner,
-                    CancellationToken.None).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                Log.Warning(ex, "Could not persist capture ownership for {File}", Path.GetFileName(path));
-            }
-        }
+        await CaptureOwnershipContext.TrackAsync(_ownership, OwnershipContext, _micPath, _systemPath,
+            _micPath is null ? null : RecordingSidecars.ForMicPath(_micPath)?.ServerPath).ConfigureAwait(false);
     }
 
     internal void NoteOutputAvailability(bool available)

@@ -38,6 +38,7 @@ public sealed class ProcessingQueueWorker : BackgroundService
     private readonly IToastNotificationService _toast;
     private readonly ILogger<ProcessingQueueWorker> _log;
     private readonly ILastFailureStore? _failures;
+    private readonly IRecordingsOwnershipStore? _ownership;
 
     internal ProcessingWatchdogPolicy Watchdog { get; init; } = ProcessingWatchdogPolicy.Default;
 
@@ -55,7 +56,8 @@ public sealed class ProcessingQueueWorker : BackgroundService
         ISettingsStore settings,
         IToastNotificationService toast,
         ILogger<ProcessingQueueWorker> log,
-        ILastFailureStore? failures = null)
+        ILastFailureStore? failures = null,
+        IRecordingsOwnershipStore? ownership = null)
     {
         _queue = queue;
         _router = router;
@@ -69,6 +71,7 @@ public sealed class ProcessingQueueWorker : BackgroundService
         _toast = toast;
         _log = log;
         _failures = failures;
+        _ownership = ownership;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -208,7 +211,8 @@ public sealed class ProcessingQueueWorker : BackgroundService
         Report();
 
         var merged = TranscriptMerger.Merge(mic, system);
-        await _persistence.SaveAsync(job, new Transcript(merged), ct).ConfigureAwait(false);
+        var transcriptPath = await _persistence.SaveAsync(job, new Transcript(merged), ct).ConfigureAwait(false);
+        await CaptureOwnershipContext.TrackAsync(_ownership, job.OwnershipContext, transcriptPath).ConfigureAwait(false);
 
         var request = new TranscriptRequest
         {
@@ -231,6 +235,8 @@ public sealed class ProcessingQueueWorker : BackgroundService
         // The queued marker (holding the job id) is on disk before the queue row, so a restart
         // in between still finds the recording as queued.
         File.WriteAllText(sidecars.QueuedMarkerPath, job.Id.ToString("D"));
+        await CaptureOwnershipContext.TrackAsync(_ownership, job.OwnershipContext,
+            sidecars.ServerPath, sidecars.RequestPath, sidecars.QueuedMarkerPath).ConfigureAwait(false);
         await _pending.EnqueueAsync(job.Id, request, serverUrl).ConfigureAwait(false);
         _log.LogInformation("Job {JobId}: transcript of {Count} segments queued for delivery", job.Id, merged.Count);
     }
@@ -243,8 +249,9 @@ public sealed class ProcessingQueueWorker : BackgroundService
     {
         try
         {
-            await _merger.MergeAsync(job.MicPath, job.SystemPath, AacAudioMerger.MergedOutputPath(job.MicPath), ct)
-                .ConfigureAwait(false);
+            var output = AacAudioMerger.MergedOutputPath(job.MicPath);
+            await _merger.MergeAsync(job.MicPath, job.SystemPath, output, ct).ConfigureAwait(false);
+            await CaptureOwnershipContext.TrackAsync(_ownership, job.OwnershipContext, output).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

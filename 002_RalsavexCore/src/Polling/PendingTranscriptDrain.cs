@@ -67,6 +67,7 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
     /// Optional. When null, both the recall gate and the marker write are switched off.
     /// </summary>
     private readonly ISettingsStore? _settings;
+    private readonly IRecordingsOwnershipStore? _ownership;
 
     /// <summary>
     /// Recall gate seam (tests only): the folder layer's verdict about one
@@ -85,8 +86,9 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
     private readonly HashSet<Guid> _cancellationUnknownWarned = new();
 
     /// <summary>
-    /// The last three dependencies default to null. Each missing one switches off, respectively,
-    /// the dead letters, the origin gate, and the recall gate together with the marker write.
+    /// The last four dependencies default to null. Each missing one switches off, respectively,
+    /// the dead letters, the origin gate, the recall gate together with the marker write, and the
+    /// ownership of the uploaded marker.
     /// </summary>
     public PendingTranscriptDrain(
         IPendingTranscriptQueue queue,
@@ -97,7 +99,8 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
         ILogger<PendingTranscriptDrain> log,
         ITranscriptDeliveryLedger? ledger = null,
         IServerEndpointProvider? endpoint = null,
-        ISettingsStore? settings = null)
+        ISettingsStore? settings = null,
+        IRecordingsOwnershipStore? ownership = null)
     {
         _queue = queue;
         _server = server;
@@ -108,6 +111,7 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
         _ledger = ledger;
         _endpoint = endpoint;
         _settings = settings;
+        _ownership = ownership;
     }
 
     public async Task DrainAsync(CancellationToken cancellationToken)
@@ -267,7 +271,7 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
                     await _queue.AckAsync(entry.JobId, cancellationToken).ConfigureAwait(false);
                 }
                 // Runs only after the row has been acknowledged or marked delivered.
-                MarkRecordingUploaded(entry.JobId, response.TranscriptId);
+                await MarkRecordingUploadedAsync(entry.JobId, response.TranscriptId).ConfigureAwait(false);
 
                 results.Add(ToastTemplates.UploadedToServer(entry.JobId));
                 _license.ReportActive();
@@ -367,7 +371,7 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
     /// cannot be written right now only logs a warning; the delivery
     /// itself stands.
     /// </summary>
-    private void MarkRecordingUploaded(Guid jobId, int transcriptId)
+    private async Task MarkRecordingUploadedAsync(Guid jobId, int transcriptId)
     {
         // No wiring (tests that construct the drain directly): the
         // round's other outcomes stand without the marker write.
@@ -380,7 +384,8 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
         {
             // The recordings folder is resolved from the current settings on every call, so a
             // folder change applies from the next delivery.
-            QueuedMarkerDelivery.MarkDelivered(RecordingsFolderPolicy.Resolve(_settings.Current), jobId, transcriptId, _log);
+            await QueuedMarkerDelivery.MarkDeliveredAsync(RecordingsFolderPolicy.Resolve(_settings.Current), jobId, transcriptId, _log,
+                _ownership).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException)
         {

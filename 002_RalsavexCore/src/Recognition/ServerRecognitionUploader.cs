@@ -134,7 +134,8 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
             ServerUrl: sidecars.TryReadServerUrl() ?? (_endpoint is null ? null : ServerOrigin.Current(_endpoint)),
             OwnershipContext: job.OwnershipContext);
         WriteFile(sidecars.AudioUploadPath, state);
-        await TrackJournalAsync(sidecars.AudioUploadPath, state, cancellationToken).ConfigureAwait(false);
+        await CaptureOwnershipContext.TrackAsync(_ownership, state.OwnershipContext,
+            micUpload, systemUpload, sidecars.AudioUploadPath).ConfigureAwait(false);
         _log.LogInformation("Job {JobId}: audio journalled for server recognition", job.Id);
 
         // The job is done once journalled; the send may wait for the licence, the network or an
@@ -222,7 +223,7 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
             }
 
             _license.ReportActive();
-            MarkUploaded(path, state, response.TranscriptId);
+            await MarkUploadedAsync(path, state, response.TranscriptId).ConfigureAwait(false);
             Diagnostics.DiagnosticsEvents.Increment("uploads");
             _ = _toast.ShowAsync(ToastTemplates.UploadedToServer(jobId), CancellationToken.None);
             _log.LogInformation("Job {JobId}: audio uploaded, transcript_id={Id}", jobId, response.TranscriptId);
@@ -249,13 +250,13 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
         }
         catch (AudioUploadTooLargeException)
         {
-            Reject(path, state, jobId, ToastTemplates.AudioTooLarge(jobId));
+            await RejectAsync(path, state, jobId, ToastTemplates.AudioTooLarge(jobId)).ConfigureAwait(false);
             return true;
         }
         catch (ServerHttpException ex) when (ex.StatusCode is HttpStatusCode.RequestEntityTooLarge
             or HttpStatusCode.UnsupportedMediaType or HttpStatusCode.UnprocessableEntity)
         {
-            Reject(path, state, jobId, ToastTemplates.AudioRejected(jobId));
+            await RejectAsync(path, state, jobId, ToastTemplates.AudioRejected(jobId)).ConfigureAwait(false);
             return true;
         }
         catch (ServerHttpException ex) when (ex.StatusCode != HttpStatusCode.Forbidden && TranscriptRetryPolicy.IsFinalRejection(ex))
@@ -296,18 +297,25 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
     /// The server took the audio: the recording gets its uploaded marker (with the transcript id)
     /// and loses the journal and the upload copies, so retention can clean it later.
     /// </summary>
-    private void MarkUploaded(string path, AudioUploadState state, int transcriptId)
+    private async Task MarkUploadedAsync(string path, AudioUploadState state, int transcriptId)
     {
-        RecordingSidecars.ForMicPath(state.RawMicPath)?.WriteUploadedMarker(transcriptId);
+        var sidecars = RecordingSidecars.ForMicPath(state.RawMicPath);
+        sidecars?.WriteUploadedMarker(transcriptId);
+        await CaptureOwnershipContext.TrackAsync(_ownership, state.OwnershipContext, sidecars?.UploadedMarkerPath)
+            .ConfigureAwait(false);
         File.Delete(path);
         DeleteUploadCopies(state);
     }
 
     /// <summary>Terminal refusal of the audio itself: the raw tracks stay, marked rejected, and are not sent again.</summary>
-    private void Reject(string path, AudioUploadState state, Guid jobId, ToastMessage toast)
+    private async Task RejectAsync(string path, AudioUploadState state, Guid jobId, ToastMessage toast)
     {
         if (RecordingSidecars.ForMicPath(state.RawMicPath) is { } sidecars)
+        {
             File.WriteAllText(sidecars.AudioRejectedMarkerPath, state.ClientJobId);
+            await CaptureOwnershipContext.TrackAsync(_ownership, state.OwnershipContext, sidecars.AudioRejectedMarkerPath)
+                .ConfigureAwait(false);
+        }
         File.Delete(path);
         DeleteUploadCopies(state);
         _ = _toast.ShowAsync(toast, CancellationToken.None);
@@ -324,23 +332,6 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
             {
                 _log.LogDebug("Upload copy {File} left for retention ({Kind})", Path.GetFileName(copy), ex.GetType().Name);
             }
-        }
-    }
-
-    private async Task TrackJournalAsync(string path, AudioUploadState state, CancellationToken ct)
-    {
-        if (_ownership is null || state.OwnershipContext is not { } context) return;
-        try
-        {
-            await _ownership.TrackAsync(context.RecordingsRoot,
-                    Path.GetRelativePath(context.RecordingsRoot, path),
-                    context.Owner.ServerOrigin == string.Empty ? "private_capture" : "capture",
-                    context.Owner, ct)
-                .ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
-        {
-            _log.LogWarning(ex, "Could not record the ownership of the audio journal {File}", Path.GetFileName(path));
         }
     }
 

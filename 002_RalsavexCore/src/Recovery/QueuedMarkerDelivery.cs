@@ -4,6 +4,7 @@
  * retention can clean it once its window has passed.
  */
 using Microsoft.Extensions.Logging;
+using Ralsavex.Core.Audio;
 using Ralsavex.Core.Storage;
 
 namespace Ralsavex.Core.Recovery;
@@ -13,9 +14,11 @@ public static class QueuedMarkerDelivery
     /// <summary>
     /// Finds the recording of <paramref name="jobId"/> under <paramref name="recordingsRoot"/> by
     /// its queued marker (which holds the job id) and marks it delivered. A recording that is not
-    /// there (moved, deleted) only logs.
+    /// there (moved, deleted) only logs. The uploaded marker is owned as the queued marker it
+    /// replaces, which the processing tracked with the job's ownership context.
     /// </summary>
-    public static void MarkDelivered(string recordingsRoot, Guid jobId, int transcriptId, ILogger log)
+    public static async Task MarkDeliveredAsync(string recordingsRoot, Guid jobId, int transcriptId, ILogger log,
+        IRecordingsOwnershipStore? ownership = null)
     {
         if (!Directory.Exists(recordingsRoot)) return;
 
@@ -28,6 +31,10 @@ public static class QueuedMarkerDelivery
 
         RecordingPathSafety.CheckAncestors(sidecars.UploadedMarkerPath);
         sidecars.WriteUploadedMarker(transcriptId);
+        if (ownership is not null)
+            await CaptureOwnershipContext.TrackAsync(ownership,
+                await CaptureOwnershipContext.OfAsync(ownership, recordingsRoot, sidecars.QueuedMarkerPath).ConfigureAwait(false),
+                sidecars.UploadedMarkerPath).ConfigureAwait(false);
 
         // The request goes first and the queued marker last: a crash in between still leaves the
         // set findable by its marker.

@@ -2,9 +2,11 @@
  * The meeting pipeline from a recording to a transcript queued for delivery, as Program.cs joins
  * it: the coordinator hands the stopped recording to the queue, the worker transcribes both
  * channels with GigaAM (over the sherpa-onnx stand-in), saves the transcript and queues it; a
- * cancel, a too-short recording, a recording left by a crash and the repeat of a failed job.
+ * cancel, a too-short recording, a recording left by a crash, the repeat of a failed job, and the
+ * move of a processed recording out of a folder of the user's choice.
  */
 using System.Text.Json;
+using Ralsavex.Core.App;
 using Ralsavex.Core.Audio;
 using Ralsavex.Core.Notifications;
 using Ralsavex.Core.Pipeline;
@@ -12,6 +14,7 @@ using Ralsavex.Core.Recovery;
 using Ralsavex.Core.Server;
 using Ralsavex.Core.Storage;
 using Ralsavex.Core.Tests.Server;
+using Ralsavex.Core.Updates;
 
 namespace Ralsavex.Core.Tests.Pipeline;
 
@@ -96,10 +99,6 @@ public sealed class MeetingPipelineTests
         var owner = new RecordingFileOwner("ralsavex", "http://127.0.0.1:9", "install-1");
         host.Capture.Ownership = new CaptureOwnershipContext(host.Recordings, owner);
         await host.Coordinator.StartRecordingAsync(RecordingStartSource.User, CancellationToken.None);
-        // The capture tracks its files when it stops, under their place in the recordings folder.
-        foreach (var track in new[] { "_mic.wav", "_system.wav" })
-            await host.Ownership.TrackAsync(host.Recordings, "recording_" + host.Capture.Timestamp + track, "capture",
-                owner, CancellationToken.None);
         host.Now += TimeSpan.FromSeconds(2);
         await host.Coordinator.StopRecordingAsync(RecordingStopReason.User, CancellationToken.None);
 
@@ -116,6 +115,39 @@ public sealed class MeetingPipelineTests
         Assert.True(await ServerTestHost.EventuallyAsync(() =>
             host.Toasts.Shown.Any(t => t.Cause == NotificationTopics.Result(host.Capture.Timestamp) + ":too-short")));
         Assert.Equal(0, await host.Get<IRecordingsScanner>().ScanAsync(CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task RecordingProcessedInAChosenFolder_IsOwnedFileByFile_AndMovesOutWhole()
+    {
+        await using var host = await PipelineHost.StartAsync();
+        host.Capture.Folder = host.Recordings;
+        var owner = new RecordingFileOwner(AppConstants.Profile.CredentialTargetPrefix, "http://127.0.0.1:9", "install-1");
+        host.Capture.Ownership = new CaptureOwnershipContext(host.Recordings, owner);
+        await host.StartWorkerAsync();
+        await host.RecordAsync(TimeSpan.FromSeconds(5));
+        var job = Assert.Single(host.Queue.Snapshot());
+        Assert.True(await ServerTestHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
+        string[] written =
+        [
+            "recording_20250314_090000_merged.m4a", "recording_20250314_090000_mic.wav",
+            "recording_20250314_090000_queued.marker", "recording_20250314_090000_request.json",
+            "recording_20250314_090000_server.json", "recording_20250314_090000_system.wav",
+            "recording_20250314_090000_transcript.json",
+        ];
+        Assert.Equal(written, Directory.GetFiles(host.Recordings).Select(Path.GetFileName).Order());
+
+        // The move out of the chosen folder, built as AddAuditedLifecycle builds it; outside the
+        // default folder it takes only owned files and stops at any file it cannot prove owned.
+        var relocation = new RecordingsRelocation(host.Get<ISettingsStore>(), IdleBusyState.Instance, host.Ownership,
+            new PendingRecordingPathsRelocator(host.Get<ISqliteConnectionFactory>(), host.Data, ownership: host.Ownership),
+            host.Data, owner.ProfilePrefix);
+        var destination = Path.Combine(host.Root, "moved");
+        using (UpdateMaintenanceGate.BeginIsolatedScope())
+            Assert.Equal(written.Length, (await relocation.RelocateAsync(destination)).FilesMoved);
+
+        Assert.Equal(written, Directory.GetFiles(destination).Select(Path.GetFileName).Order());
+        Assert.Empty(Directory.GetFiles(host.Recordings));
     }
 
     [Fact]

@@ -105,6 +105,7 @@ internal sealed class PipelineHost : IAsyncDisposable
         services.Replace(ServiceDescriptor.Singleton<ISqliteConnectionFactory>(
             new SqliteConnectionFactory(Path.Combine(host.Data, "ralsavex.db"))));
         host.Services = services.BuildServiceProvider();
+        host.Capture.OwnershipStore = host.Ownership;
 
         // What StorageInitializer does at start, on the temp data folder.
         await host.Get<ISettingsStore>().LoadAsync(CancellationToken.None);
@@ -194,8 +195,9 @@ internal static class TestAudio
 }
 
 /// <summary>
-/// The WASAPI seam: a recording is the pair of WAVs it leaves in the recordings folder. Start and
-/// stop can be made to fail, and a capture failure can be raised as the real capture raises it.
+/// The WASAPI seam: a recording is the pair of WAVs it leaves in the recordings folder, tracked at
+/// the stop under <see cref="Ownership"/> as the real capture tracks them. Start and stop can be
+/// made to fail, and a capture failure can be raised as the real capture raises it.
 /// </summary>
 internal sealed class ScriptedCapture : IAudioCapture
 {
@@ -207,6 +209,7 @@ internal sealed class ScriptedCapture : IAudioCapture
     public Exception? StopFailure { get; set; }
     public List<bool> PauseCalls { get; } = [];
     public CaptureOwnershipContext? Ownership { get; set; }
+    public IRecordingsOwnershipStore? OwnershipStore { get; set; }
 
     public bool IsRecording => _paths is not null;
     public CaptureOwnershipContext? OwnershipContext => Ownership;
@@ -221,7 +224,7 @@ internal sealed class ScriptedCapture : IAudioCapture
         return Task.CompletedTask;
     }
 
-    public Task<(string MicPath, string SysPath)> StopAsync(CancellationToken ct)
+    public async Task<(string MicPath, string SysPath)> StopAsync(CancellationToken ct)
     {
         if (StopFailure is { } failure)
         {
@@ -230,7 +233,8 @@ internal sealed class ScriptedCapture : IAudioCapture
         }
         var paths = _paths ?? throw new InvalidOperationException("Not recording");
         _paths = null;
-        return Task.FromResult(paths);
+        await CaptureOwnershipContext.TrackAsync(OwnershipStore, Ownership, paths.Mic, paths.System);
+        return paths;
     }
 
     public void SetPaused(bool paused) => PauseCalls.Add(paused);
@@ -239,7 +243,7 @@ internal sealed class ScriptedCapture : IAudioCapture
         Failed?.Invoke(this, new AudioCaptureFailedEventArgs(original, recovery));
 }
 
-/// <summary>The Media Foundation seam: records what it was asked to merge.</summary>
+/// <summary>The Media Foundation seam: records what it was asked to merge and leaves a file there.</summary>
 internal sealed class RecordingMerger : IAudioMerger
 {
     public List<string> Outputs { get; } = [];
@@ -247,6 +251,7 @@ internal sealed class RecordingMerger : IAudioMerger
     public Task MergeAsync(string micPath, string systemPath, string outputPath, CancellationToken ct)
     {
         lock (Outputs) Outputs.Add(outputPath);
+        File.WriteAllText(outputPath, "m4a");
         return Task.CompletedTask;
     }
 }
