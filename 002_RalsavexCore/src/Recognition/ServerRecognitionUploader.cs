@@ -49,7 +49,7 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
     private readonly AudioDeadLetterSource? _deadLetters;
     private readonly IUploadActivity? _activity;
 
-    /// <summary>One send at a time: the processing worker and the poll's drain share the journals.</summary>
+    /// <summary>One send at a time: the drains of successive polls share the journals.</summary>
     private readonly SemaphoreSlim _sendGate = new(1, 1);
 
     /// <summary>A journal given up before this moment is tried again (once per start).</summary>
@@ -108,8 +108,8 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
     }
 
     /// <summary>
-    /// Prepares the 16 kHz upload copies, journals them next to the recording and tries the first
-    /// send. A send that fails stays in the journal for the drain; the job itself is done.
+    /// Prepares the 16 kHz upload copies and journals them next to the recording; the poll's drain
+    /// sends them.
     /// </summary>
     public async Task ProcessAsync(ProcessingJob job, CancellationToken cancellationToken)
     {
@@ -136,21 +136,9 @@ public sealed class ServerRecognitionUploader : IServerRecognitionUploader
         WriteFile(sidecars.AudioUploadPath, state);
         await CaptureOwnershipContext.TrackAsync(_ownership, state.OwnershipContext,
             micUpload, systemUpload, sidecars.AudioUploadPath).ConfigureAwait(false);
+        // The job is done once journalled: the send may take long or wait for the licence, the
+        // network or an update, outside the processing watchdog; the drain sends it.
         _log.LogInformation("Job {JobId}: audio journalled for server recognition", job.Id);
-
-        // The job is done once journalled; the send may wait for the licence, the network or an
-        // update, and the drain picks it up then.
-        await _sendGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            using var maintenance = UpdateMaintenanceGate.TryEnterActivity();
-            if (maintenance is null || _license.IsHolding) return;
-            await SendAsync(sidecars.AudioUploadPath, state, cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            _sendGate.Release();
-        }
     }
 
     /// <summary>

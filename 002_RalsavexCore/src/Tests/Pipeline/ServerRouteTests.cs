@@ -1,7 +1,8 @@
 /*
- * The Server route: a recording the paired server recognises is prepared as 16 kHz copies,
- * journalled beside the recording and sent; the stand-in server's licence is inactive, so the
- * send is held with the server's Retry-After, no attempt spent and one notice.
+ * The Server route: a recording the paired server recognises is prepared as 16 kHz copies and
+ * journalled beside the recording, which ends the job; the poll's drain sends it. The stand-in
+ * server's licence is inactive, so the send is held with the server's Retry-After, no attempt
+ * spent and one notice.
  */
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -40,6 +41,10 @@ public sealed class ServerRouteTests
             var job = Assert.Single(host.Queue.Snapshot());
 
             Assert.True(await ServerTestHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
+            // The job is done once journalled; nothing is sent until the poll's drain runs.
+            Assert.Empty(server.Services.GetRequiredService<ServerState>().RefusedUploads);
+            var uploader = host.Get<IServerRecognitionUploader>();
+            await uploader.DrainAsync(CancellationToken.None);
             // The server got both tracks of this job and refused them for its licence.
             var refused = Assert.Single(server.Services.GetRequiredService<ServerState>().RefusedUploads);
             Assert.StartsWith(job.Id.ToString("D") + ":", refused);
@@ -60,8 +65,8 @@ public sealed class ServerRouteTests
             Assert.Equal(0, await host.PendingTranscriptsAsync());
             Assert.Equal(0, await host.Get<IRecordingsScanner>().ScanAsync(CancellationToken.None));
 
-            // While held, the poll's drain sends nothing.
-            await host.Get<IServerRecognitionUploader>().DrainAsync(CancellationToken.None);
+            // While held, the next drain sends nothing.
+            await uploader.DrainAsync(CancellationToken.None);
             Assert.Single(server.Services.GetRequiredService<ServerState>().RefusedUploads);
         }
         finally
