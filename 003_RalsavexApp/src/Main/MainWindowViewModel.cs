@@ -78,10 +78,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private readonly IPairingMethodSource? _pairingMethod;
     private readonly ILogger<MainWindowViewModel> _log;
     /// <summary>
-    /// A DispatcherTimer, so Tick runs on the UI thread; ManageRecordingTimer keeps it running only
-    /// while ViewState is Recording.
+    /// Starts (true) or stops (false) a DispatcherTimer, so Tick runs on the UI thread;
+    /// ManageRecordingTimer keeps it running only while ViewState is Recording. Made at the first
+    /// Recording (on the UI thread, as every recompute runs), so until then no WPF type loads.
     /// </summary>
-    private readonly System.Windows.Threading.DispatcherTimer _recordingTimer;
+    private Action<bool>? _recordingTimer;
     /// <summary>
     /// Written only inside dispatcher callbacks. It starts false, so until the first HydrateAsync
     /// completes an idle window shows SetupNeeded.
@@ -330,15 +331,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         _dispatcher = dispatcher;
         _pairedNotifier = pairedNotifier;
         _log = log;
-
-        // Ticks once a second, matching the seconds resolution of TimerText.
-        _recordingTimer = new System.Windows.Threading.DispatcherTimer
-        {
-            Interval = TimeSpan.FromSeconds(1),
-        };
-        // Each tick recomputes from the coordinator's recorded elapsed time instead of counting
-        // ticks, so the display does not depend on how many ticks actually fired.
-        _recordingTimer.Tick += (_, _) => RecomputeTimer();
 
         // These handlers may be raised on other threads, so each one marshals through _dispatcher.
         // Dispose removes every subscription, including the one on the static GigaAmModel event,
@@ -1262,17 +1254,37 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         if (state == MainViewState.Recording)
         {
-            // The timer is not restarted while it is already running, so repeated recomputes
-            // during recording do not reset its tick phase.
-            if (!_recordingTimer.IsEnabled)
-            {
-                _recordingTimer.Start();
-            }
+            (_recordingTimer ??= NewRecordingTimer())(true);
         }
         else
         {
-            _recordingTimer.Stop();
+            _recordingTimer?.Invoke(false);
         }
+    }
+
+    private Action<bool> NewRecordingTimer()
+    {
+        // Ticks once a second, matching the seconds resolution of TimerText.
+        var timer = new System.Windows.Threading.DispatcherTimer
+        {
+            Interval = TimeSpan.FromSeconds(1),
+        };
+        // Each tick recomputes from the coordinator's recorded elapsed time instead of counting
+        // ticks, so the display does not depend on how many ticks actually fired.
+        timer.Tick += (_, _) => RecomputeTimer();
+        return run =>
+        {
+            if (!run)
+            {
+                timer.Stop();
+            }
+            // The timer is not restarted while it is already running, so repeated recomputes
+            // during recording do not reset its tick phase.
+            else if (!timer.IsEnabled)
+            {
+                timer.Start();
+            }
+        };
     }
 
     private void RecomputeTimer()
@@ -1356,7 +1368,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Does what RetryButtonText names, in the same order: retry a failed stop, open the
-    /// recordings folder after a stop with a reason, or start a new recording.
+    /// recordings folder after a stop with a reason, read the pairing again when the credential
+    /// store could not be read, or start a new recording.
     /// </summary>
     private async Task RetryAsync()
     {
@@ -1379,6 +1392,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             {
                 _log.LogWarning(ex, "Recordings folder could not be opened from the main window");
             }
+            return;
+        }
+
+        // «Привязку не удалось проверить … повторите попытку»: the retry is a new read, not a recording.
+        if (_credentialUnavailable)
+        {
+            await HydrateAsync();
             return;
         }
 
@@ -1457,7 +1477,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         DisposeScopeSafely(_wizardScope, "wizard");
 
         // Stops the timer so no further Tick calls RecomputeTimer.
-        _recordingTimer.Stop();
+        _recordingTimer?.Invoke(false);
     }
 
     /// <summary>

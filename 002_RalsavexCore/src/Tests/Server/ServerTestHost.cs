@@ -158,6 +158,9 @@ internal sealed class FakeCredentials : IWindowsCredentialApi
 {
     private readonly Dictionary<string, string> _secrets = new(StringComparer.Ordinal);
 
+    /// <summary>Reads fail as Credential Manager fails without a logon session.</summary>
+    public bool Unavailable { get; set; }
+
     public void Write(string target, string userName, string secret)
     {
         lock (_secrets) _secrets[target] = secret;
@@ -165,6 +168,7 @@ internal sealed class FakeCredentials : IWindowsCredentialApi
 
     public string? ReadSecret(string target)
     {
+        if (Unavailable) throw new System.ComponentModel.Win32Exception(1312);
         lock (_secrets) return _secrets.GetValueOrDefault(target);
     }
 

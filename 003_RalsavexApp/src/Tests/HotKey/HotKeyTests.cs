@@ -99,7 +99,7 @@ public class HotKeyTests
         Assert.Null(definition);
     }
 
-    private static (HotKeyService, FakeMeetingCoordinator, FakeHotKeyHost, FakeHotKeyHost) Start(ServerTestHost host)
+    internal static (HotKeyService, FakeMeetingCoordinator, FakeHotKeyHost, FakeHotKeyHost) Start(ServerTestHost host)
     {
         // Program.cs sets this from the helper mutex: only then are hotkeys registered at all.
         InteractiveInstancePolicy.AllowBackgroundCapture = true;
@@ -113,7 +113,7 @@ public class HotKeyTests
     }
 
     /// <summary>One RegisterHotKey registration: the chord it holds, a refusal to give, presses.</summary>
-    private sealed class FakeHotKeyHost : IPauseHotKeyHost
+    internal sealed class FakeHotKeyHost : IPauseHotKeyHost
     {
         public HotKeyDefinition? Registered { get; private set; }
 

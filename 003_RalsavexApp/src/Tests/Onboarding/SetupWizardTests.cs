@@ -8,6 +8,7 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Ralsavex.App.Main;
 using Ralsavex.App.Onboarding;
+using Ralsavex.App.Tests.Fakes;
 using Ralsavex.Core.Onboarding;
 using Ralsavex.Core.Tests.Server;
 
@@ -74,18 +75,6 @@ public class SetupWizardTests
         Assert.True(wizard.RetryCommand.CanExecute(null));
         wizard.RetryCommand.Execute(null);
         Assert.Equal(PairingStep.EnterCode, wizard.Step);
-    }
-
-    /// <summary>Runs each action at once, one at a time, as the one UI thread would.</summary>
-    private sealed class InlineUiDispatcher : IUiDispatcher
-    {
-        private readonly object _ui = new();
-
-        public Task InvokeAsync(Action action)
-        {
-            lock (_ui) action();
-            return Task.CompletedTask;
-        }
     }
 
     private sealed class NoMaxLink : IMaxLinkLauncher
