@@ -351,7 +351,9 @@ public static class Program
                     // The worker is a hosted service, so it starts and stops with the host rather
                     // than with any window.
                     services.AddHostedService<ProcessingQueueWorker>();
-                    services.AddSingleton<IDataWipeService, DataWipeService>();
+                    // The wipe records its reason through AppShutdown: a clean exit, no update install.
+                    services.AddSingleton<IDataWipeService>(sp => ActivatorUtilities.CreateInstance<DataWipeService>(
+                        sp, (Action<string>)AppShutdown.Request));
                     services.AddSingleton<IMicrophoneConsent, WindowsMicrophoneConsent>();
                     services.AddSingleton<IDictationTargetProbe, UiAutomationTargetProbe>();
                     // A factory is used here because the credential target prefix comes from the

@@ -3,8 +3,10 @@
  * markers in the Windows credential store, the recordings and transcripts it owns in the chosen
  * recordings folder, and its data folder (settings, database, logs). The running app holds its
  * files open, so WipeAsync starts this same program as a helper ("--wipe-data <pid> <data folder>
- * <recordings folder>") and shuts the app down; the helper waits for the app to exit, deletes,
- * and ends without starting anything else (Program.Main asks TryRunHelper first).
+ * <recordings folder>") and shuts the app down, first recording ExitReason through the callback
+ * the app gives (a deliberate exit, which installs no downloaded update); the helper waits for the
+ * app to exit, deletes, and ends without starting anything else (Program.Main asks TryRunHelper
+ * first).
  */
 using System.Diagnostics;
 using System.Globalization;
@@ -19,6 +21,9 @@ public sealed class DataWipeService : IDataWipeService
 {
     internal const string HelperArgument = "--wipe-data";
 
+    /// <summary>The shutdown reason the wipe records before it stops the app.</summary>
+    public const string ExitReason = "data-wipe";
+
     /// <summary>How long the helper waits for the app to exit before it gives up.</summary>
     private static readonly TimeSpan ExitWait = TimeSpan.FromMinutes(2);
 
@@ -27,19 +32,22 @@ public sealed class DataWipeService : IDataWipeService
     private readonly IHostApplicationLifetime _lifetime;
     private readonly ILogger<DataWipeService> _log;
     private readonly ITranscriptDeliveryLedger? _ledger;
+    private readonly Action<string>? _recordExitReason;
 
     public DataWipeService(
         ISettingsStore settings,
         IPendingTranscriptQueue queue,
         IHostApplicationLifetime lifetime,
         ILogger<DataWipeService> log,
-        ITranscriptDeliveryLedger? ledger = null)
+        ITranscriptDeliveryLedger? ledger = null,
+        Action<string>? recordExitReason = null)
     {
         _settings = settings;
         _queue = queue;
         _lifetime = lifetime;
         _log = log;
         _ledger = ledger;
+        _recordExitReason = recordExitReason;
     }
 
     public async Task<DataWipeSummary> PreviewAsync(CancellationToken ct = default)
@@ -67,6 +75,7 @@ public sealed class DataWipeService : IDataWipeService
         {
         }
         _log.LogWarning("Data wipe helper started; shutting down");
+        _recordExitReason?.Invoke(ExitReason);
         _lifetime.StopApplication();
     }
 
