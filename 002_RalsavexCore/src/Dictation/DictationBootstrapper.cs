@@ -1,8 +1,8 @@
 /*
  * Starts and stops dictation with the host, in both programs. At start it applies the saved
  * switch, takes up the clips a previous run left behind (recognized into history when dictation
- * is on, expired ones removed) and follows sleep, wake and session changes. At stop it lets the
- * clips already recorded finish before the host goes down.
+ * runs in this program, expired ones removed) and follows sleep, wake and session changes. At stop
+ * it lets the clips already recorded finish before the host goes down.
  */
 using Ralsavex.Core.Power;
 using Ralsavex.Core.Storage;
@@ -30,7 +30,9 @@ public sealed class DictationBootstrapper : IHostedService
 
     public Task StartAsync(CancellationToken cancellationToken)
     {
-        var enabled = _settings.Current.DictationEnabled;
+        // Dictation runs here only when it is on and this program holds the keys: a sibling started
+        // while the other build owns them leaves the shared clips to that build.
+        var enabled = _settings.Current.DictationEnabled && App.InteractiveInstancePolicy.AllowBackgroundCapture;
         try { _dictation.ApplyEnabled(enabled); }
         catch (Exception ex) { Serilog.Log.Error(ex, "Dictation: could not be started"); }
 

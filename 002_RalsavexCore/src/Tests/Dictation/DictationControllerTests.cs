@@ -2,30 +2,35 @@
  * Drives DictationController's clip drain as the programs run it: a recorded clip is queued, the
  * transcriber recognizes it, the text is cleaned, delivered into the window captured at key-down,
  * kept in history and the clip deleted; a clip left by an earlier run is recognized into history
- * only. The hook and the recorder are the real classes (they touch no Windows API until started);
- * only the transcriber, the text delivery, the target probe and the cues are fakes. Clips live in
- * a temp folder removed on dispose.
+ * only, and only by the program that runs dictation (DictationBootstrapper's start). The hook and
+ * the recorder are the real classes (they touch no Windows API until started); only the
+ * transcriber, the text delivery, the target probe and the cues are fakes. Clips live in a temp
+ * folder removed on dispose.
  */
 using NAudio.Wave;
+using Ralsavex.Core.App;
 using Ralsavex.Core.Dictation;
 using Ralsavex.Core.Storage;
 using Ralsavex.Core.Transcription;
 
 namespace Ralsavex.Core.Tests.Dictation;
 
+// Runs alone: one test sets the process-wide data folder and interactive-instance policy.
+[Collection(Pipeline.PipelineCollection.Name)]
 public sealed class DictationControllerTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "ralsavex-dictation-" + Guid.NewGuid().ToString("N"));
     private readonly FakeTranscriber _transcriber = new();
     private readonly FakeDelivery _delivery = new();
     private readonly FakeCues _cues = new();
+    private readonly MemorySettings _settings = new(new RalsavexSettings { DictationEnabled = true });
     private readonly DictationController _controller;
 
     public DictationControllerTests()
     {
         Directory.CreateDirectory(_dir);
         _controller = new DictationController(
-            _transcriber, new MemorySettings(new RalsavexSettings { DictationEnabled = true }),
+            _transcriber, _settings,
             new DictationKeyboardHook(), new DictationRecorder(null, null, _dir),
             cues: _cues, targetProbe: new FixedProbe(), delivery: _delivery);
     }
@@ -91,6 +96,34 @@ public sealed class DictationControllerTests : IDisposable
         Assert.False(File.Exists(leftover));
         Assert.False(File.Exists(expired));
         Assert.Equal(1, _transcriber.Calls);
+    }
+
+    [Fact]
+    public async Task A_program_started_while_the_other_build_holds_the_keys_leaves_the_left_over_clips_alone()
+    {
+        // Mini's Program.cs, when the full app holds the keys; the saved switch still says on.
+        InteractiveInstancePolicy.AllowBackgroundCapture = false;
+        RalsavexPaths.UseDataDirForThisRun(_dir);
+        try
+        {
+            Directory.CreateDirectory(DictationRecorder.ClipsDir);
+            var leftover = WriteClip(Path.Combine("dictation", "clip-left.wav"), DateTime.UtcNow.AddMinutes(-10));
+            var expired = WriteClip(Path.Combine("dictation", "clip-old.wav"), DateTime.UtcNow.AddHours(-25));
+
+            await new DictationBootstrapper(_controller, _settings).StartAsync(CancellationToken.None);
+
+            // The sweep runs off the start path; the expired clip goes in every program.
+            Assert.True(await Server.ServerTestHost.EventuallyAsync(() => !File.Exists(expired)));
+            await Task.Delay(250);
+            Assert.True(await _controller.WaitForPendingDictationsAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(0, _transcriber.Calls);
+            Assert.True(File.Exists(leftover));
+        }
+        finally
+        {
+            InteractiveInstancePolicy.AllowBackgroundCapture = true;
+            RalsavexPaths.UseDataDirForThisRun(null!);
+        }
     }
 
     private string WriteClip(string name, DateTime writtenUtc)
