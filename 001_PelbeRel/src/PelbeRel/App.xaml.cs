@@ -12,9 +12,9 @@ using Microsoft.Extensions.Logging;
 namespace PelbeRel;
 
 /// <summary>
-/// Mini's WPF application. It has no main window: the host is started once the Application
-/// exists, the tray icon carries the menu, and when WPF shuts down the host is stopped within
-/// <see cref="ShutdownBound"/>.
+/// Mini's WPF application. It has no main window: once the Application exists the tray icon is
+/// built and then the host started, the tray icon carries the menu, and when WPF shuts down the
+/// host is stopped within <see cref="ShutdownBound"/>.
 /// </summary>
 public partial class App : Application
 {
@@ -76,8 +76,9 @@ public partial class App : Application
         MiniModels models;
         try
         {
-            await _host.StartAsync();
-
+            // The tray and its notices come before the host: dictation is applied while the host
+            // starts, and what it reports then (no microphone, no key hook, the Bluetooth hint)
+            // must reach the tray. The menu re-reads the loaded settings each time it opens.
             var services = _host.Services;
             models = services.GetRequiredService<MiniModels>();
             var otherBuild = InteractiveInstancePolicy.OtherBuildHoldsInteraction;
@@ -96,6 +97,8 @@ public partial class App : Application
                 () => Dispatcher.BeginInvoke(tray.HideNotification));
             notifications.ModelNeeded += () => Dispatcher.BeginInvoke(OpenModels);
             _secondInstance.Listen(() => Dispatcher.BeginInvoke(() => tray.Notify("PelbeRel", AlreadyRunningBody)));
+
+            await _host.StartAsync();
 
             if (_otherBuildNotice.TryClaim(otherBuild))
                 tray.Notify("PelbeRel", OtherBuildNotice.MiniBody);
