@@ -2,7 +2,8 @@
  * Which build this is: its name, the identities that keep builds apart on one machine (kernel
  * object names, Velopack package, data folder, credential targets) and the server it is built for.
  * Production, Msk and Staging are fixed; a custom server build ("contour") is made by baking
- * --server-url (and optionally a test instance name) into the assembly metadata.
+ * the server address (and optionally a test instance name) into the assembly metadata: the
+ * build properties RalsavexServerUrl and RalsavexTestInstance (see Ralsavex.Core.csproj).
  */
 using System.Reflection;
 

@@ -16,7 +16,7 @@ public static class ServerUrlPolicy
     public static string? Problem(string url) =>
         IsAcceptable(url) ? null
         : "Адрес сервера в этой сборке неверный (" + url + "): нужен https://<имя>[:порт] без пути. "
-          + "Приложение не подключается — пересоберите его с правильным адресом (--server-url).";
+          + "Приложение не подключается — пересоберите его с правильным адресом (-p:RalsavexServerUrl=…).";
 
     /// <summary>
     /// Адрес без учётных данных, пути, запроса и фрагмента.
