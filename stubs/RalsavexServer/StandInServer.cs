@@ -4,11 +4,14 @@
  * transcript delivery and audio upload are always refused with 402 and a Retry-After, as the
  * server does while its licence is inactive. Error bodies are {"detail": "..."}; a token the
  * stand-in does not know (revoked by a new pairing of the same install, or issued before a
- * restart) gets 401 with the reason header device_revoked. Tests start it in-process with
+ * restart) gets 401 with the reason header device_revoked. Given a release at start, the version
+ * feed offers it, managed and signed, and the stand-in serves its file on its own origin; given
+ * a MAX bot link, the public config offers MAX pairing. Tests start it in-process with
  * Create(...) on http://127.0.0.1:0.
  */
 using System.Globalization;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Ralsavex.Core.Server;
 
@@ -17,6 +20,9 @@ namespace RalsavexServer;
 /// <summary>Builds the stand-in server.</summary>
 public static class StandInServer
 {
+    /// <summary>Where the stand-in serves the published installer, on its own origin.</summary>
+    public const string ReleaseFiles = "updates/";
+
     /// <summary>How long the stand-in asks clients to wait while its licence is inactive.</summary>
     public static readonly TimeSpan LicenceRetryAfter = TimeSpan.FromMinutes(10);
 
@@ -28,13 +34,28 @@ public static class StandInServer
 
     /// <summary>
     /// The server with its routes, not started yet. <paramref name="args"/> are the host's
-    /// (for example "--urls http://127.0.0.1:5080"); the administrator code is printed at start.
+    /// (for example "--urls http://127.0.0.1:5080") and the stand-in's own: "--release <file>
+    /// --release-version 1.2.3 [--release-key <Base64>]" and "--max-bot-link <url>". The codes,
+    /// the release and the public key to bake are printed at start.
     /// </summary>
     public static WebApplication Create(string adminCode, string? transcriptsFolder, string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
-        var state = new ServerState(adminCode, transcriptsFolder);
+        var options = builder.Configuration;
+        var maxBotLink = options["max-bot-link"];
+        // The code the MAX bot would send: six digits, other than the administrator's.
+        string? maxCode = null;
+        while (maxBotLink is not null && (maxCode is null || maxCode == adminCode))
+            maxCode = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+        var state = new ServerState(adminCode, transcriptsFolder)
+        {
+            MaxBotLink = maxBotLink,
+            MaxCode = maxCode,
+            PublishedRelease = options["release"] is { } file
+                ? ServerState.Release.Publish(file, options["release-version"] ?? throw new ArgumentException("--release needs --release-version"), options["release-key"])
+                : null,
+        };
         builder.Services.AddSingleton(state);
         var app = builder.Build();
         var log = app.Logger;
@@ -43,6 +64,15 @@ public static class StandInServer
             Console.WriteLine("Ralsavex stand-in server on " + string.Join(", ", app.Urls));
             Console.WriteLine("Administrator pairing code: " + adminCode);
             Console.WriteLine("Transcripts folder: " + (transcriptsFolder ?? "(none)"));
+            if (state.MaxCode is not null)
+                Console.WriteLine("MAX bot link: " + maxBotLink + "; the code the bot would send: " + state.MaxCode);
+            if (state.PublishedRelease is { } release)
+            {
+                Console.WriteLine($"Release {release.Version}: {release.File} (SHA-256 {release.Sha256})");
+                Console.WriteLine("Update public key to bake: -p:RalsavexUpdatePublicKey=" + release.PublicKey);
+                if (options["release-key"] is null)
+                    Console.WriteLine("Signing key made now (keep it with --release-key): " + release.SigningKey);
+            }
         });
 
         app.MapGet(ServerRoutes.Health, () => Results.Json(new { status = "ok" }, Json));
@@ -51,29 +81,42 @@ public static class StandInServer
         {
             bot_username = "ralsavex_bot",
             telegram_pairing_enabled = false,
-            max_pairing_enabled = false,
+            max_pairing_enabled = maxBotLink is not null,
+            max_bot_link = maxBotLink,
         }, Json));
 
         app.MapPost(ServerRoutes.Pair, async (HttpRequest request) =>
         {
             var body = await ReadJsonAsync(request);
             var installId = Text(body, "install_id") ?? Guid.NewGuid().ToString("D");
-            var (device, locked) = state.Pair(
+            var (device, locked, waiting) = state.Pair(
                 Text(body, "code"), installId, Text(body, "user_name") ?? "", Text(body, "device_name") ?? "", DateTimeOffset.UtcNow);
             if (locked is { } wait)
                 return Error(HttpStatusCode.TooManyRequests, "Слишком много попыток ввода кода. Подождите минуту и попробуйте снова.", wait);
-            if (device is null)
+            if (waiting)
+                log.LogInformation("MAX pairing of {User} ({Device}) waits for approval: type \"approve {Install}\" and press Enter",
+                    Text(body, "user_name"), Text(body, "device_name"), installId);
+            else if (device is null)
                 return Error(HttpStatusCode.NotFound, "Код привязки не найден. Проверьте код у администратора.");
-            log.LogInformation("Device paired: {User} ({Device}), install {Install}", device.UserName, device.DeviceName, installId);
-            return Results.Json(new { device_token = device.Token, status = "paired", warning = (string?)null, install_id = installId }, Json);
+            else
+                log.LogInformation("Device paired: {User} ({Device}), install {Install}", device.UserName, device.DeviceName, installId);
+            return Results.Json(new
+            {
+                device_token = device?.Token,
+                status = waiting ? "pending" : "paired",
+                warning = (string?)null,
+                install_id = installId,
+                max_pairing_enabled = maxBotLink is not null,
+                max_bot_link = maxBotLink,
+            }, Json);
         });
 
         app.MapPost(ServerRoutes.PairResult, async (HttpRequest request) =>
         {
             var body = await ReadJsonAsync(request);
-            var device = state.PairResult(Text(body, "code"), Text(body, "install_id") ?? "");
-            return device is null
-                ? Error(HttpStatusCode.NotFound, "Заявка на привязку не найдена.")
+            var (device, waiting) = state.PairResult(Text(body, "code"), Text(body, "install_id") ?? "");
+            return waiting ? Results.Json(new { device_token = (string?)null, status = "pending" }, Json)
+                : device is null ? Error(HttpStatusCode.NotFound, "Заявка на привязку не найдена.")
                 : Results.Json(new { device_token = device.Token, status = "paired" }, Json);
         });
 
@@ -162,15 +205,34 @@ public static class StandInServer
             return Results.Json(new { status = "received" }, Json);
         });
 
-        // No release is published here: the feed names the asking version as the latest.
-        app.MapGet(ServerRoutes.VersionFeed, (HttpRequest request) => Results.Json(new
-        {
-            platform = "windows",
-            latest = request.Headers["X-App-Version"].ToString(),
-            min = "",
-            url = "",
-            notes = "",
-        }, Json));
+        // Without a release the feed names the asking version as the latest: nothing is offered.
+        // A release is offered to everyone (rollout 100 %), from the stand-in's own origin.
+        app.MapGet(ServerRoutes.VersionFeed, (HttpRequest request) => state.PublishedRelease is not { } release
+            ? Results.Json(new
+            {
+                platform = "windows",
+                latest = request.Headers["X-App-Version"].ToString(),
+                min = "",
+                url = "",
+                notes = "",
+            }, Json)
+            : Results.Json(new
+            {
+                platform = "windows",
+                latest = release.Version,
+                min = "",
+                url = $"{request.Scheme}://{request.Host}/{ReleaseFiles}{Uri.EscapeDataString(Path.GetFileName(release.File))}",
+                notes = "",
+                source = "db",
+                rollout = new { version = release.Version, percent = 100 },
+                sha256 = release.Sha256,
+                signature = release.Signature,
+            }, Json));
+
+        app.MapGet(ReleaseFiles + "{name}", (string name) =>
+            state.PublishedRelease is { } release && name == Path.GetFileName(release.File)
+                ? Results.File(release.File, "application/octet-stream")
+                : Error(HttpStatusCode.NotFound, "Файл не найден."));
 
         return app;
     }

@@ -95,13 +95,15 @@ public static class OwnServerUpdatePolicy
     }
 
     /// <summary>
-    /// Возвращает абсолютный HTTPS-URL без учётных данных; если origin задан (или требуется профилем
-    /// сборки), URL должен принадлежать тому же origin. Иначе возвращает null.
+    /// Возвращает абсолютный HTTPS-URL без учётных данных (http:// — только на локальный хост, как
+    /// и адрес сервера); если origin задан (или требуется профилем сборки), URL должен принадлежать
+    /// тому же origin. Иначе возвращает null.
     /// </summary>
     public static Uri? AllowedUrl(string? raw, Uri? serverOrigin = null)
     {
         if (string.IsNullOrWhiteSpace(raw) || !Uri.TryCreate(raw.Trim(), UriKind.Absolute, out Uri url)
-            || url.Scheme != Uri.UriSchemeHttps || string.IsNullOrEmpty(url.Host)
+            || (url.Scheme != Uri.UriSchemeHttps && !App.ServerUrlPolicy.IsAcceptable(url.GetLeftPart(UriPartial.Authority)))
+            || string.IsNullOrEmpty(url.Host)
             || !string.IsNullOrEmpty(url.UserInfo))
         {
             return null;
