@@ -53,14 +53,15 @@ internal sealed class ServerTestHost : IAsyncDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    public static async Task<ServerTestHost> StartAsync()
+    /// <param name="serverArgs">The stand-in's own options, e.g. "--max-bot-link", "https://…".</param>
+    public static async Task<ServerTestHost> StartAsync(params string[] serverArgs)
     {
         var root = Path.Combine(Path.GetTempPath(), "ralsavex-server-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(root, "server-transcripts"));
         Directory.CreateDirectory(Path.Combine(root, "recordings"));
         Directory.CreateDirectory(Path.Combine(root, "data"));
 
-        var server = StandInServer.Create(AdminCode, Path.Combine(root, "server-transcripts"), ["--urls", "http://127.0.0.1:0"]);
+        var server = StandInServer.Create(AdminCode, Path.Combine(root, "server-transcripts"), ["--urls", "http://127.0.0.1:0", .. serverArgs]);
         await server.StartAsync();
         var origin = ServerOrigin.Normalize(server.Urls.Single())!;
 

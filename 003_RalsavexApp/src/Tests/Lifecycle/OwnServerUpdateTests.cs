@@ -1,24 +1,21 @@
 /*
  * Own-server updates (A11): OwnServerUpdateService's hourly check through OwnServerUpdater and
- * the real server client, on the version feed of the stand-in server (ServerTestHost). The
- * stand-in publishes no release: its feed names the asking version as the latest, unmanaged.
- * The running version is handed in, as Program.cs hands in Velopack's. The installer download
- * is checked on its own: the stand-in serves no installers, so a handler in the test serves the
- * bytes, and the release is signed with a key made for the test.
+ * the real server client, on the version feed of the stand-in server (ServerTestHost). Without a
+ * release the stand-in's feed names the asking version as the latest, unmanaged; given one
+ * (--release), it offers it signed, serves the installer, and a custom-server build fetches and
+ * verifies it. The running version is handed in, as Program.cs hands in Velopack's.
  */
-using System.Net;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Logging.Abstractions;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
-using Org.BouncyCastle.Security;
 using Ralsavex.App.Lifecycle;
 using Ralsavex.Core;
+using Ralsavex.Core.App;
 using Ralsavex.Core.Notifications;
 using Ralsavex.Core.Server;
 using Ralsavex.Core.Storage;
 using Ralsavex.Core.Tests.Server;
 using Ralsavex.Core.Updates;
+using RalsavexServer;
 
 namespace Ralsavex.App.Tests.Lifecycle;
 
@@ -58,69 +55,55 @@ public class OwnServerUpdateTests
     }
 
     [Theory]
-    [InlineData(false, false, true)]
-    // Bytes changed on the way: the digest does not match.
-    [InlineData(true, false, false)]
-    // Signed by another key: refused before anything is fetched.
-    [InlineData(false, true, false)]
-    public async Task Only_an_installer_signed_by_the_build_key_and_matching_its_digest_is_kept(
-        bool tampered, bool foreignKey, bool kept)
+    [InlineData(false, false)]
+    // Bytes changed after the stand-in signed them: the digest does not match.
+    [InlineData(true, false)]
+    // The build bakes another key than the one the stand-in signed with: refused before anything
+    // is fetched.
+    [InlineData(false, true)]
+    public async Task A_custom_server_build_keeps_only_the_stand_ins_release_signed_by_its_baked_key(bool tampered, bool foreignKey)
     {
-        var dir = Path.Combine(Path.GetTempPath(), "ralsavex-updates-" + Guid.NewGuid().ToString("N"));
+        var release = Path.Combine(Path.GetTempPath(), "ralsavex-release-" + Guid.NewGuid().ToString("N"));
+        var installer = Path.Combine(release, OwnServerUpdatePolicy.InstallerFileName("2.0.0"));
+        Directory.CreateDirectory(release);
+        await File.WriteAllBytesAsync(installer, RandomNumberGenerator.GetBytes(200_000));
         try
         {
-            var installer = RandomNumberGenerator.GetBytes(200_000);
-            var sha = Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant();
-            var key = new Ed25519PrivateKeyParameters(new SecureRandom());
-            var signer = foreignKey ? new Ed25519PrivateKeyParameters(new SecureRandom()) : key;
-            var served = installer.ToArray();
-            if (tampered) served[^1] ^= 0xFF;
-            var files = new ServeBytes(served);
-            var publicKey = Convert.ToBase64String(key.GeneratePublicKey().GetEncoded());
-            var updater = new OwnServerUpdater(null!, new HttpClient(files), dir, NullLogger<OwnServerUpdater>.Instance) { PublicKey = publicKey };
-            var release = new OwnUpdateDecision(OwnUpdateStatus.Available, "2.0.0",
-                new Uri("https://127.0.0.1/updates/" + OwnServerUpdatePolicy.InstallerFileName("2.0.0")), sha,
-                SignedManifest: Sign(signer, UpdateSignature.Message("2.0.0", sha)));
-
-            if (kept)
+            await using var host = await ServerTestHost.StartAsync("--release", installer, "--release-version", "2.0.0");
+            if (tampered) await File.WriteAllBytesAsync(installer, RandomNumberGenerator.GetBytes(200_000));
+            var published = host.ServerState.PublishedRelease!;
+            // Joined as Program.cs joins them in a custom-server build baked for the stand-in: its
+            // address pins the installer's origin, and the key it printed checks the signature.
+            var updater = new OwnServerUpdater(host.Get<IServerClient>(), new HttpClient(OwnServerUpdater.CreateDownloadHandler()),
+                Path.Combine(host.Root, "updates"), NullLogger<OwnServerUpdater>.Instance,
+                endpoints: new SettingsServerEndpointProvider(host.Get<ISettingsStore>(), BuildProfile.Contour(host.Origin)))
             {
-                var path = await updater.DownloadVerifiedAsync(release, CancellationToken.None);
-                await using (var held = await OwnServerUpdater.OpenVerifiedAsync(path, "2.0.0", sha, CancellationToken.None, publicKey))
-                    Assert.NotNull(held);
+                PublicKey = foreignKey ? ServerState.Release.Publish(installer, "2.0.0", null).PublicKey : published.PublicKey,
+            };
+            var offers = new UpdateOfferState();
+            var guard = new UpdateGuardStore(Path.Combine(host.Root, "update-guard.json"));
+            var service = new OwnServerUpdateService(updater, host.Get<ISettingsStore>(), host.Get<IToastNotificationService>(),
+                NullLogger<OwnServerUpdateService>.Instance, offers, guard, TimeProvider.System, () => "1.0.0");
+
+            await service.CheckOnceAsync(CancellationToken.None);
+
+            if (!tampered && !foreignKey)
+            {
+                Assert.Equal("2.0.0", offers.Current?.Version);
                 var copy = Assert.Single(updater.LocalCopies());
-                Assert.Equal(("2.0.0", path), (copy.Version, copy.InstallerPath));
+                await using var held = await OwnServerUpdater.OpenVerifiedAsync(copy.InstallerPath, "2.0.0", published.Sha256, CancellationToken.None, updater.PublicKey);
+                Assert.NotNull(held);
             }
             else
             {
-                var refused = await Assert.ThrowsAsync<InvalidDataException>(() => updater.DownloadVerifiedAsync(release, CancellationToken.None));
-                Assert.True(UpdateVerification.IsFailure(refused));
+                Assert.Null(offers.Current);
                 Assert.Empty(updater.LocalCopies());
-                Assert.Equal(foreignKey ? 0 : 1, files.Requests);
+                Assert.NotNull(guard.Load().RejectedRelease);
             }
         }
         finally
         {
-            if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
-        }
-    }
-
-    private static string Sign(Ed25519PrivateKeyParameters key, byte[] message)
-    {
-        var signer = new Ed25519Signer();
-        signer.Init(true, key);
-        signer.BlockUpdate(message, 0, message.Length);
-        return Convert.ToBase64String(signer.GenerateSignature());
-    }
-
-    /// <summary>The server's installer file: every request gets the same bytes.</summary>
-    private sealed class ServeBytes(byte[] bytes) : HttpMessageHandler
-    {
-        public int Requests;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Interlocked.Increment(ref Requests);
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) });
+            Directory.Delete(release, recursive: true);
         }
     }
 }

@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Ralsavex.App.Main;
 using Ralsavex.App.Onboarding;
 using Ralsavex.Core.Onboarding;
+using Ralsavex.Core.Server;
 using Ralsavex.Core.Tests.Server;
 
 namespace Ralsavex.App.Tests.Onboarding;
@@ -74,6 +75,35 @@ public class SetupWizardTests
         Assert.True(wizard.RetryCommand.CanExecute(null));
         wizard.RetryCommand.Execute(null);
         Assert.Equal(PairingStep.EnterCode, wizard.Step);
+    }
+
+    [Fact]
+    public async Task A_max_pairing_waits_for_the_administrator_and_pairs_once_approved()
+    {
+        await using var host = await ServerTestHost.StartAsync("--max-bot-link", "https://max.example/ralsavex_bot");
+        using var wizard = new SetupWizardViewModel(host.Get<PairingFlow>(), new NoMaxLink(), new InlineUiDispatcher());
+        await wizard.LoadPairingMethodAsync();
+        wizard.UserName = "Анна Петрова";
+        await wizard.ContinueNameCommand.ExecuteAsync(null);
+        // The stand-in offers MAX: the bot is opened first, and it would send the code.
+        Assert.Equal(PairingStep.OpenBot, wizard.Step);
+        Assert.True(wizard.HasMaxLink);
+        await wizard.OpenBotCommand.ExecuteAsync(null);
+        wizard.PairingCode = host.ServerState.MaxCode!;
+
+        var submitted = wizard.SubmitCodeCommand.ExecuteAsync(null);
+        Assert.True(await ServerTestHost.EventuallyAsync(() => wizard.Step == PairingStep.WaitingApproval));
+        // Past the first pair-result poll, which answers pending.
+        await Task.Delay(TimeSpan.FromSeconds(new PairingOptions().PollInitialSeconds + 0.5));
+        Assert.Equal(PairingStep.WaitingApproval, wizard.Step);
+        Assert.Null(host.StoredToken());
+        // What "approve <install id>" at the stand-in's console does.
+        var installId = await host.Get<IDeviceInstallIdStore>().GetOrCreateForServerAsync(new Uri(host.Origin), CancellationToken.None);
+        Assert.NotNull(host.ServerState.Approve(installId));
+        await submitted;
+
+        Assert.Equal(PairingStep.Done, wizard.Step);
+        Assert.Equal("Анна Петрова", host.ServerState.DeviceFor(host.StoredToken())?.UserName);
     }
 
     /// <summary>Runs each action at once, one at a time, as the one UI thread would.</summary>
