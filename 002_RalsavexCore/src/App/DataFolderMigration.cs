@@ -100,9 +100,11 @@ public static class DataFolderMigration
         DateTime nowUtc)
     {
         var results = new List<(string, DataMigrationResult)>();
+        var index = 0;
         foreach (var folder in FindSetupRollbackDirs(legacyDir))
         {
-            var result = Run(folder, dataDir, nowUtc);
+            // Each folder gets its own second so the moved-aside names stay distinct.
+            var result = Run(folder, dataDir, nowUtc.AddSeconds(index++));
             if (result.Status != DataMigrationStatus.NothingToMove)
                 results.Add((Path.GetFileName(folder), result));
         }
