@@ -123,11 +123,11 @@ public sealed class AacAudioMerger : IAudioMerger
                 };
             }
 
-            // Inputs with more than one channel feed extra input channels; only input channels 0
-            // and 1 are routed, so a stereo mic would fill only the left output.
+            // Inputs with more than one channel feed extra input channels; the system track starts
+            // after all mic channels, so a stereo mic fills only the left output with its first channel.
             var multiplexer = new MultiplexingSampleProvider(new[] { micReader, systemSource }, 2);
             multiplexer.ConnectInputToOutput(0, 0);   // mic -> left channel
-            multiplexer.ConnectInputToOutput(1, 1);   // system -> right channel
+            multiplexer.ConnectInputToOutput(micReader.WaveFormat.Channels, 1);   // system -> right channel
 
             // The wrapper sits outermost, so every encoder read checks cancellation.
             IWaveProvider source = new CancellationWaveProvider(PrepareEncoderInput(multiplexer), ct);
