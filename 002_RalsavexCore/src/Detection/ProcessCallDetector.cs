@@ -367,6 +367,10 @@ namespace Ralsavex.Core.Detection {
                 // CallStarted.
                 var isNewCall = CurrentCall is null || IdentityOf(CurrentCall) != currentIdentity;
                 if (isNewCall) {
+                    var previous = CurrentCall;
+                    if (previous is not null && previous.AppName != current.AppName) {
+                        events.Enqueue(() => FireCallEnded(previous));
+                    }
                     CurrentCall = current;
                     _state = CallDetectionState.InCall;
                     _log.LogInformation(
