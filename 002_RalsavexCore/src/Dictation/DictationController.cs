@@ -567,6 +567,7 @@ public sealed class DictationController : IDisposable
         {
             Diagnostics.DiagnosticsEvents.RecordError("permission_missing", null);
             _sessions.Abort(_sessionId, true);
+            ReleaseClipActivity();
             _mode.Reset();
             _hook.ConsumeEscape = false;
             _cues.Play(DictationCue.Error);
