@@ -97,7 +97,7 @@ public static class DictationTextCleaner {
             "subscribe to my channel",
             "please subscribe",
             "like and subscribe",
-            "don't forget to subscribe",
+            "dont forget to subscribe",
             "see you next video",
             "subtitles by the amara.org community",
         };
