@@ -59,11 +59,12 @@ public static partial class LogScrubber
     private static partial Regex HomePath();
 
     /// <summary>
-    /// Group 1 keeps the key, an optional quote, the separator and an opening quote. The value runs
-    /// up to whitespace, a comma, semicolon, brace or quote, so password: "abc" becomes password:
-    /// "[redacted]".
+    /// Group 1 keeps the key, an optional quote, the separator, an opening quote and any Bearer or
+    /// Basic word. The value runs up to whitespace, a comma, semicolon, brace or quote, so password:
+    /// "abc" becomes password: "[redacted]" and Authorization: Bearer xyz becomes Authorization:
+    /// Bearer [redacted].
     /// </summary>
-    [GeneratedRegex(@"(?i)((?:token|authorization|password)""?\s*[=:]\s*""?)[^\s,;}""]+")]
+    [GeneratedRegex(@"(?i)((?:token|authorization|password)""?\s*[=:]\s*""?(?:(?:bearer|basic)\s+)?)[^\s,;}""]+")]
     private static partial Regex Token();
 
     [GeneratedRegex(@"[\w.+-]+@[\w.-]+\.[A-Za-z]{2,}")]
