@@ -520,12 +520,13 @@ public sealed partial class PairingFlow : IAsyncDisposable
             // otherwise the fixed message above is shown.
             FailWith(code, DetailOr(ex, userMessage), ex);
         }
-        catch (Exception ex) when (IsReplayablePairFailure(ex))
+        catch (Exception ex) when (IsReplayablePairFailure(ex) || ex is HttpRequestException tls && IsCertificateError(tls))
         {
             // Timeout / transport wobble — each was already retried; the
             // request may still have been received, so its install id must
-            // never be reused.
-            string retiredId = _options.ReplaceInstallIdAfterRequestLoss ? Guid.NewGuid().ToString() : installId;
+            // never be reused. A certificate error stops the request before it
+            // is sent: its id is kept, and it only gets its own text below.
+            string retiredId = _options.ReplaceInstallIdAfterRequestLoss && IsReplayablePairFailure(ex) ? Guid.NewGuid().ToString() : installId;
             // With the option on, a fresh GUID replaces the stored id; with it off, the id that
             // was sent is written back unchanged. Either way, the remembered active id is cleared.
             await _installIds.ReplaceWithAsync(retiredId, ct).ConfigureAwait(false);
@@ -572,9 +573,9 @@ public sealed partial class PairingFlow : IAsyncDisposable
     /// </summary>
     private async Task HandlePairResultAsync(string? status, string? token, string? warning, CancellationToken ct)
     {
-        // Status is matched as exact lowercase text here. A paired result needs a non-blank token,
+        // Status is matched ignoring letter case here. A paired result needs a non-blank token,
         // and a pending result must carry none. Anything else is treated as a malformed response.
-        switch (status)
+        switch (status?.ToLowerInvariant())
         {
             case "paired" when !string.IsNullOrWhiteSpace(token):
                 bool saved = await TrySaveTokenAsync(token!, ct);
@@ -771,12 +772,12 @@ public sealed partial class PairingFlow : IAsyncDisposable
                     ReturnToCodeEntryAfterCancel();
                     return;
                 }
-                // This is set only when nothing is active. A ReplacementInstallId that parses as a
-                // GUID is stored in its lowercase hyphenated form; otherwise the id that was just
-                // sent is kept.
-                _activeInstallId ??= Guid.TryParse(result.ReplacementInstallId, out Guid acceptedId)
+                // A ReplacementInstallId that parses as a GUID is stored in its lowercase
+                // hyphenated form; otherwise the active id is kept, or the id that was just sent
+                // when nothing is active.
+                _activeInstallId = Guid.TryParse(result.ReplacementInstallId, out Guid acceptedId)
                     ? acceptedId.ToString()
-                    : installId;
+                    : _activeInstallId ?? installId;
                 // A non-blank replacement id that is not a GUID ends the wait, because the device
                 // could not keep polling under that id.
                 if (!string.IsNullOrWhiteSpace(result.ReplacementInstallId)
