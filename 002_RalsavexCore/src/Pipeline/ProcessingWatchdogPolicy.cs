@@ -87,7 +87,7 @@ public sealed record ProcessingWatchdogPolicy(
     /// the queue genuinely had work") it is subtracted — not counted as a stall.
     /// </summary>
     public TimeSpan SleptTime(TimeSpan sinceLastCheck)
-        => sinceLastCheck <= CheckInterval + CheckInterval + SleepGapTolerance
+        => sinceLastCheck <= CheckInterval + SleepGapTolerance
             ? TimeSpan.Zero
             : sinceLastCheck - CheckInterval;
 
