@@ -42,7 +42,8 @@ public sealed class MyTranscriptsPollTaskHandler : IPollTaskHandler
         {
             int? id = null;
             if (task.Payload is { ValueKind: System.Text.Json.JsonValueKind.Object } p &&
-                p.TryGetProperty("transcript_id", out var v) && v.TryGetInt32(out var value) && value > 0) id = value;
+                p.TryGetProperty("transcript_id", out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number &&
+                v.TryGetInt32(out var value) && value > 0) id = value;
             // Fire-and-forget, so polling is never blocked by the sync. The sync logs its own
             // errors.
             _ = SyncInBackgroundAsync(id, serverUrl, ct);
