@@ -332,7 +332,7 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
                 // built above.
                 results.Add(ToastTemplates.UploadRefused(entry.JobId, ex.ServerDetail));
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
             {
                 // Recall gate again: a removal that landed during a failed
                 // attempt gets no reschedule.
@@ -359,7 +359,8 @@ public sealed class PendingTranscriptDrain : IPendingTranscriptDrain
                 var nextAt = _clock.UtcNow + TranscriptRetryPolicy.BackoffFor(nextAttempt);
                 _log.LogWarning(ex, "PendingTranscriptDrain: job {JobId} failed (attempt {Attempt}), next try at {Next:O}", entry.JobId, nextAttempt, nextAt);
                 // The row is requeued by id at the computed time. This catch also receives any
-                // failure of the queue or ledger calls inside the try.
+                // failure of the queue or ledger calls inside the try, except the round's own
+                // cancellation, which ends the round with no attempt spent.
                 await _queue.RequeueByIdAsync(entry.JobId, nextAt, cancellationToken).ConfigureAwait(false);
             }
         }
