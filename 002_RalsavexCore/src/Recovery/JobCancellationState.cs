@@ -7,6 +7,9 @@ public enum JobCancellationState
 {
     NotCancelled,
     Cancelled,
-    /// <summary>Part of the recordings tree could not be read and the job's folder was not found.</summary>
+    /// <summary>
+    /// A folder of the recordings tree could not be read, or a marker could not be read and the
+    /// job's folder was not found.
+    /// </summary>
     Unknown,
 }

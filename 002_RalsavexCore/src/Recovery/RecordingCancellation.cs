@@ -122,8 +122,8 @@ public static class RecordingCancellation
     /// found BY ITS QUEUED MARKER, which names the job.
     ///
     /// Returns <see cref="JobCancellationState.Unknown"/> when no marker for the job could be
-    /// found, some part of the tree could not be read or traversed, and the job's folder could
-    /// not be located.
+    /// found and either some folder of the tree could not be read or traversed, or a marker
+    /// could not be read and the job's folder could not be located.
     /// </summary>
     public static JobCancellationState CheckJob(string root, Guid jobId) =>
         CheckJob(root, jobId, RecordingFolderReader.Disk);
@@ -172,8 +172,11 @@ public static class RecordingCancellation
         }
 
         // A complete walk already returned above, so reaching here means something was unreadable:
-        // NotCancelled only when the job's own folder was still found, otherwise Unknown.
-        return located is null ? JobCancellationState.Unknown : JobCancellationState.NotCancelled;
+        // NotCancelled only when every folder was read and the job's own folder was still found,
+        // otherwise Unknown (an unread folder may hold this job's marker).
+        return located is null || scan.UnreadableFolders > 0
+            ? JobCancellationState.Unknown
+            : JobCancellationState.NotCancelled;
     }
 
     /// <summary>
