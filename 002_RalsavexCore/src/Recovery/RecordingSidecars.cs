@@ -44,9 +44,13 @@ public sealed record RecordingSidecars(string Directory, string Timestamp)
     public static RecordingSidecars? ForMicPath(string micPath)
     {
         var directory = Path.GetDirectoryName(micPath);
-        // Only the last extension is removed, so `.raw.wav` leaves `.raw` in the stem and fails
-        // the `_mic` suffix check, returning null.
-        var stem = Path.GetFileNameWithoutExtension(micPath); // drops .wav and .raw.wav
+        // The last extension is removed first; a remaining `.wav.raw` from the `.raw.wav` form is
+        // then removed too, so both forms reach the `_mic` suffix check.
+        var stem = Path.GetFileNameWithoutExtension(micPath); // drops .wav
+        if (stem.EndsWith(".wav.raw", StringComparison.Ordinal))
+        {
+            stem = stem[..^".wav.raw".Length]; // and the rest of .wav.raw.wav
+        }
         if (string.IsNullOrEmpty(directory) || !stem.StartsWith("recording_", StringComparison.Ordinal)
             || !stem.EndsWith("_mic", StringComparison.Ordinal))
         {
