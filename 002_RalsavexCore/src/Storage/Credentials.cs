@@ -101,8 +101,6 @@ public sealed class WindowsCredentialStore : IDeviceTokenStore
     /// </summary>
     private string? MigrateLegacyToken(Uri server, string target)
     {
-        if (!CredentialTargetPolicy.CanMigrateGlobalLegacy(_profile, server))
-            return null;
         var marker = CredentialTargetPolicy.MigrationMarker(target);
         // Any marker value means migration already ran or the token was saved or deleted since;
         // never resurrect an old token then.
@@ -110,7 +108,7 @@ public sealed class WindowsCredentialStore : IDeviceTokenStore
             return null;
         // The host-specific legacy entry wins over the single global one.
         var legacy = _api.ReadSecret(CredentialTargetPolicy.LegacyHostTarget(_profile, server, "deviceToken"));
-        if (string.IsNullOrEmpty(legacy))
+        if (string.IsNullOrEmpty(legacy) && CredentialTargetPolicy.CanMigrateGlobalLegacy(_profile, server))
             legacy = _api.ReadSecret(LegacyDeviceTokenTarget);
         if (string.IsNullOrEmpty(legacy))
             return null;
