@@ -163,7 +163,8 @@ public sealed class RecordingsOwnershipStore : IRecordingsOwnershipStore
         // If a private capture is tracked again as a capture by the same profile, it keeps its
         // original private owner and kind. The later call therefore cannot relabel it with a
         // server origin.
-        var old = manifest.Entries.Find(e => e.RelativePath == relativePath);
+        var old = manifest.Entries.Find(e => string.Equals(e.RelativePath, relativePath,
+            RecordingPathSafety.Comparison));
         if (old?.Kind == "private_capture" &&
             old.Owner.ProfilePrefix == owner.ProfilePrefix &&
             kind is "capture" or "private_capture")
@@ -177,7 +178,8 @@ public sealed class RecordingsOwnershipStore : IRecordingsOwnershipStore
             throw new IOException("Файл принадлежит другому подключению Ralsavex.");
         // At most one row exists per relative path, because the old row is removed before the new
         // one is added.
-        manifest.Entries.RemoveAll(e => e.RelativePath == relativePath);
+        manifest.Entries.RemoveAll(e => string.Equals(e.RelativePath, relativePath,
+            RecordingPathSafety.Comparison));
         manifest.Entries.Add(new OwnedRecordingFile(relativePath, kind, owner, hash));
         await SaveAsync(root, manifest).ConfigureAwait(false);
     }
