@@ -134,17 +134,16 @@ public sealed class SqlitePendingTranscriptQueue : IPendingTranscriptQueue, ITra
         await using var tx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, cancellationToken).ConfigureAwait(false);
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var claimOrigin = ActiveOrigin;
-        // Marking and reading happen in one serializable transaction, so two concurrent drains
-        // cannot both mark the same row. The SELECT then returns every in-flight row of this
-        // origin.
-        await conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE pending_transcripts SET in_flight = 1 WHERE in_flight = 0 AND deferred = 0 AND next_attempt_at <= @Now "
-            + "AND (@Origin IS NULL OR server_url = @Origin)", new { Now = now, Origin = claimOrigin }, tx, cancellationToken: cancellationToken)).ConfigureAwait(false);
-        // The origin filter is repeated here so that in-flight rows of another origin are never
-        // returned to this drain.
+        // Reading and marking happen in one serializable transaction, so two concurrent drains
+        // cannot both mark the same row. Only the rows marked by this claim are returned.
+        // The origin filter keeps rows of another origin out of this drain.
         var raw = (await conn.QueryAsync<RawRow>(new CommandDefinition(
             "SELECT id, job_id, request_json, enqueued_at, retry_count, next_attempt_at, server_url "
-            + "FROM pending_transcripts WHERE in_flight = 1 AND (@Origin IS NULL OR server_url = @Origin) ORDER BY enqueued_at, id", new { Origin = claimOrigin }, tx, cancellationToken: cancellationToken)).ConfigureAwait(false)).AsList();
+            + "FROM pending_transcripts WHERE in_flight = 0 AND deferred = 0 AND next_attempt_at <= @Now "
+            + "AND (@Origin IS NULL OR server_url = @Origin) ORDER BY enqueued_at, id", new { Now = now, Origin = claimOrigin }, tx, cancellationToken: cancellationToken)).ConfigureAwait(false)).AsList();
+        if (raw.Count > 0)
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE pending_transcripts SET in_flight = 1 WHERE id IN @Ids", new { Ids = raw.Select(r => r.id).ToArray() }, tx, cancellationToken: cancellationToken)).ConfigureAwait(false);
         // Unreadable rows are removed from (or parked in) the claim inside the same transaction.
         // They never reach the caller and are not claimed again in a loop.
         var (entries, poisonIds) = DeserializeRowsLenient(raw);

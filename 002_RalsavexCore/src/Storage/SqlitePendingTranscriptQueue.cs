@@ -193,32 +193,33 @@ public sealed class SqlitePendingTranscriptQueue(
     }
 
     /// <summary>
-    /// Marks every eligible row in scope as in_flight, then returns all in_flight rows in scope.
-    /// Rows claimed by an earlier call that were never acked or released are therefore returned
-    /// again.
+    /// Marks every eligible row in scope as in_flight and returns just those rows. Rows claimed by
+    /// an earlier call that were never acked or released stay out until ResetInFlightAsync.
     /// </summary>
     public async Task<IReadOnlyList<PendingTranscriptEntry>> ClaimForDrainAsync(CancellationToken cancellationToken)
     {
         await using SqliteConnection conn = await connectionFactory.OpenConnectionAsync(cancellationToken);
         await using DbTransaction tx = await conn.BeginTransactionAsync(IsolationLevel.Serializable, cancellationToken);
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-	// The origin is read once, so the UPDATE and the SELECT below always filter on the same value.
+	// The origin is read once, so the SELECT and the UPDATE below always filter on the same value.
 	var claimOrigin = ActiveOrigin;
         // A row is eligible only when it is not in flight, not deferred and its next_attempt_at is
         // not in the future. A row held until 60 seconds from now stays unclaimed until a call
-        // made after that second.
-        await conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE pending_transcripts SET in_flight = 1 WHERE in_flight = 0 AND deferred = 0 AND next_attempt_at <= @Now AND (@Origin IS NULL OR server_url = @Origin)",
-            new { Now = now, Origin = claimOrigin },
-            transaction: tx,
-            cancellationToken: cancellationToken));
+        // made after that second. Rows still in flight from an earlier claim are not returned.
 	// Unlike DequeueAllAsync, this query selects next_attempt_at, so the entries carry their real
 	// scheduled time.
-	List<RawRow> rows = (await conn.QueryAsync<RawRow>(new CommandDefinition("SELECT id, job_id, request_json, enqueued_at, retry_count, next_attempt_at, server_url FROM pending_transcripts WHERE in_flight = 1 AND (@Origin IS NULL OR server_url = @Origin) ORDER BY enqueued_at, id",
-            new { Origin = claimOrigin },
+	List<RawRow> rows = (await conn.QueryAsync<RawRow>(new CommandDefinition("SELECT id, job_id, request_json, enqueued_at, retry_count, next_attempt_at, server_url FROM pending_transcripts WHERE in_flight = 0 AND deferred = 0 AND next_attempt_at <= @Now AND (@Origin IS NULL OR server_url = @Origin) ORDER BY enqueued_at, id",
+            new { Now = now, Origin = claimOrigin },
             transaction: tx,
             cancellationToken: cancellationToken)))
             .AsList();
+        // Only the rows read above are marked, inside the same serializable transaction.
+        if (rows.Count > 0)
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE pending_transcripts SET in_flight = 1 WHERE id IN @Ids",
+                new { Ids = rows.Select(r => r.id).ToArray() },
+                transaction: tx,
+                cancellationToken: cancellationToken));
         // Unreadable in_flight rows are split off here; only parsed rows are returned.
         var (entries, poisonIds) = DeserializeRowsLenient(rows);
         // The drain moves in_flight rows into the durable outbox and then deletes them
