@@ -109,8 +109,8 @@ public static class SqliteSchema
 
             await connection.ExecuteAsync(new CommandDefinition(
                 """
-                INSERT INTO pending_transcripts_new
-                    SELECT id, job_id, request_json, audio_path, enqueued_at, retry_count
+                INSERT INTO pending_transcripts_new (id, job_id, request_json, audio_path, enqueued_at, retry_count)
+                    SELECT id, job_id, request_json, audio_path, enqueued_at, 0
                     FROM pending_transcripts;
                 """,
                 transaction: tx, cancellationToken: ct)).ConfigureAwait(false);

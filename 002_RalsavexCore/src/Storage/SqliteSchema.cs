@@ -108,11 +108,12 @@ public static class SqliteSchema
                 transaction: tx,
                 cancellationToken: ct)).ConfigureAwait(false);
 
-            // Ids are copied as they are rather than renumbered.
+            // Ids are copied as they are rather than renumbered. A v1 table may lack retry_count, so
+            // every copied row starts at 0, as the start-up ResetInFlightAsync sets it anyway.
             await connection.ExecuteAsync(new CommandDefinition(
                 """
-                INSERT INTO pending_transcripts_new
-                    SELECT id, job_id, request_json, audio_path, enqueued_at, retry_count
+                INSERT INTO pending_transcripts_new (id, job_id, request_json, audio_path, enqueued_at, retry_count)
+                    SELECT id, job_id, request_json, audio_path, enqueued_at, 0
                     FROM pending_transcripts;
                 """,
                 transaction: tx,
