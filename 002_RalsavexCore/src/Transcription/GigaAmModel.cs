@@ -200,7 +200,8 @@ public static class GigaAmModel {
 
     // Overload kept for the unit tests: an explicit directory list replaces the platform defaults.
     public static string? Locate(string? environmentDir, params string[] candidates) =>
-        Locate(contour: false, environmentDir, candidates.LastOrDefault(), candidates.FirstOrDefault());
+        candidates.FirstOrDefault(c => Locate(contour: false, null, c, null) is not null)
+            ?? Locate(contour: false, environmentDir, null, null);
 
     internal static string? Locate(
         bool contour,
