@@ -72,7 +72,12 @@ public sealed class LocalModelInstaller
     public void Cancel(LocalEngine engine)
     {
         // Only a running install has a token source; cancelling an idle engine does nothing.
-        if (_cancels.TryGetValue(engine, out var cts)) cts.Cancel();
+        if (_cancels.TryGetValue(engine, out var cts))
+        {
+            // An install finishing at this moment may already have disposed its source.
+            try { cts.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }
     }
 
     /// <summary>
