@@ -35,6 +35,7 @@ public sealed class WhisperFactoryHandle : IWhisperFactoryHandle, IAsyncDisposab
     private readonly SemaphoreSlim _loadGate = new(1, 1);
     private readonly object _refLock = new();
     private FactoryEntry? _current;
+    private bool _handleDisposed;
     private readonly Timer _idleEvictionTimer;
     private readonly Func<string, WhisperFactoryOptions, WhisperFactory> _loadFactory;
     private volatile bool _gpuActuallyLoaded;
@@ -241,9 +242,11 @@ public sealed class WhisperFactoryHandle : IWhisperFactoryHandle, IAsyncDisposab
                 {
                     Factory = factory,
                     Variant = variant,
-                    RefCount = 1
+                    RefCount = 1,
+                    // Once the handle is disposed the entry is not kept; the last Release disposes it.
+                    MarkedForDisposal = _handleDisposed
                 };
-                _current = entry;
+                if (!_handleDisposed) _current = entry;
             }
 
             // Native disposal happens outside the lock to keep Release and eviction from blocking
@@ -290,6 +293,7 @@ public sealed class WhisperFactoryHandle : IWhisperFactoryHandle, IAsyncDisposab
             FactoryEntry? toDispose = null;
             lock (_refLock)
             {
+                _handleDisposed = true;
                 if (_current != null)
                 {
                     _current.MarkedForDisposal = true;
@@ -399,6 +403,19 @@ public sealed class WhisperFactoryHandle : IWhisperFactoryHandle, IAsyncDisposab
     public void Dispose()
     {
         _idleEvictionTimer?.Dispose();
+
+        FactoryEntry? toDispose = null;
+        lock (_refLock)
+        {
+            _handleDisposed = true;
+            if (_current != null)
+            {
+                _current.MarkedForDisposal = true;
+                if (_current.RefCount == 0) toDispose = _current;
+                _current = null;
+            }
+        }
+        toDispose?.Factory.Dispose();
     }
 
     /// <summary>
