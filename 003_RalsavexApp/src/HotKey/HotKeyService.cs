@@ -215,6 +215,7 @@ public sealed class HotKeyService : IHostedService, IHotKeyRebinder, IDisposable
         {
             _log.LogWarning("Hotkey '{Hotkey}' not supported by parser, falling back to Ctrl+Alt+R", shortcut);
             _parser.TryParse("Ctrl+Alt+R", out def);
+            shortcut = "Ctrl+Alt+R";
         }
 
         _pressedHandler = OnPressed;
