@@ -114,7 +114,7 @@ public sealed class OwnServerUpdateChecker : IUpdateChecker
 
         // Consent is bound to the release's identity: a manifest that changes the stakes after an offer
         // never inherits it.
-        _guard?.Update(state => state with { ConsentedIdentity = QuietWindowPolicy.Identity(decision) });
+        UpdateGuard(state => state with { ConsentedIdentity = QuietWindowPolicy.Identity(decision) });
         _log.LogInformation(
             "Update {Version} agreed to during a recording or its processing; downloaded and installed once Ralsavex is idle",
             decision.Version);
@@ -262,13 +262,26 @@ public sealed class OwnServerUpdateChecker : IUpdateChecker
         // release's identity: a manifest that changes the stakes is not covered by this click.
         if (Recording)
         {
-            _guard?.Update(state => state with { ConsentedIdentity = QuietWindowPolicy.Identity(decision) });
+            UpdateGuard(state => state with { ConsentedIdentity = QuietWindowPolicy.Identity(decision) });
             return asOffered with { Outcome = UpdateCheckOutcome.WaitingForRecording };
         }
 
         // Re-check the manifest before committing a restart: a release that changed or was withdrawn under
         // the dialog is not installed; the download is kept.
-        var idleDecision = await _updater.CheckAsync(CurrentVersion, OwnServerUpdateIdentity.InstallId(_settings), ct).ConfigureAwait(true);
+        OwnUpdateDecision idleDecision;
+        try
+        {
+            idleDecision = await _updater.CheckAsync(CurrentVersion, OwnServerUpdateIdentity.InstallId(_settings), ct).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Own-server update re-check failed");
+            return asOffered with { Outcome = UpdateCheckOutcome.Failed, Error = UserFacing.Describe(ex) };
+        }
 
         // Both the identity and the status must still match. A withdrawn release or a changed one
         // returns InstallerChanged and keeps the download.
