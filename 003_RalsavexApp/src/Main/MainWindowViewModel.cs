@@ -821,8 +821,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         _ = _dispatcher.InvokeAsync(() =>
         {
-            // The old job is unsubscribed before the new one is subscribed, so progress from a
-            // finished job cannot overwrite the new job's values.
+            // The old job is unsubscribed before the new one is subscribed; a callback it queued
+            // before this switch is dropped in OnTrackedJobPropertyChanged.
             if (_trackedJob is not null)
             {
                 _trackedJob.PropertyChanged -= OnTrackedJobPropertyChanged;
@@ -849,6 +849,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         _ = _dispatcher.InvokeAsync(() =>
         {
+            if (!ReferenceEquals(job, _trackedJob))
+            {
+                return;
+            }
+
             if (e.PropertyName == nameof(ProcessingJob.TranscriptionProgress))
             {
                 ProgressValue = job.TranscriptionProgress;
@@ -1174,7 +1179,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 break;
 
             case MainViewState.Recording:
-                StatusText = "Запись";
+                StatusText = _coordinator.IsPaused ? "Пауза" : "Запись";
                 RecomputeTimer();
                 break;
 
