@@ -35,7 +35,7 @@ public interface IShellLauncher
 public sealed class ShellLauncher : IShellLauncher
 {
     public void Launch(string uri) =>
-        Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true })?.Dispose();
 
     /// <summary>
     /// Replaces the interface's default body for this class.
@@ -48,6 +48,6 @@ public sealed class ShellLauncher : IShellLauncher
             return;
         }
         // A file is selected in explorer; the path is quoted because it may contain spaces.
-        Process.Start("explorer.exe", $"/select,\"{path}\"");
+        Process.Start("explorer.exe", $"/select,\"{path}\"")?.Dispose();
     }
 }
