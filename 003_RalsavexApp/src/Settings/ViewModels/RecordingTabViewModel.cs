@@ -303,19 +303,20 @@ public partial class RecordingTabViewModel : ObservableObject, IDisposable
         }
         // The rebinder can still refuse, for example when another program already owns the combo;
         // each failure reason maps to its own message below.
+        var combo = PendingHotkey;
         var result = isPause
-            ? await _rebinder.RebindPauseAsync(PendingHotkey)
-            : await _rebinder.RebindAsync(PendingHotkey);
+            ? await _rebinder.RebindPauseAsync(combo)
+            : await _rebinder.RebindAsync(combo);
         if (!result.Success)
         {
             string text = result.Reason switch
             {
                 HotkeyRebindFailure.UnparseableOrReserved => "Эту клавишу назначить нельзя — используйте буквы A–Z, цифры или F1–F24 (кроме F12).",
                 HotkeyRebindFailure.UnsupportedKey => "Эту клавишу назначить нельзя — используйте буквы A–Z, цифры или F1–F24 (кроме F12).",
-                HotkeyRebindFailure.ReservedByWindows => HotkeyRules.ReservedText(PendingHotkey),
+                HotkeyRebindFailure.ReservedByWindows => HotkeyRules.ReservedText(combo),
                 HotkeyRebindFailure.DictationConflict => "Клавиша уже используется для диктовки. Выберите другое сочетание.",
                 HotkeyRebindFailure.AlreadyRegistered => "Комбинация занята другим приложением. Выберите другую.",
-                HotkeyRebindFailure.UsedByOtherAction => PendingHotkey + " уже назначено другому действию Ralsavex.",
+                HotkeyRebindFailure.UsedByOtherAction => combo + " уже назначено другому действию Ralsavex.",
                 _ => "Не удалось зарегистрировать комбинацию. Попробуйте другую.",
             };
             HotkeyError = text;
@@ -323,8 +324,8 @@ public partial class RecordingTabViewModel : ObservableObject, IDisposable
         }
         // The display is updated only after a successful rebind, so a failure leaves the old combo
         // shown and capture stays open for another try.
-        if (isPause) PauseHotkeyDisplay = PendingHotkey;
-        else HotkeyDisplay = PendingHotkey;
+        if (isPause) PauseHotkeyDisplay = combo;
+        else HotkeyDisplay = combo;
         RefreshRegistrationNotes();
         // The check board refers to the old combos, so it is reset once a new one is bound.
         ResetCheck();
