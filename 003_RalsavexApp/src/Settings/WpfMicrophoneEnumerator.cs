@@ -95,5 +95,14 @@ public sealed class WpfMicrophoneEnumerator : IMicrophoneEnumerator, IMMNotifica
             return;
         }
         _disposed = true;
+        try
+        {
+            _enumerator.UnregisterEndpointNotificationCallback(this);
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Failed to unregister endpoint notification callback");
+        }
+        _enumerator.Dispose();
     }
 }
