@@ -175,7 +175,8 @@ public sealed class MiniTrayIcon : IDisposable
         {
             var info = System.Windows.Application.GetResourceStream(
                 new Uri("pack://application:,,,/PelbeRel;component/Resources/Icons/tray-idle.ico"));
-            return info is null ? null : new Icon(info.Stream);
+            using var stream = info?.Stream;
+            return stream is null ? null : new Icon(stream);
         }
         catch (Exception ex)
         {

@@ -85,9 +85,10 @@ internal static class ToastAppRegistration
         // A missing resource becomes an exception that the caller's catch turns into a warning.
         var info = System.Windows.Application.GetResourceStream(new Uri(IconPackUri, UriKind.Absolute))
             ?? throw new InvalidOperationException("Icon resource not found: " + IconPackUri);
+        using var source = info.Stream;
         using var ms = new MemoryStream();
         // The bytes are copied into memory so the returned array outlives the resource stream.
-        info.Stream.CopyTo(ms);
+        source.CopyTo(ms);
         return ms.ToArray();
     }
 

@@ -698,9 +698,10 @@ public sealed class HNotifyIconTrayIconView : ITrayIconView, IDisposable
         _model.CallItemVisibility = state.CallItemHeader is not null
             ? Visibility.Visible
             : Visibility.Collapsed;
-        // The retry header is copied as given; visibility again depends only on whether the
-        // state's header is null.
-        _model.RetrySendHeader = state.RetrySendItemHeader ?? "";
+        // The retry header gets the same underscore doubling; visibility again depends only on
+        // whether the state's header is null.
+        _model.RetrySendHeader = (state.RetrySendItemHeader ?? "")
+            .Replace("_", "__", StringComparison.Ordinal);
         _model.RetrySendVisibility = state.RetrySendItemHeader is not null
             ? Visibility.Visible
             : Visibility.Collapsed;
@@ -778,8 +779,9 @@ public sealed class HNotifyIconTrayIconView : ITrayIconView, IDisposable
             ?? throw new InvalidOperationException($"Tray icon resource not found: {packUri}");
         // Copies the whole stream into a byte array, so decoding can happen later and repeatedly
         // from memory.
+        using var source = resource.Stream;
         using var ms = new MemoryStream();
-        resource.Stream.CopyTo(ms);
+        source.CopyTo(ms);
         return ms.ToArray();
     }
 
