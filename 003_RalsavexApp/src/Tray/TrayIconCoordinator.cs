@@ -115,6 +115,8 @@ public sealed class TrayIconCoordinator : IHostedService
     /// capture is live or stopped.
     /// </summary>
     private bool _pauseReminderSent;
+    // Guards _pausedAt and _pauseReminderSent, which the heartbeat and other repaints share.
+    private readonly object _pauseLock = new();
 
     /// <summary>
     /// The task of the last processing retry started from the failure dialog; the dialog's Action
@@ -537,26 +539,31 @@ public sealed class TrayIconCoordinator : IHostedService
         };
 
         // Fires once, after the recording has been paused 15 minutes.
-        if (_meeting.IsCaptureActive && _meeting.IsPaused)
+        var sendPauseReminder = false;
+        lock (_pauseLock)
         {
-            // The pause is stamped by the first repaint that sees it, not at the moment of
-            // pausing. Example: paused at 10:00, first repaint at 10:00:20, so the reminder fires
-            // on the first repaint at or after 10:15:20, which with the heartbeat may be up to one
-            // interval later.
-            _pausedAt ??= DateTimeOffset.UtcNow;
-            if (!_pauseReminderSent && DateTimeOffset.UtcNow - _pausedAt.Value >= TimeSpan.FromMinutes(15))
+            if (_meeting.IsCaptureActive && _meeting.IsPaused)
             {
-                _pauseReminderSent = true;
-                // Fire and forget; the toast result is not awaited.
-                _ = _toast.ShowInteractiveAsync(ToastTemplates.RecordingPauseReminder());
+                // The pause is stamped by the first repaint that sees it, not at the moment of
+                // pausing. Example: paused at 10:00, first repaint at 10:00:20, so the reminder fires
+                // on the first repaint at or after 10:15:20, which with the heartbeat may be up to one
+                // interval later.
+                _pausedAt ??= DateTimeOffset.UtcNow;
+                if (!_pauseReminderSent && DateTimeOffset.UtcNow - _pausedAt.Value >= TimeSpan.FromMinutes(15))
+                {
+                    _pauseReminderSent = true;
+                    sendPauseReminder = true;
+                }
+            }
+            else
+            {
+                // Resuming or stopping resets both fields, so the next pause gets its own reminder.
+                _pausedAt = null;
+                _pauseReminderSent = false;
             }
         }
-        else
-        {
-            // Resuming or stopping resets both fields, so the next pause gets its own reminder.
-            _pausedAt = null;
-            _pauseReminderSent = false;
-        }
+        // Fire and forget; the toast result is not awaited.
+        if (sendPauseReminder) _ = _toast.ShowInteractiveAsync(ToastTemplates.RecordingPauseReminder());
         _view.Apply(state);
     }
 
