@@ -328,6 +328,10 @@ public sealed class TrayIconViewModel : IDisposable
         {
             // The timer is handled before Refresh. Entering Recording starts the ticks, and any
             // other mode stops them.
+            if (Volatile.Read(ref _disposed) != 0)
+            {
+                return;
+            }
             ManageRecordingTimer(_coordinator.State.Mode);
             Refresh();
         });
@@ -346,8 +350,9 @@ public sealed class TrayIconViewModel : IDisposable
             CancellationTokenSource? cts;
             lock (_timerLock)
             {
-                // Already running: repeated Recording notifications must not start a second loop.
-                if (_recordingTimer is not null)
+                // Already running: repeated Recording notifications must not start a second loop;
+                // after Dispose none starts at all.
+                if (_recordingTimer is not null || Volatile.Read(ref _disposed) != 0)
                 {
                     return;
                 }
