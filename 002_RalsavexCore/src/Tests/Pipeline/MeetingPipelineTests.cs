@@ -2,7 +2,8 @@
  * The meeting pipeline from a recording to a transcript queued for delivery, as Program.cs joins
  * it: the coordinator hands the stopped recording to the queue, the worker transcribes both
  * channels with GigaAM (over the sherpa-onnx stand-in), saves the transcript and queues it; a
- * cancel, a too-short recording, a recording left by a crash, the repeat of a failed job, and the
+ * cancel (seen from the raw mic path too, and not ruled out past an unreadable folder), a
+ * too-short recording, a recording left by a crash, the repeat of a failed job, and the
  * move of a processed recording out of a folder of the user's choice.
  */
 using System.Text.Json;
@@ -89,6 +90,40 @@ public sealed class MeetingPipelineTests
         Assert.Equal(0, await host.PendingTranscriptsAsync());
         Assert.True(await ServerTestHost.EventuallyAsync(() => host.Queue.Snapshot().Count == 0));
         Assert.Equal(0, await host.Get<IRecordingsScanner>().ScanAsync(CancellationToken.None));
+    }
+
+    [Fact]
+    public void CancelMarker_IsFoundFromTheRawMicPath()
+    {
+        var folder = Directory.CreateTempSubdirectory("ralsavex-raw-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(folder, "recording_20250314_090000_cancelled.marker"), "");
+            Assert.True(RecordingCancellation.IsCancelled(Path.Combine(folder, "recording_20250314_090000_mic.wav.raw.wav")));
+        }
+        finally { Directory.Delete(folder, recursive: true); }
+    }
+
+    [Fact]
+    public void CancelCheck_PastAnUnreadableSiblingFolder_IsUnknown()
+    {
+        var root = Directory.CreateTempSubdirectory("ralsavex-cancel-").FullName;
+        try
+        {
+            var own = Directory.CreateDirectory(Path.Combine(root, "2025-03-14")).FullName;
+            Directory.CreateDirectory(Path.Combine(root, "2025-03-15"));
+            File.WriteAllText(Path.Combine(own, "recording_20250314_090000_mic.wav"), "");
+            // The sibling folder, which may hold this job's cancel marker, cannot be read.
+            var reader = new RecordingFolderReader
+            {
+                Files = dir => dir.EndsWith("2025-03-15", StringComparison.Ordinal)
+                    ? throw new UnauthorizedAccessException()
+                    : RecordingFolderReader.Disk.Files(dir),
+            };
+            Assert.Equal(JobCancellationState.Unknown,
+                RecordingCancellation.CheckJob(root, RecordingJobId.ForTimestamp("20250314_090000"), reader));
+        }
+        finally { Directory.Delete(root, recursive: true); }
     }
 
     [Fact]
