@@ -2,11 +2,15 @@
  * The storage rules: settings.json written once a burst of changes is over (or at once on a
  * flush), with changes made close together composed rather than lost; the backup taken when the
  * file cannot be read; keys missing from the file keeping their defaults; a retired install id
- * keeping the device's legacy-migration mark; and the data-wipe helper recognised only by its
- * own arguments. Files live in a temp folder; the credential store is the fake of Server/.
+ * keeping the device's legacy-migration mark; a host-level legacy token taken over by a
+ * non-production build; a drain claim handing out only the rows it marks; a version-1 queue
+ * database upgraded with its rows; and the data-wipe helper recognised only by its own arguments.
+ * Files live in a temp folder; the credential store is the fake of Server/.
  */
+using Dapper;
 using Microsoft.Extensions.Options;
 using Ralsavex.Core.App;
+using Ralsavex.Core.Server;
 using Ralsavex.Core.Storage;
 using Ralsavex.Core.Tests.Fakes;
 using Ralsavex.Core.Tests.Server;
@@ -101,6 +105,49 @@ public sealed class StorageRulesTests : IDisposable
         Assert.Equal(replacement, await store.GetOrCreateAsync(Ct));
         Assert.True(store.NeedsLegacyDeviceMigration);
         Assert.True(await store.NeedsLegacyDeviceMigrationForServerAsync(server, Ct));
+    }
+
+    [Fact]
+    public async Task A_host_level_legacy_token_is_migrated_for_a_non_production_build()
+    {
+        var server = new Uri("https://msk.server.example");
+        var credentials = new FakeCredentials();
+        credentials.Write(CredentialTargetPolicy.LegacyHostTarget(BuildProfile.Msk, server, "deviceToken"), "Ralsavex", "old-token");
+        var store = new WindowsCredentialStore(credentials, new FixedEndpoint(server), BuildProfile.Msk);
+
+        Assert.Equal("old-token", await store.GetDeviceTokenAsync(Ct));
+    }
+
+    [Fact]
+    public async Task A_second_drain_claim_does_not_hand_out_rows_still_in_flight()
+    {
+        var queue = new SqlitePendingTranscriptQueue(await DatabaseAsync());
+        await queue.EnqueueAsync(Guid.NewGuid(), new TranscriptRequest { Segments = [], Language = "ru", DurationSeconds = 60 });
+
+        Assert.Single(await queue.ClaimForDrainAsync(Ct));
+        Assert.Empty(await queue.ClaimForDrainAsync(Ct));
+    }
+
+    [Fact]
+    public async Task A_version_1_database_without_retry_count_is_upgraded_with_its_rows()
+    {
+        var factory = new SqliteConnectionFactory(Path.Combine(_folder, "ralsavex.db"));
+        await using (var connection = await factory.OpenConnectionAsync(Ct))
+            await connection.ExecuteAsync("CREATE TABLE pending_transcripts (id INTEGER PRIMARY KEY AUTOINCREMENT, job_id TEXT NOT NULL, "
+                + "request_json TEXT NOT NULL, audio_path TEXT, enqueued_at INTEGER NOT NULL); PRAGMA user_version = 1; "
+                + "INSERT INTO pending_transcripts (job_id, request_json, enqueued_at) VALUES ('j', '{}', 1);");
+
+        await DatabaseAsync(factory);
+
+        Assert.Equal(1, await new SqlitePendingTranscriptQueue(factory).CountAsync(Ct));
+    }
+
+    private async Task<SqliteConnectionFactory> DatabaseAsync(SqliteConnectionFactory? factory = null)
+    {
+        factory ??= new SqliteConnectionFactory(Path.Combine(_folder, "ralsavex.db"));
+        await using var connection = await factory.OpenConnectionAsync(Ct);
+        await SqliteSchema.InitializeAsync(connection, Ct);
+        return factory;
     }
 
     [Theory]
