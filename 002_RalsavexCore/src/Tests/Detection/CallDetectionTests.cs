@@ -105,6 +105,20 @@ public sealed class CallDetectionTests : IAsyncLifetime
         await recorder.StopAsync(CancellationToken.None);
     }
 
+    [Fact]
+    public void A_call_window_of_another_app_ends_the_first_call_before_the_second_starts()
+    {
+        var detector = _services.GetRequiredService<ProcessCallDetector>();
+        var events = new List<string>();
+        detector.CallStarted += (_, c) => events.Add("started " + c.AppName);
+        detector.CallEnded += (_, c) => events.Add("ended " + c.AppName);
+
+        detector.UpdateStateMachine(new DetectedCall(CallAppKind.Zoom, "Zoom", "Zoom Meeting", 100, DateTimeOffset.UtcNow));
+        detector.UpdateStateMachine(new DetectedCall(CallAppKind.Discord, "Discord", "Discord", 400, DateTimeOffset.UtcNow));
+
+        Assert.Equal(["started Zoom", "ended Zoom", "started Discord"], events);
+    }
+
     [Theory]
     [InlineData(MeetTitle, CallAppKind.GoogleMeet)]
     [InlineData("Standup - Google Meet - Google Chrome", CallAppKind.GoogleMeet)]

@@ -1,10 +1,11 @@
 /*
  * The pairing rules: the method a server's remembered flags give (a server that named none pairs
  * with the administrator's code), the bot name taken from a server only when it is a valid one, a
- * pair request lost on the way retiring the install id it was sent under, and a new pairing after
- * a revocation ending the "pair again" state. The last two run against the stand-in server
- * (Server/ServerTestHost).
+ * pair request lost on the way retiring the install id it was sent under, a "paired" answer in
+ * capitals pairing the device (over a canned network), and a new pairing after a revocation ending
+ * the "pair again" state. The last three run in the stand-in's host (Server/ServerTestHost).
  */
+using Microsoft.Extensions.DependencyInjection;
 using Ralsavex.Core.App;
 using Ralsavex.Core.Onboarding;
 using Ralsavex.Core.Polling;
@@ -67,6 +68,20 @@ public class OnboardingRulesTests
 
         Assert.Equal(PairingErrorCode.NetworkUnavailable, flow.State.FailureCode);
         Assert.NotEqual(sentUnder, await installIds.GetOrCreateForServerAsync(new Uri(host.Origin), Ct));
+    }
+
+    [Fact]
+    public async Task A_paired_answer_in_capitals_pairs_the_device()
+    {
+        await using var host = await ServerTestHost.StartAsync();
+        var network = new CannedServer(_ => CannedServer.Reply(200, """{"status":"PAIRED","device_token":"t-1"}"""));
+        var flow = ActivatorUtilities.CreateInstance<PairingFlow>(host.Services, network.Client(host.Origin));
+        await flow.SubmitNameAsync("Анна Петрова", Ct);
+        flow.UpdatePairingCode(ServerTestHost.AdminCode);
+
+        await flow.SubmitCodeAsync(Ct);
+
+        Assert.Equal(PairingStep.Done, flow.State.Step);
     }
 
     [Fact]
