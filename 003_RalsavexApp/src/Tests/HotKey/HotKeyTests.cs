@@ -47,6 +47,18 @@ public class HotKeyTests
         Assert.Empty(host.Toasts.Shown);
     }
 
+    [Fact]
+    public async Task A_pause_chord_on_the_fallback_recording_chord_falls_back_itself()
+    {
+        await using var host = await ServerTestHost.StartAsync();
+        host.Get<ISettingsStore>().QueueUpdate(s => s with { Hotkey = "A", PauseHotkey = "Ctrl+Alt+R" });
+        var (service, _, keys, pauseKeys) = Start(host);
+        using var _ = service;
+        await service.StartAsync(Ct);
+        Assert.Equal(new HotKeyDefinition(CtrlAlt, 'R'), keys.Registered);
+        Assert.Equal(new HotKeyDefinition(CtrlAlt, 'P'), pauseKeys.Registered);
+    }
+
     [Theory]
     [InlineData("Ctrl+Alt+P", 0, HotkeyRebindFailure.UsedByOtherAction)]
     [InlineData("Win+D", 0, HotkeyRebindFailure.Reserved)]
