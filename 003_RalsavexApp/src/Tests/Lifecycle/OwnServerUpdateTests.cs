@@ -8,10 +8,12 @@
 using System.Security.Cryptography;
 using Microsoft.Extensions.Logging.Abstractions;
 using Ralsavex.App.Lifecycle;
+using Ralsavex.App.Tests.Fakes;
 using Ralsavex.Core;
 using Ralsavex.Core.App;
 using Ralsavex.Core.Notifications;
 using Ralsavex.Core.Server;
+using Ralsavex.Core.Settings;
 using Ralsavex.Core.Storage;
 using Ralsavex.Core.Tests.Server;
 using Ralsavex.Core.Updates;
@@ -104,6 +106,46 @@ public class OwnServerUpdateTests
         finally
         {
             Directory.Delete(release, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task A_network_failure_on_the_re_check_after_consent_ends_the_cycle_as_failed()
+    {
+        var release = Path.Combine(Path.GetTempPath(), "ralsavex-release-" + Guid.NewGuid().ToString("N"));
+        var installer = Path.Combine(release, OwnServerUpdatePolicy.InstallerFileName("2.0.0"));
+        Directory.CreateDirectory(release);
+        await File.WriteAllBytesAsync(installer, RandomNumberGenerator.GetBytes(200_000));
+        try
+        {
+            await using var host = await ServerTestHost.StartAsync("--release", installer, "--release-version", "2.0.0");
+            var updater = new OwnServerUpdater(host.Get<IServerClient>(), new HttpClient(OwnServerUpdater.CreateDownloadHandler()),
+                Path.Combine(host.Root, "updates"), NullLogger<OwnServerUpdater>.Instance,
+                endpoints: new SettingsServerEndpointProvider(host.Get<ISettingsStore>(), BuildProfile.Contour(host.Origin)))
+            {
+                PublicKey = host.ServerState.PublishedRelease!.PublicKey,
+            };
+            var checker = new OwnServerUpdateChecker(updater, host.Get<ISettingsStore>(), new FakeMeetingCoordinator(),
+                new ConfirmThenStopServer(host), null!, NullLogger<OwnServerUpdateChecker>.Instance);
+
+            var result = await checker.CheckAndStageAsync();
+
+            Assert.Equal(UpdateCheckOutcome.Failed, result.Outcome);
+            Assert.Equal("2.0.0", result.Version);
+        }
+        finally
+        {
+            Directory.Delete(release, recursive: true);
+        }
+    }
+
+    /// <summary>The user agrees to the install, and the server goes away while the dialog is open.</summary>
+    private sealed class ConfirmThenStopServer(ServerTestHost host) : IConfirmationDialog
+    {
+        public bool Confirm(string title, string message)
+        {
+            host.StopServerAsync().GetAwaiter().GetResult();
+            return true;
         }
     }
 }
