@@ -1,10 +1,16 @@
 /*
  * The tray icon's texts (A10) for each state of the meeting coordinator, as TrayIconViewModel
  * asks TrayIconStatusFormatter for them: tooltip, status line and the main action item. The
- * whole strings are compared, so a change of wording must be mirrored here.
+ * whole strings are compared, so a change of wording must be mirrored here. A disposed
+ * TrayIconViewModel repaints nothing, even for a coordinator change queued before Dispose.
  */
+using Microsoft.Extensions.Logging.Abstractions;
+using Ralsavex.App.Onboarding;
+using Ralsavex.App.Tests.Fakes;
 using Ralsavex.App.Tray;
 using Ralsavex.Core.Pipeline;
+using Ralsavex.Core.Server;
+using Ralsavex.Core.Tests.Server;
 
 namespace Ralsavex.App.Tests.Tray;
 
@@ -37,5 +43,30 @@ public class TrayStatusTests
         Assert.Equal(status, tray.StatusItemHeader);
         Assert.Equal(action, tray.ActionItemHeader);
         Assert.Equal(actionEnabled, tray.ActionEnabled);
+    }
+
+    [Fact]
+    public async Task A_recording_change_queued_before_dispose_changes_nothing_afterwards()
+    {
+        await using var host = await ServerTestHost.StartAsync();
+        var meeting = new FakeMeetingCoordinator();
+        var ui = new QueuedUiDispatcher();
+        var tray = new TrayIconViewModel(meeting, new ProcessingQueue(), host.Get<IDeviceTokenStore>(),
+            ui, NullLogger<TrayIconViewModel>.Instance);
+        var changes = 0;
+        tray.StateChanged += (_, _) => changes++;
+        await meeting.StartRecordingAsync(CancellationToken.None);
+
+        tray.Dispose();
+        ui.RunQueued();
+
+        Assert.Equal(0, changes);
+    }
+
+    private sealed class QueuedUiDispatcher : IUiDispatcher
+    {
+        private readonly List<Action> _queued = [];
+        public Task InvokeAsync(Action action) { _queued.Add(action); return Task.CompletedTask; }
+        public void RunQueued() => _queued.ForEach(a => a());
     }
 }
