@@ -466,8 +466,8 @@ public sealed class TrayIconViewModel : IDisposable
             };
         }
 
-        // НЕРВ 1 (pip 1-8), витрина дела: «другая сборка держит микрофон» вытесняет
-        // ожиданческий чек-лицкл до-активационной строки (ПИ M1) — статусная
+        // «Другая сборка держит микрофон» вытесняет
+        // ожиданческий чек-лицкл до-активационной строки — статусная
         // строка оболочки.
         var otherBuildHoldsLine = OtherBuildNotice.TrayLineFor(_otherBuildHoldsInteraction(), false);
         // This comes after the hotkey block, so its blanked gesture texts win over the live hotkey
@@ -481,7 +481,7 @@ public sealed class TrayIconViewModel : IDisposable
                 PauseGestureText = ""
             };
         }
-        // ПИ M2: отказ асинхронной записи — статусная строка + пункт «Жду действия»
+        // Отказ асинхронной записи — статусная строка + пункт «Жду действия»
         // (runtime-надпись; begin-предпосылка переживает каждый снимок).
         var lastFailure = _coordinator.LastFailure;
         // Always applied last. A null or empty failure hides the error badge.

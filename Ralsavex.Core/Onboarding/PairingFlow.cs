@@ -104,7 +104,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
     private CancellationTokenSource? _waitingApprovalCts;
 
     // Kept locked because the polling loop and CancelWaitingApproval()
-    // run on different threads (see ADR 0008 §9).
+    // run on different threads.
     private readonly object _gate = new();
 
     /// <summary>
@@ -297,7 +297,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
     /// can wait for the refresh to *finish* rather than sleep and hope:
     /// the refresh does file I/O and a (possibly multi-second) network
     /// call, long enough that checking state right away — or after a fixed
-    /// `Task.Delay` — is a coin flip under load (ADR 0008 §18).
+    /// `Task.Delay` — is a coin flip under load.
     /// </remarks>
     public Task BeginPublicConfigRefresh() =>
         Task.Run(() => RefreshPublicConfigAsync(CancellationToken.None));
@@ -469,8 +469,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
             string userMessage;
 
             // Status-code → human-message mapping. The HTTP status is what
-            // drives recovery hints; the body is for human reading only
-            // (see ADR 0008 §10).
+            // drives recovery hints; the body is for human reading only.
             switch (ex.StatusCode)
             {
                 case System.Net.HttpStatusCode.TooManyRequests:
@@ -534,7 +533,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
 
             // Subtype check only — never the inner exception's Message:
             // it can quote the TLS handshake's remote_certificate_invalid,
-            // which is address-space detail (P2-05).
+            // which is address-space detail.
             bool untrustedCertificate = ex is HttpRequestException hre && IsCertificateError(hre);
             // A socket, DNS or connection-level HttpRequestException gets NetworkMessage's hint. A
             // timeout falls through to the last branch, which names the configured server address.
@@ -558,7 +557,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
             // A JSON shape drifting away from what `PairResponse`'s
             // serializer expects, or any non-HTTP failure: alarm with the
             // exception type and give a generic recovery message. Low
-            // volume by design (ADR 0008 §9 — Errors).
+            // volume by design.
             _log.LogError(ex, "Pairing failed due to an unexpected error: {Kind}", ex.GetType().Name);
             // The user sees only the fixed UnexpectedFailureText, never the exception's message.
             FailWith(PairingErrorCode.Unexpected, UnexpectedFailureText, ex);
@@ -868,7 +867,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
     }
 
     /// <summary>
-    /// Cancel the wait from the wizard's cancel button (ADR 0008 §9) —
+    /// Cancel the wait from the wizard's cancel button —
     /// the same effect as the browser tab being closed.
     /// </summary>
     public void CancelWaitingApproval()
@@ -910,7 +909,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
     /// <summary>
     /// Last-resort catch for any exception a wizard command did not give a
     /// screen: anything thrown on the UI thread otherwise kills it, and a
-    /// dead wizard is a broken update and support path (P1-01). Bounded and
+    /// dead wizard is a broken update and support path. Bounded and
     /// token-safe — cancellation and "done" pass through untouched (a
     /// refresh must never drag a finished wizard back), everything else
     /// fails the current screen with generic text.
