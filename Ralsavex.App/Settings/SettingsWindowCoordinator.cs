@@ -35,7 +35,7 @@ public sealed class SettingsWindowCoordinator : ISettingsWindowCoordinator
 
     public Task ShowAsync(SettingsTab? initialTab = null)
     {
-        // ERR-4702: tray "Настройки…" must land on the SAME settings UI as the main window.
+        // Tray "Настройки…" must land on the SAME settings UI as the main window.
         return _dispatcher.InvokeAsync(() =>
         {
             // Diagnostics: any deliberate open of Settings (tray menu, Cmd+,, deep link, error

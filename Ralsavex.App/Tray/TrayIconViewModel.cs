@@ -81,7 +81,7 @@ public sealed class TrayIconViewModel : IDisposable
 
     private void OnHotkeysChanged(object? sender, object? e)
     {
-        // ERR-5002: копия хоткея могла измениться (переназначен / снова занят) —
+        // Копия хоткея могла измениться (переназначен / снова занят) —
         // пересобираем меню, чтобы жест в строке дела был актуальным.
         _ = _dispatcher.InvokeAsync(Refresh);
     }
@@ -454,7 +454,7 @@ public sealed class TrayIconViewModel : IDisposable
         }
         if (_hotkeys is not null)
         {
-            // ERR-5002: жест в строке дела — живая копия хоткея, не константа
+            // Жест в строке дела — живая копия хоткея, не константа
             // ⌘ Shift Space: переназначение и «не занялась» одинаково должны
             // быть честными в пункте, который игрок реально нажимает.
             // `pauseGestureText` is painted тем же путём — активный

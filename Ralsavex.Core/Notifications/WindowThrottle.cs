@@ -7,7 +7,7 @@ using Ralsavex.Core.Detection;
 namespace Ralsavex.Core.Notifications;
 
 /// <summary>
-/// At most one pass per fixed window (AC-F13 noise hygiene). Injectable clock (IClock) for
+/// At most one pass per fixed window (noise hygiene). Injectable clock (IClock) for
 /// time-based tests.
 /// </summary>
 internal sealed class WindowThrottle

@@ -216,7 +216,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
         // local write.
         _ = _settingsStore.QueueUpdate(s => s with { UserName = trimmed });
 
-        // Opportunistic server catch-up (FR-ONB-02): while they typed a
+        // Opportunistic server catch-up: while they typed a
         // name the server can have started recommending MAX, or the
         // orchestrator can have changed. Result ignored deliberately.
         _ = Task.Run(() => RefreshPublicConfigAsync(ct));

@@ -7,8 +7,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Ralsavex.Core.Pipeline;
 
 /// <summary>
-/// A recording that is waiting for, or currently going through, the pipeline
-/// (NFR-06, US-07): the user can watch the queue and cancel an item. Stage and
+/// A recording that is waiting for, or currently going through, the pipeline:
+/// the user can watch the queue and cancel an item. Stage and
 /// TranscriptionProgress are observable because the queue window binds to them.
 /// </summary>
 public sealed partial class ProcessingJob : ObservableObject
@@ -77,7 +77,7 @@ public sealed partial class ProcessingJob : ObservableObject
 
     /// <summary>
     /// True for an item rebuilt from an orphan WAV by crash recovery — the
-    /// "recovered" marker US-08 asks for in the list.
+    /// "recovered" marker shown in the list.
     /// </summary>
     public bool IsRecovered { get; init; }
 
@@ -100,7 +100,7 @@ public sealed partial class ProcessingJob : ObservableObject
     /// </summary>
     private int _cancelRequested;
 
-    /// <summary>Whether cancellation has been requested (NFR-06: via the pipeline's own mechanism).</summary>
+    /// <summary>Whether cancellation has been requested (via the pipeline's own mechanism).</summary>
     public bool IsCancellationRequested => Volatile.Read(ref _cancelRequested) != 0;
 
     internal CancellationToken CancellationToken => _cancellation.Token;

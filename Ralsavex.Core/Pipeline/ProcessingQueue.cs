@@ -61,7 +61,7 @@ public sealed class ProcessingQueue : IProcessingQueue
 
     /// <summary>
     /// Current state of all queued and processing jobs, in submission order —
-    /// the source of truth for the queue window when it (re)opens (US-07).
+    /// the source of truth for the queue window when it (re)opens.
     /// </summary>
     public IReadOnlyList<ProcessingJob> Snapshot()
     {
@@ -70,7 +70,7 @@ public sealed class ProcessingQueue : IProcessingQueue
     }
 
     /// <summary>
-    /// Request cancellation of a queued or processing job (NFR-06). A cancelled
+    /// Request cancellation of a queued or processing job. A cancelled
     /// job ends in <see cref="PipelineStage.Cancelled"/> and its WAVs stay on
     /// disk. Returns false when the job is unknown or already finished.
     /// </summary>
@@ -144,7 +144,7 @@ public sealed class ProcessingQueue : IProcessingQueue
         finally { activity.Dispose(); }
     }
 
-    /// <summary>Enqueue a stopped recording for processing — returns immediately (AC-05, NFR-04).</summary>
+    /// <summary>Enqueue a stopped recording for processing — returns immediately.</summary>
     public void Enqueue(ProcessingJob job)
     {
         var sidecars = RecordingSidecars.ForMicPath(job.MicPath);

@@ -1,14 +1,14 @@
 namespace Ralsavex.Core.Pipeline;
 
 /// <summary>
-/// The watchdog MANDATED by NFR-04: if the queue makes no progress for too long while
+/// The watchdog: if the queue makes no progress for too long while
 /// there is work to do, that is treated as a hang (the recording stays queue.json-tracked
-/// and recoverable per US-08/US-09) and the loop abandons it, recording a Failed state,
+/// and recoverable) and the loop abandons it, recording a Failed state,
 /// and MOVES ON rather than sitting dead forever.
 ///
 /// A single per-stage timeout is not enough: long legitimate recordings legitimately spend
 /// a long time in a stage, and a stage that is merely slow still reports measurable
-/// progress (NFR-01: transcription reports TranscriptionProgress; NFR-02: model load, same
+/// progress (transcription reports TranscriptionProgress; model load, same
 /// path). So the watchdog deliberately does NOT watch stages — it watches the only two
 /// signals that cannot be faked by being slow:
 ///
@@ -42,7 +42,7 @@ public sealed record ProcessingWatchdogPolicy(
 
     /// <summary>
     /// One WAV per channel. Transcription asks for BOTH channels on mic + system
-    /// (<c>MultichannelTranscriptionPolicy</c>, US-10), so a recording is processed
+    /// (<c>MultichannelTranscriptionPolicy</c>), so a recording is processed
     /// TWICE over — <see cref="Evaluate"/> compensates here rather than having every caller
     /// remember to.
     /// </summary>

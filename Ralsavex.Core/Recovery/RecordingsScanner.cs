@@ -1,5 +1,5 @@
 /*
- * Crash recovery at start (US-08): a recording an earlier run left behind — tracks on disk, but
+ * Crash recovery at start: a recording an earlier run left behind — tracks on disk, but
  * no queued, uploaded, cancelled or upload-journal companion and no queue entry — gets its WAV
  * headers repaired, its length read, and goes back on the processing queue marked as recovered.
  * One toast sums up the pass.
