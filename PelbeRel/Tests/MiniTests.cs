@@ -13,7 +13,7 @@ using Ralsavex.Core.Transcription;
 
 namespace PelbeRel.Tests;
 
-/// <summary>M1, M3, M4 and the exit of M5: what Mini decides without Windows.</summary>
+/// <summary>Start, model choice, tray notices and exit: what Mini decides without Windows.</summary>
 public sealed class MiniTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("pelberel-tests-").FullName;

@@ -10,7 +10,7 @@ using Serilog;
 namespace Ralsavex.Core.Dictation;
 
 /// <summary>
-/// Detection of AltGr-type international layouts (E4-T02 / D73, FEED-8): on a layout where
+/// Detection of AltGr-type international layouts: on a layout where
 /// right Alt produces AltGr, "clean" right-Alt dictation silently loses the AltGr symbols. A
 /// layout belongs to this class iff a characteristic set of ordinary symbol codepoints maps
 /// to a Win32 key scan that needs the AltGr shift state (VK_MENU | VK_CONTROL; the shift

@@ -181,7 +181,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
         StateChanged?.Invoke(this, snapshot);
     }
 
-    /// <summary>"Далее" for the name field (FR‑ONB‑03).</summary>
+    /// <summary>"Далее" for the name field.</summary>
     public Task SubmitNameAsync(string userName, CancellationToken ct)
     {
         // Each command is valid only from its own step. Calling one out of order throws instead of
@@ -740,7 +740,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
 
         // Exponential backoff with jitter, start by waiting before the
         // user has even seen the code to type on his phone: hammering the
-        // server while he's deciding is pure noise. (FR‑ONB‑07)
+        // server while he's deciding is pure noise.
         TimeSpan delay = TimeSpan.FromSeconds(_options.PollInitialSeconds);
 
         // Backoff example with initial 2 and max 30: failed polls wait 2, 4, 8, 16, 30 and then 30
@@ -851,13 +851,12 @@ public sealed partial class PairingFlow : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                // FR‑ONB‑10. Type only in the log (never the body, which
+                // Type only in the log (never the body, which
                 // could carry a freshly-minted session token).
                 _log.LogWarning(ex, "Pairing poll GET failed (will retry at next interval): {Kind}", ex.GetType().Name);
                 // Next interval, doubled (capped) — not the same value
                 // forever, which would be a tight loop on a down server
-                // (no delay at all at 1 s) and FR‑ONB‑10-violating
-                // behavior.
+                // (no delay at all at 1 s).
                 double seconds = Math.Min(delay.TotalSeconds * 2, _options.PollMaxSeconds);
                 // Any other failure, transient HTTP statuses included, keeps the loop alive with a
                 // doubled wait capped at PollMaxSeconds.
@@ -977,7 +976,7 @@ public sealed partial class PairingFlow : IAsyncDisposable
     }
 
     /// <summary>
-    /// True while "Back" has somewhere to go (FR‑ONB‑11, §7.1): code
+    /// True while "Back" has somewhere to go: code
     /// entry or the open-the-bot step.
     /// </summary>
     public bool CanGoBack
@@ -990,8 +989,8 @@ public sealed partial class PairingFlow : IAsyncDisposable
     }
 
     /// <summary>
-    /// Go back one step from code entry or the open-the-bot screen
-    /// (FR‑ONB‑11); a no-op anywhere else (<see cref="CanGoBack"/> is the
+    /// Go back one step from code entry or the open-the-bot screen;
+    /// a no-op anywhere else (<see cref="CanGoBack"/> is the
     /// gate for that).
     /// </summary>
     public Task BackAsync(CancellationToken ct)

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace Ralsavex.Core.Pipeline;
 
 /// <summary>
-/// Single-consumer processing queue (DD-13): jobs run strictly one at a time
+/// Single-consumer processing queue: jobs run strictly one at a time
 /// on one worker, in submission order.
 /// </summary>
 public sealed class ProcessingQueue : IProcessingQueue

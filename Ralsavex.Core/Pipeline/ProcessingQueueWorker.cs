@@ -1,5 +1,5 @@
 /*
- * The single consumer of the processing queue (DD-13). Each job is routed: to the server, whose
+ * The single consumer of the processing queue. Each job is routed: to the server, whose
  * uploader sends the audio; or locally, where the two tracks are merged into an AAC copy,
  * transcribed (the microphone as the user, the system track through the diarizer), merged into
  * one transcript, saved, and queued for delivery with its request sidecar and queued marker.

@@ -10,7 +10,7 @@ namespace Ralsavex.Core.Recovery;
 /// the recordings root.
 ///
 /// A recording is cancelled when `recording_{timestamp}_cancelled.marker` exists — ANYWHERE under
-/// the recordings root. A job's folder is PROPERTY- dependent (job-0fa8c2a4#11), so a cancel
+/// the recordings root. A job's folder is PROPERTY- dependent, so a cancel
 /// marker can land in a sibling folder than the one the queue item's paths point at:
 /// `⋯\2026-08-10\queues\` ⇄ `⋯\2026-08-10\`, and the property can change mid-recording.
 ///
@@ -66,7 +66,7 @@ public static class RecordingCancellation
             return null;
         }
 
-        // Identify only through a safe path (job-c6dbbcd7#9): a hostile marker — reparse
+        // Identify only through a safe path: a hostile marker — reparse
         // inside, or a juncture swap of `queues/` between this read and the later move / delete
         // — must not name a job the cancellation then acts on.
         RecordingPathSafety.CheckAncestors(path);
@@ -134,7 +134,7 @@ public static class RecordingCancellation
         // the walk (with the reparse filter) and the queue-file search. A cancel marker is what
         // recording startup DELETES — if the `recordings` key were a juncture, a stale marker
         // under the OS temp dir could cancel (and delete) a different job's recording. Raw input
-        // shapes that fall back (job-4b7a659f#11): drive-relative `C:relative`, reserved DOS
+        // shapes that fall back: drive-relative `C:relative`, reserved DOS
         // device names (CON.wav), NTFS alternate data streams.
         root = RecordingPathSafety.Normalize(root);
 

@@ -19,7 +19,7 @@ public static class RecordingJobId
 {
     /// <summary>
     /// ralsavex's derivation namespace — ralsavex's own UUID, permanent. Pinned by test against a
-    /// reference computation (job-6b3801f2#5 §2).
+    /// reference computation.
     /// </summary>
     private static readonly Guid Namespace = new("6d8f3a52-1c7e-4b09-9a41-5e2d7c0b8f13");
 

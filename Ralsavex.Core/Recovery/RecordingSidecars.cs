@@ -25,7 +25,7 @@ public sealed record RecordingSidecars(string Directory, string Timestamp)
     public string QueuedMarkerPath => Path.Combine(Directory, $"recording_{Timestamp}_queued.marker");
     public string UploadedMarkerPath => Path.Combine(Directory, $"recording_{Timestamp}_uploaded.marker");
 
-    /// <summary>The per-job audio upload journal (media-pipeline.md).</summary>
+    /// <summary>The per-job audio upload journal.</summary>
     public string AudioUploadPath => Path.Combine(Directory, $"recording_{Timestamp}_audio_upload.json");
 
     /// <summary>Terminal operator cancellation — silence/refusal by no-retry code is NOT cancellation.</summary>
@@ -38,8 +38,7 @@ public sealed record RecordingSidecars(string Directory, string Timestamp)
     /// Derives the folder from the mic path (`…_<timestamp>_mic.wav[.raw.wav]` inside the folder).
     ///
     /// Requires the mic path's own `_mic` suffix — `EndsWith("_mic")` alone would let a STRIPPED
-    /// system file (`…_<timestamp>_system.wav`) map a timestamp the mic path never held
-    /// (imported-audio-pipeline.md §7, job-4b7a659f#15).
+    /// system file (`…_<timestamp>_system.wav`) map a timestamp the mic path never held.
     /// </summary>
     public static RecordingSidecars? ForMicPath(string micPath)
     {
@@ -154,7 +153,7 @@ public sealed record RecordingSidecars(string Directory, string Timestamp)
     }
 
     /// <summary>
-    /// The raw-WAV deletion gate, extracted pure so it can be tested directly (media-pipeline.md §3).
+    /// The raw-WAV deletion gate, extracted pure so it can be tested directly.
     /// DELETE the raw mic/system WAVs after a successful complete response ONLY when the
     /// setting is OFF, OR when ON and a non-empty merged recording exists — so "keep" can never
     /// leave the operator with nothing.

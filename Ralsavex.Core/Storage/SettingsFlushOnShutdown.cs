@@ -5,7 +5,7 @@ namespace Ralsavex.Core.Storage;
 
 /// <summary>
 /// Flushes settings at host shutdown, within a short window: a pending debounced save
-/// whose write would otherwise sit out the full shutdown budget (IOI-SET-02) must reach
+/// whose write would otherwise sit out the full shutdown budget must reach
 /// disk before the process is gone. The window is bounded on purpose - shutdown proceeds
 /// either way, and an unfinished write goes on in the background.
 /// </summary>

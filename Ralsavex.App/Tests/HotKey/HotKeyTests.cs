@@ -1,5 +1,5 @@
 /*
- * Global hotkeys (A14): HotKeyService with the real parser, settings, token store and
+ * Global hotkeys: HotKeyService with the real parser, settings, token store and
  * notification center of the services Program.cs registers (ServerTestHost, paired with the
  * stand-in), over fake RegisterHotKey hosts that record the chord they hold and raise presses,
  * and a fake meeting coordinator that records what a press asks of it.

@@ -1,5 +1,5 @@
 /*
- * Own-server updates (A11): OwnServerUpdateService's hourly check through OwnServerUpdater and
+ * Own-server updates: OwnServerUpdateService's hourly check through OwnServerUpdater and
  * the real server client, on the version feed of the stand-in server (ServerTestHost). Without a
  * release the stand-in's feed names the asking version as the latest, unmanaged; given one
  * (--release), it offers it signed, serves the installer, and a custom-server build fetches and

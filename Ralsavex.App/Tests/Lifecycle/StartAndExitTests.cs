@@ -1,5 +1,5 @@
 /*
- * The rules at both ends of a run (A1, A11): the command-line entries Program.Main handles before
+ * The rules at both ends of a run: the command-line entries Program.Main handles before
  * anything else opens (StartupBootstrap.TryHandle), and the exit code and update-on-exit decision
  * AppShutdown makes from the recorded reason for stopping.
  */

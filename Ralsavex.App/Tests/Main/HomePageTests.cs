@@ -1,5 +1,5 @@
 /*
- * The home page (A1): MainWindowViewModel built as Program.cs builds it, over the services of
+ * The home page: MainWindowViewModel built as Program.cs builds it, over the services of
  * ServerTestHost (paired with the stand-in; only the Windows credential API is a fake), the hotkey
  * service and meeting coordinator of the hotkey tests, a fresh processing queue and a UI dispatcher
  * that runs each action inline.

@@ -1,5 +1,5 @@
 /*
- * Toast actions (A10) as the full app joins them: AddRalsavexNotifications wires the notification
+ * Toast actions as the full app joins them: AddRalsavexNotifications wires the notification
  * center over the tray balloon platform and the action dispatcher. Only the OS seams are fakes
  * (the tray icon's balloon, the shell, the Windows notification state, the credential lookup)
  * together with the coordinators the actions name (meeting, settings page, wizard), which record

@@ -1,5 +1,5 @@
 /*
- * Pairing from the setup wizard (A2): SetupWizardViewModel over a real PairingFlow, resolved from
+ * Pairing from the setup wizard: SetupWizardViewModel over a real PairingFlow, resolved from
  * the services Program.cs registers, against the stand-in server started in-process
  * (ServerTestHost, linked from the Core tests), attached to the wizard coordinator as the main
  * window attaches it. The UI dispatcher runs each action inline and the MAX link launcher opens

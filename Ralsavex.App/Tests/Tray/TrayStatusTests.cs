@@ -1,5 +1,5 @@
 /*
- * The tray icon's texts (A10) for each state of the meeting coordinator, as TrayIconViewModel
+ * The tray icon's texts for each state of the meeting coordinator, as TrayIconViewModel
  * asks TrayIconStatusFormatter for them: tooltip, status line and the main action item. The
  * whole strings are compared, so a change of wording must be mirrored here. A disposed
  * TrayIconViewModel repaints nothing, even for a coordinator change queued before Dispose.

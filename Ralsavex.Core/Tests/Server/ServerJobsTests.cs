@@ -1,5 +1,5 @@
 /*
- * The server jobs of issue 3 run end to end against the stand-in server: pairing with the code it
+ * The server jobs run end to end against the stand-in server: pairing with the code it
  * prints, the poll worker and its transcript_ready task, the "my transcripts" sync, transcript
  * delivery held by the server's inactive licence, crash reports and the support ticket; then the
  * error paths those jobs rest on: a wrong code and the 429 after too many, and a revoked device.
