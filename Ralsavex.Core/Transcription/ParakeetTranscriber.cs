@@ -155,7 +155,7 @@ public sealed class ParakeetTranscriber : IWhisperTranscriber, IDisposable
                 // completion is reported only after the last window is decoded.
                 var pieces = GigaAmPipeline.Pieces(
                     ReadBlocks(reader.ToSampleProvider()), reader.SampleCount, vad,
-                    progress == null ? null : new BelowDone(progress), ct, SampleRate, window: 512,
+                    progress == null ? null : new BelowDone(progress), ct, SampleRate, window: GigaAmTranscriber.VadWindow,
                     beforeNativeInference: beforeInference);
                 var segments = new List<TranscriptSegment>();
                 foreach (var window in ParakeetWindows.Merge(pieces))

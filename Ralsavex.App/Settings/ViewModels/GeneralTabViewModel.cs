@@ -528,7 +528,7 @@ public partial class GeneralTabViewModel : ObservableObject, IDisposable
     [NotifyPropertyChangedFor(nameof(HasRollback))]
     private string _rollbackButtonText = "";
     public string SupportPlaceholder => "Опишите проблему или вопрос…";
-    public int SupportMaxLength => 4000;
+    public int SupportMaxLength => SupportTexts.MaxLength;
     public string SupportButtonText => IsSendingTicket ? "Отправляем…" : "Написать в поддержку";
     /// <summary>
     /// A status counts as an error when it starts with the error prefix word, compared ordinally.
