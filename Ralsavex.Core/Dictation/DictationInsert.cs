@@ -216,7 +216,7 @@ public static class DictationTextCleaner {
 
 public static class DictationInputMarker {
     // ASCII "ALTG" — any value works; this one is greppable in a hex dump.
-    public static readonly nint Value = (nint)0x414C5447;
+    public static readonly nint Value = 0x414C5447;
     /// <summary>
     /// Compares the extra-info value attached to input events, so input this code generated can be
     /// recognised.
