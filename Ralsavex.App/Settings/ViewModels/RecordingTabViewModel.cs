@@ -249,7 +249,7 @@ public partial class RecordingTabViewModel : ObservableObject, IDisposable
             || !HotkeyRules.IsSupportedKey(nonNull.Split('+')[^1]))
         {
             PendingHotkey = "";
-            HotkeyError = "Эту клавишу назначить нельзя — используйте буквы A–Z, цифры или F1–F24 (кроме F12).";
+            HotkeyError = HotkeyRules.UnsupportedKeyText;
             return;
         }
         // The checks run in a fixed order (unsupported key, then reserved by Windows, then
@@ -309,17 +309,16 @@ public partial class RecordingTabViewModel : ObservableObject, IDisposable
             : await _rebinder.RebindAsync(combo);
         if (!result.Success)
         {
-            string text = result.Reason switch
+            HotkeyError = result.Reason switch
             {
-                HotkeyRebindFailure.UnparseableOrReserved => "Эту клавишу назначить нельзя — используйте буквы A–Z, цифры или F1–F24 (кроме F12).",
-                HotkeyRebindFailure.UnsupportedKey => "Эту клавишу назначить нельзя — используйте буквы A–Z, цифры или F1–F24 (кроме F12).",
+                HotkeyRebindFailure.UnparseableOrReserved => HotkeyRules.UnsupportedKeyText,
+                HotkeyRebindFailure.UnsupportedKey => HotkeyRules.UnsupportedKeyText,
                 HotkeyRebindFailure.ReservedByWindows => HotkeyRules.ReservedText(combo),
                 HotkeyRebindFailure.DictationConflict => "Клавиша уже используется для диктовки. Выберите другое сочетание.",
                 HotkeyRebindFailure.AlreadyRegistered => "Комбинация занята другим приложением. Выберите другую.",
                 HotkeyRebindFailure.UsedByOtherAction => combo + " уже назначено другому действию Ralsavex.",
                 _ => "Не удалось зарегистрировать комбинацию. Попробуйте другую.",
             };
-            HotkeyError = text;
             return;
         }
         // The display is updated only after a successful rebind, so a failure leaves the old combo
