@@ -83,7 +83,7 @@ public sealed class JsonLastFailureStore : ILastFailureStore
         ArgumentNullException.ThrowIfNull(failure);
         // Sanitizing happens before the equality check, so re-setting an over-long failure
         // compares equal to the stored truncated copy and causes no rewrite.
-        var sanitized = failure with
+        failure = failure with
         {
             Message = failure.Message.Length <= MaxMessageChars
                 ? failure.Message
@@ -91,7 +91,6 @@ public sealed class JsonLastFailureStore : ILastFailureStore
             // A pathological multi-KB native path must not bloat a file the record only allows 64 KiB of.
             FilePath = (failure.FilePath?.Length ?? 0) <= MaxPathChars ? failure.FilePath : null,
         };
-        failure = sanitized;
         lock (_gate)
         {
             if (Equals(_current, failure))
