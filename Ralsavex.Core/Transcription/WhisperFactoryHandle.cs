@@ -290,20 +290,7 @@ public sealed class WhisperFactoryHandle : IWhisperFactoryHandle, IAsyncDisposab
 
         try
         {
-            FactoryEntry? toDispose = null;
-            lock (_refLock)
-            {
-                _handleDisposed = true;
-                if (_current != null)
-                {
-                    _current.MarkedForDisposal = true;
-                    // With leases still out, the factory is left to the last Release, because
-                    // disposing it here would pull it out from under active users.
-                    if (_current.RefCount == 0) toDispose = _current;
-                    _current = null;
-                }
-            }
-            toDispose?.Factory.Dispose();
+            DetachCurrent();
         }
         finally
         {
@@ -403,7 +390,11 @@ public sealed class WhisperFactoryHandle : IWhisperFactoryHandle, IAsyncDisposab
     public void Dispose()
     {
         _idleEvictionTimer?.Dispose();
+        DetachCurrent();
+    }
 
+    private void DetachCurrent()
+    {
         FactoryEntry? toDispose = null;
         lock (_refLock)
         {
@@ -411,6 +402,8 @@ public sealed class WhisperFactoryHandle : IWhisperFactoryHandle, IAsyncDisposab
             if (_current != null)
             {
                 _current.MarkedForDisposal = true;
+                // With leases still out, the factory is left to the last Release, because
+                // disposing it here would pull it out from under active users.
                 if (_current.RefCount == 0) toDispose = _current;
                 _current = null;
             }
