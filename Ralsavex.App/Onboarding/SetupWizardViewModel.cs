@@ -47,6 +47,11 @@ public sealed partial class SetupWizardViewModel : ObservableObject, IDisposable
     /// it flips.
     /// </summary>
     private bool _pairingMethodKnown;
+    /// <summary>
+    /// The flow's name as last copied by ApplyState; only a change of it is copied again, so a
+    /// state change while the user types on the name step keeps the typed text.
+    /// </summary>
+    private string? _flowUserName;
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ContinueNameCommand))]
     private string _userName = "";
@@ -216,7 +221,11 @@ public sealed partial class SetupWizardViewModel : ObservableObject, IDisposable
         Method = s.Method;
         Step = s.Step;
         // The machine owns the display form.
-        UserName = s.UserName;
+        if (_flowUserName != s.UserName)
+        {
+            _flowUserName = s.UserName;
+            UserName = s.UserName;
+        }
         OnPropertyChanged(nameof(StepIndex));
         OnPropertyChanged(nameof(StepTotal));
         if (_pairingMethodKnown != s.PairingMethodKnown)

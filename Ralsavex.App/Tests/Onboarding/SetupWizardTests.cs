@@ -11,6 +11,7 @@ using Ralsavex.App.Onboarding;
 using Ralsavex.App.Tests.Fakes;
 using Ralsavex.Core.Onboarding;
 using Ralsavex.Core.Server;
+using Ralsavex.Core.Storage;
 using Ralsavex.Core.Tests.Server;
 
 namespace Ralsavex.App.Tests.Onboarding;
@@ -38,6 +39,8 @@ public class SetupWizardTests
         Assert.False(wizard.ContinueNameCommand.CanExecute(null));
 
         wizard.UserName = "Анна Петрова";
+        // A config refresh that ends while the name is being typed keeps the typed name.
+        await wizard.LoadPairingMethodAsync();
         await wizard.ContinueNameCommand.ExecuteAsync(null);
         // The stand-in offers neither Telegram nor MAX: the code comes from the administrator.
         Assert.Equal(PairingStep.EnterCode, wizard.Step);
@@ -61,9 +64,10 @@ public class SetupWizardTests
     public async Task A_wrong_code_shows_the_server_reason_and_retry_returns_to_code_entry()
     {
         await using var host = await ServerTestHost.StartAsync();
+        // The name saved by an earlier attempt is shown when the wizard opens.
+        host.Get<ISettingsStore>().QueueUpdate(s => s with { UserName = "Анна Петрова" });
         using var wizard = new SetupWizardViewModel(host.Get<PairingFlow>(), new NoMaxLink(), new InlineUiDispatcher());
         await wizard.LoadPairingMethodAsync();
-        wizard.UserName = "Анна Петрова";
         await wizard.ContinueNameCommand.ExecuteAsync(null);
 
         wizard.PairingCode = "000001";

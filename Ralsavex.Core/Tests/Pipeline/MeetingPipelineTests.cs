@@ -35,6 +35,8 @@ public sealed class MeetingPipelineTests
         Assert.Equal(RecordingJobId.ForTimestamp(host.Capture.Timestamp), job.Id);
         Assert.True(await ServerTestHost.EventuallyAsync(() => job.Stage == PipelineStage.Completed), $"stage {job.Stage}");
         Assert.Equal(CoordinatorMode.Idle, host.Coordinator.State.Mode);
+        // The finished job is no longer current, so the idle queue reports no work.
+        Assert.True(await ServerTestHost.EventuallyAsync(() => !host.Queue.HasActiveWork));
 
         var sidecars = RecordingSidecars.ForMicPath(job.MicPath)!;
         var transcript = JsonDocument.Parse(File.ReadAllText(JsonTranscriptPersistence.PathFor(job.MicPath)))
